@@ -1,0 +1,9 @@
+namespace BooruNav.Android.PlatformEvents;
+
+/// <summary>
+/// Direction of a page navigation.
+/// </summary>
+internal enum NavigationMode
+{
+    Back, Activation, Forward
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace DalbeNia.BooruClient.Interfaces.BooruAPIHandlers
+{
+    /// <summary>
+    /// All is 1 | 2 | 4 = 7, and None is 0.
+    /// </summary>
+    [Flags]
+    public enum StandardContentFilter
+    {
+        None = 0,
+        Safe = 1,
+        Questionable = 2,
+        Explicit = 4,
+        All = Safe | Questionable | Explicit
+    }
+}
