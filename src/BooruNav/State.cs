@@ -18,6 +18,7 @@ using DalbeNia.AuthClient.Services;
 using DalbeNia.BooruClient.Models;
 using DalbeNia.Common.Models;
 using DalbeNia.Common.Services;
+using DalbeNia.Emvvm.Base;
 using DalbeNia.Emvvm.Enums;
 using DalbeNia.Emvvm.Helpers;
 using DalbeNia.Emvvm.Interfaces;
@@ -89,6 +90,16 @@ internal static class State
     internal static SettingsViewModel SettingsViewModel { get; set; }
 
     internal static SplashViewModel SplashViewModel { get; set; }
+
+    // The navigation stack lives in DalbeNia.Emvvm.State; these forward to it for the screens that
+    // reach it through this class.
+    internal static bool TryActivateAndAddToStack<T>(Func<T, bool> navigate, Action<T> onSuccess = null, Func<T, Func<T, bool>, Action, bool> onFailure = null) where T : ObservableViewModel, new() => DalbeNia.Emvvm.State.TryActivateAndAddToStack(navigate, onSuccess, onFailure);
+    internal static int MakeExtra(ObservableViewModel viewModel) => DalbeNia.Emvvm.State.MakeExtra(viewModel);
+    internal static T GetExtra<T>(int id) where T : ObservableViewModel => DalbeNia.Emvvm.State.GetExtra<T>(id);
+    internal static IEnumerable<ObservableViewModel> NavigationStack => DalbeNia.Emvvm.State.NavigationStack;
+    internal static void ResetToRoot(int keep = 1) => DalbeNia.Emvvm.State.ResetToRoot(keep);
+    internal static void NotifyNavigationCompleted() => DalbeNia.Emvvm.State.NotifyNavigationCompleted();
+    internal static void RemoveFromStack(ObservableViewModel viewModel) => DalbeNia.Emvvm.State.RemoveFromStack(viewModel);
 
     private static bool ShouldPromptForRestore = false;
 

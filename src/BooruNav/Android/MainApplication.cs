@@ -124,7 +124,7 @@ namespace BooruNav.Android
 										State.ApplicationEngine.RestoringNavigationContext =
 										State.ApplicationEngine.RestoringNavigationContext
 											.Clone(
-												imageDataItem:
+												selectedItem:
 												State.ApplicationEngine.RestoringNavigationEngine.Items.ElementAtOrDefault(newViewModel.SelectedIndex)),
 										onSuccess,
 										onFail));
@@ -155,7 +155,7 @@ namespace BooruNav.Android
 										State.ApplicationEngine.RestoringNavigationContext =
 										State.ApplicationEngine.RestoringNavigationContext
 											.Clone(
-												imageDataItem:
+												selectedItem:
 												State.ApplicationEngine.RestoringNavigationEngine.Items.ElementAtOrDefault(newViewModel.SelectedIndex)),
 										onSuccess,
 										onFail));
@@ -186,7 +186,7 @@ namespace BooruNav.Android
 										State.ApplicationEngine.RestoringNavigationContext =
 										State.ApplicationEngine.RestoringNavigationContext
 											.Clone(
-												imageDataItem:
+												selectedItem:
 												State.ApplicationEngine.RestoringNavigationEngine.Items.ElementAtOrDefault(newViewModel.SelectedIndex)),
 										State.AppInfo.GetDeviceId(ContentResolver),
 										onSuccess,

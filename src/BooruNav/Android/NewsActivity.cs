@@ -9,7 +9,6 @@ using Java.IO;
 using Microsoft.Maui.ApplicationModel;
 using BooruNav.Android.Binders;
 using BooruNav.Android.PlatformUtils;
-using BooruNav.Constants;
 using BooruNav.Models;
 using BooruNav.Services;
 using BooruNav.ViewModels;
@@ -31,7 +30,6 @@ using AndroidX.AppCompat.App;
 using BooruNav.Android.Binders;
 using BooruNav.Android.PlatformUtils;
 using BooruNav.ViewModels;
-using BooruNav.Constants;
 using BooruNav.Services;
 
 namespace BooruNav.Android;

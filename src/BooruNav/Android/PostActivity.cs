@@ -14,7 +14,6 @@ using BooruNav.ViewModels;
 using DalbeNia.Booru.Models;
 using DalbeNia.Emvvm.Enums;
 using DalbeNia.Emvvm.Helpers;
-using BooruNav.Android.PlatformEvents.Base;
 using BooruNav.Android.Binders;
 using Android.Views;
 using Android.Graphics.Drawables;
@@ -366,7 +365,7 @@ namespace BooruNav.Android
             InitializeViewIfRequired(true);
             if (IsBound)
             {
-                var post_image_gallery = FindViewById<ViewPager>(Resource.Id.post_paginator);
+                var post_image_gallery = FindViewById<ViewPager>(Resource.Id.vpImageFlipViewer);
                 ((PostsFlipViewerAdapter)post_image_gallery.Adapter!).DestroyAll(post_image_gallery);
                 // SelectedIndex -1 passes a zoom definition with no selected index while the
                 // activity is destroyed.

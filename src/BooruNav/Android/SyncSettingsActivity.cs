@@ -9,7 +9,7 @@ using AndroidX.AppCompat.Widget;
 using AndroidX.Core.Content;
 using BooruNav.Android.Binders;
 using BooruNav.Android.PlatformUtils;
-using BooruNav.Android.PlatformUtils.UI;
+using static BooruNav.Android.PlatformUtils.UI;
 using BooruNav.Models.Settings;
 using BooruNav.Services;
 using DalbeNia.Common.Helpers;

@@ -4,7 +4,7 @@ using Android.Views;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
-using static BooruNav.Android.PlatformEvents;
+using BooruNav.Android.PlatformEvents;
 using ViewModel = BooruNav.ViewModels.UserGeneratedContentAgreementViewModel;
 using ViewModelBinder = BooruNav.Android.Binders.UserGeneratedContentAgreementViewModelBinder;
 using Android.Graphics.Drawables;

@@ -5,7 +5,7 @@ using Android.Views;
 using Android.Content;
 using Android.Content.PM;
 using Android.OS;
-using static BooruNav.Android.PlatformEvents;
+using BooruNav.Android.PlatformEvents;
 using ViewModel = BooruNav.ViewModels.ViewTagsViewModel;
 using ViewModelBinder = BooruNav.Android.Binders.ViewTagsViewModelBinder;
 using Android.Graphics.Drawables;

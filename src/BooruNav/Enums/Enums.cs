@@ -18,7 +18,8 @@ internal enum DisplayHandler
 {
     None,
     BooruNav,
-    Glide
+    Glide,
+    UWP
 }
 
 /// <summary>

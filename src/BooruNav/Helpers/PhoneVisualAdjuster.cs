@@ -276,7 +276,7 @@ internal class PhoneVisualAdjuster : IVisualAdjuster
         }
     }
     
-    public (double, double) GetAdjustedDisplay((double, double) dimensions, VisualContentType to, AdditionalOperation additionalOperations = AdditionalOperation.None)
+    public (double width, double height) GetAdjustedDisplay((double, double) dimensions, VisualContentType to, AdditionalOperation additionalOperations = AdditionalOperation.None)
     {
         GetAdjustedDisplay(dimensions, to, additionalOperations, out var adjustedWidth, out var adjustedHeight);
         return (adjustedWidth, adjustedHeight);
@@ -357,7 +357,7 @@ internal class PhoneVisualAdjuster : IVisualAdjuster
         }
     }
     
-    public (double, double) GetAdjustedDecode((double, double) dimensions, VisualContentType to, AdditionalOperation additionalOperations = AdditionalOperation.None)
+    public (double width, double height) GetAdjustedDecode((double, double) dimensions, VisualContentType to, AdditionalOperation additionalOperations = AdditionalOperation.None)
     {
         GetAdjustedDecode(dimensions, to, additionalOperations, out var adjustedWidth, out var adjustedHeight);
         return (adjustedWidth, adjustedHeight);

@@ -35,7 +35,7 @@ public interface IVisualAdjuster
     int GetAdjustedDisplayColumns((double, double) dimensions, VisualContentType to);
     int GetAdjustedDisplayRows((double, double) dimensions, VisualContentType to);
     void GetAdjustedDisplay((double, double) dimensions, VisualContentType to, AdditionalOperation additionalOperations, out double adjustedWidth, out double adjustedHeight);
-    (double, double) GetAdjustedDisplay((double, double) dimensions, VisualContentType to, AdditionalOperation additionalOperations = AdditionalOperation.None);
+    (double width, double height) GetAdjustedDisplay((double, double) dimensions, VisualContentType to, AdditionalOperation additionalOperations = AdditionalOperation.None);
     void GetAdjustedDecode((double, double) dimensions, VisualContentType to, AdditionalOperation additionalOperations, out double adjustedWidth, out double adjustedHeight);
-    (double, double) GetAdjustedDecode((double, double) dimensions, VisualContentType to, AdditionalOperation additionalOperations = AdditionalOperation.None);
+    (double width, double height) GetAdjustedDecode((double, double) dimensions, VisualContentType to, AdditionalOperation additionalOperations = AdditionalOperation.None);
 }

@@ -27,5 +27,7 @@ internal enum ThemeButton
     Edit,
     Delete,
     On,
-    Off
+    Off,
+    DetailsNote,
+    DetailsMediaCopy
 }

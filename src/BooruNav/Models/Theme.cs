@@ -7,6 +7,9 @@ using System.Linq;
 
 namespace BooruNav.Models
 {
+    // Inside BooruNav the app's own BooruNav.Android would hide the platform's Android namespace.
+    using Android = global::Android;
+
     /// <summary>
     /// Structure that describes the GUI theme.
     /// </summary>

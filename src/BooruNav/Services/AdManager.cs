@@ -1,5 +1,4 @@
 using BooruNav.Models;
-using BooruNav.Services.AdsServices;
 
 namespace BooruNav.Services;
 

@@ -172,6 +172,7 @@ namespace BooruNav.Services
         internal enum SettingsSyncStatus
         {
             Disabled = 0,
+            None = Disabled,
             Polling = 1,
             Pulling = 2,
             Pushing = 4,
@@ -755,7 +756,7 @@ namespace BooruNav.Services
                 OperatingSystemKind = "Android",
                 Name = deviceName ?? global::Android.Provider.Settings.Global.GetString(Microsoft.Maui.ApplicationModel.Platform.AppContext.ContentResolver, "device_name"),
                 OperatingSystemName = global::Android.OS.Build.Display ?? "Android",
-                OperatingSystemVersion = $"Android {global::Android.OS.Build.VERSION.SdkInt} ({global::Android.OS.Build.VERSION.Release})",
+                OperatingSystemVersion = $"Android {(global::Android.OS.Build.VERSION.SdkInt)} ({(global::Android.OS.Build.VERSION.Release)})",
             };
         }
 
@@ -807,7 +808,7 @@ namespace BooruNav.Services
                         else if (deviceInfoItem.Manufacturer.ToLowerInvariant() == deviceInfo.Manufacturer.ToLowerInvariant() && deviceInfoItem.Model.ToLowerInvariant() == deviceInfo.Model.ToLowerInvariant() && deviceInfoItem.OperatingSystemKind.ToLowerInvariant() == deviceInfo.OperatingSystemKind.ToLowerInvariant())
                             deviceInfoItem.MatchKind = DeviceMatchKind.Similar;
                         else if (deviceInfoItem.OperatingSystemKind.ToLowerInvariant() == deviceInfo.OperatingSystemKind.ToLowerInvariant())
-                            deviceInfoItem.MatchKind = forSetupDevice ? DeviceMatchKind.OSKindMatchWithoutIssues : DeviceMatchKind.OSKindMatchWithIssues;
+                            deviceInfoItem.MatchKind = forSetupDevice ? DeviceMatchKind.Compatible : DeviceMatchKind.NotMatching;
                     }
 
                     if (addNewAndAnonymousDeviceOptions)

@@ -1,7 +1,7 @@
 #region using
 using DalbeNia.Emvvm.Enums;
 using DalbeNia.Emvvm.Services;
-using State = BooruNav.Services.State;
+using State = BooruNav.State;
 #endregion
 
 namespace BooruNav.Services;
@@ -45,7 +45,7 @@ internal class ApplicationEngine : Engine
 	
 	internal bool ClearingState => this._stateEngine.IsClearingState;
 	internal bool AttemptedRestore => this._stateEngine.AttemptedRestore;
-	internal Task<bool> RestoreState(Android.App.Activity Frame, Func<bool> onSuccess, Func<bool> onFailure) => this._stateEngine.RestoreState(Frame, onSuccess, onFailure);
+	internal Task<bool> RestoreState(global::Android.App.Activity Frame, Func<bool> onSuccess, Func<bool> onFailure) => this._stateEngine.RestoreState(Frame, onSuccess, onFailure);
 	internal Task<StateRestoreStatus> CheckIfThereIsAnStateToRestore() => this._stateEngine.CheckIfThereIsAnStateToRestore();
 	internal void NotifyInvalidState() => this._stateEngine.NotifyInvalidState();
 	internal void NotifySuccessfulStateSavingAttempt() => this._stateEngine.NotifySuccessfulStateSavingAttempt();

@@ -182,8 +182,8 @@ internal static class DeviceResourcesManager
 			// result of 0 is recomputed on every call.
 			if (maxAvailableRAMInMB == 0)
 			{
-				var mi = new Android.App.ActivityManager.MemoryInfo();
-				var activityManager = (Android.App.ActivityManager?)Android.App.Application.Context.GetSystemService(Android.Content.Context.ActivityService);
+				var mi = new global::Android.App.ActivityManager.MemoryInfo();
+				var activityManager = (global::Android.App.ActivityManager?)global::Android.App.Application.Context.GetSystemService(global::Android.Content.Context.ActivityService);
 				activityManager!.GetMemoryInfo(mi);
 
 				// Half of the memory in use (total minus available), in MB, with 32 MB held back
@@ -203,8 +203,8 @@ internal static class DeviceResourcesManager
 				LastMemoryAvailableReadTime.Value.AddSeconds(10) > DateTime.Now)
 				return availableRAMInMB;
 
-			var mi = new Android.App.ActivityManager.MemoryInfo();
-			var activityManager = (Android.App.ActivityManager?)Android.App.Application.Context.GetSystemService(Android.Content.Context.ActivityService);
+			var mi = new global::Android.App.ActivityManager.MemoryInfo();
+			var activityManager = (global::Android.App.ActivityManager?)global::Android.App.Application.Context.GetSystemService(global::Android.Content.Context.ActivityService);
 			activityManager!.GetMemoryInfo(mi);
 
 			int currentAvailableRAMInMB = (int)((mi.TotalMem - mi.AvailMem) / 1024 / 1024 / 2) - (State.TagIdentifier.IsReady ? 0 : 32);

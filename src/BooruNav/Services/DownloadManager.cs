@@ -2,7 +2,6 @@ using Android.Content;
 using Android.OS;
 using BooruNav.Enums;
 using BooruNav.Models;
-using BooruNav.Providers;
 using BooruNav.Services;
 using DalbeNia.Booru.Models;
 using DalbeNia.Booru.Models.Settings;

@@ -1,4 +1,3 @@
-using BooruNav.MAUI.Views;
 using BooruNav.Models;
 using DalbeNia.Booru.Models;
 using DalbeNia.Common.Enums;
@@ -49,7 +48,7 @@ namespace BooruNav.Services
             try
             {
                 // A failure clearing API state is swallowed so the base clear always runs.
-                BooruNav.Services.State.ApiService!.ClearState();
+                BooruNav.State.ApiService!.ClearState();
             }
             catch(Exception) { }
             return base.ClearState();
@@ -124,7 +123,7 @@ namespace BooruNav.Services
                 }
             }
             stateMetadata!.MaxNavigatableEnginePreSave = maxNavigatableEngine;
-            await BooruNav.Services.State.ApiService!.SaveState().ConfigureAwait(false);
+            await BooruNav.State.ApiService!.SaveState().ConfigureAwait(false);
 
             return true;
         }
@@ -132,7 +131,7 @@ namespace BooruNav.Services
         protected override async Task<bool> RestoreData(NavigationStateMetadataDefinition stateMetadata)
         {
             await base.RestoreData(stateMetadata);
-            List<NavigationEngine> navigationEngines = new List<NavigationEngine>();
+            var navigationEngines = this.navigationEngines;
             for (int i = 0; i < stateMetadata.NavigationEnginesCount; i++)
             {
                 // The presence answer is passed on to the loader, so the file is not probed twice.
@@ -169,7 +168,7 @@ namespace BooruNav.Services
                         navigationEngine.Items.Add(item);
                     }
                 }
-                BooruNav.Services.State.ApiService!.CheckIfAreFavoritesWithCache(navigationEngine.Items, navigationEngine.FavoriteFlags);
+                BooruNav.State.ApiService!.CheckIfAreFavoritesWithCache(navigationEngine.Items, navigationEngine.FavoriteFlags);
                 if (navigationEngine.Items.Count > 0)
                 {
                     // Resumes loading after the last restored page. For example, if the last item
@@ -185,7 +184,7 @@ namespace BooruNav.Services
                 return false;
             }
 
-            await BooruNav.Services.State.ApiService!.LoadState().ConfigureAwait(false);
+            await BooruNav.State.ApiService!.LoadState().ConfigureAwait(false);
 
             return true;
         }

@@ -1,4 +1,3 @@
-using BooruNav.Helpers.Extensions;
 using BooruNav.Models.TagsHistory;
 using DalbeNia.Common.Enums;
 using DalbeNia.Common.Services;

@@ -329,7 +329,7 @@ namespace BooruNav.ViewModels
             }
         }
 
-        public Android.Graphics.Color StatusBrush
+        public global::Android.Graphics.Color StatusBrush
         {
             get
             {
@@ -347,7 +347,7 @@ namespace BooruNav.ViewModels
 
                     case CompatibilityTestStatus.Working:
                         {
-                            var color = Android.Graphics.Color.Khaki;
+                            var color = global::Android.Graphics.Color.Khaki;
                             a = color.A;
                             r = color.R;
                             g = color.G;
@@ -357,7 +357,7 @@ namespace BooruNav.ViewModels
 
                     case CompatibilityTestStatus.OK:
                         {
-                            var color = Android.Graphics.Color.LightGreen;
+                            var color = global::Android.Graphics.Color.LightGreen;
                             a = color.A;
                             r = color.R;
                             g = color.G;
@@ -367,7 +367,7 @@ namespace BooruNav.ViewModels
 
                     case CompatibilityTestStatus.Failed:
                         {
-                            var color = Android.Graphics.Color.Salmon;
+                            var color = global::Android.Graphics.Color.Salmon;
                             a = color.A;
                             r = color.R;
                             g = color.G;
@@ -380,7 +380,7 @@ namespace BooruNav.ViewModels
                         break;
                 }
 
-                return new Android.Graphics.Color(r, g, b, a);
+                return new global::Android.Graphics.Color(r, g, b, a);
             }
         }
 

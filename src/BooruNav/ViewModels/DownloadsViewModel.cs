@@ -126,7 +126,7 @@ namespace BooruNav.ViewModels
             protected override void Execute(DownloadInfo parameter)
             {
                 // Queues the download as pending again, without forcing it to start at once.
-                DownloadManager.MarkDownloadAsPending(parameter, forceImmediate: false);
+                DownloadManager.MarkDownloadAsPending(parameter, forceRetry: false);
             }
         }
 

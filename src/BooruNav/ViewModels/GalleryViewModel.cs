@@ -1,6 +1,5 @@
 using BooruNav.Helpers;
 using BooruNav.Interfaces;
-using BooruNav.Licensing;
 using BooruNav.Models;
 using BooruNav.Models.ApiService;
 using BooruNav.Models.Settings;

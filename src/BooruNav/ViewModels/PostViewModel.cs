@@ -729,7 +729,7 @@ public class PostViewModel : ObservableViewModel
     OperationMessageIconOption _operationMessageIcon = OperationMessageIconOption.Download;
     internal OperationMessageIconOption OperationMessageIcon { get => _operationMessageIcon; private set => _operationMessageIcon = value; }
 
-    internal PlaybackState _playbackState = PlaybackState.Default;
+    internal PlaybackState _playbackState = PlaybackState.Idle;
     internal PlaybackState PlaybackState { get => _playbackState; set => SetProperty(ref _playbackState, value); }
 
     /// <summary>
@@ -1457,7 +1457,7 @@ public class PostViewModel : ObservableViewModel
                 var request = new ShareTextRequest
                 {
                     Title = ViewModel._booruProfile.Name,
-                    Text = await State.TagIdentifier.GetSmartShareLink(ViewModel.SelectedItem!, State.SettingsSet!, smartHashtagStart: "**", smartHashtagEnd: "**").ConfigureAwait(false),
+                    Text = await State.TagIdentifier.GetSmartShareLink(ViewModel.SelectedItem!, State.SettingsSet!, "**", "**").ConfigureAwait(false),
                     Uri = ViewModel.SelectedItem!.FullImage.Uri.AbsoluteUri
                 };
 

@@ -108,7 +108,7 @@ namespace BooruNav.ViewModels
             (RestResponse<List<DeviceInformation>> devicesResponse, IEnumerable<DeviceInformation> devices) devicesResponseTuple = 
                 (existingDeviceInformations != null && existingDeviceInformations.Any()) ? 
                 (RestResponse<List<DeviceInformation>>.BlankResponse, null) : 
-                await State.ApiService.GetDevicesInformationAsync(includeIncompatibleDevices: false, fetchOnce: true).ConfigureAwait(false);
+                await State.ApiService.GetDevicesInformationAsync(false, true).ConfigureAwait(false);
 
             // Items is bound to the view, so the list is filled on the UI thread. A supplied list
             // is filtered to the listed match kinds, which drops entries such as None or

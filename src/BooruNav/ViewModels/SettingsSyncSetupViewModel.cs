@@ -90,7 +90,7 @@ namespace BooruNav.ViewModels
         /// </summary>
         private async Task InitializeAsync()
         {
-            (RestResponse<List<DeviceInformation>> devicesResponse, IEnumerable<DeviceInformation> devices) devicesResponseTuple = await State.ApiService.GetDevicesInformationAsync(includeIncompatibleDevices: false, fetchOnce: true).ConfigureAwait(false);
+            (RestResponse<List<DeviceInformation>> devicesResponse, IEnumerable<DeviceInformation> devices) devicesResponseTuple = await State.ApiService.GetDevicesInformationAsync(false, true).ConfigureAwait(false);
 
             Marshaller.MarshalTask(() =>
             {

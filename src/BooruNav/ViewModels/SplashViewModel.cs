@@ -43,7 +43,7 @@ internal class SplashViewModel : ObservableViewModel
 
         GCHelper.ClearAndSetNull(ref taskCheckboxes);
         GCHelper.DisposeAndSetNull(ref taskActions);
-        GCHelper.DisposeAndSetNull(ref _taskLists, keepListIntact: false);
+        GCHelper.DisposeAndSetNull(ref _taskLists, disposeItems: false);
         base.Dispose(disposing);
     }
 

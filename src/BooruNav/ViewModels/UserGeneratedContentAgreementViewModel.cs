@@ -3,7 +3,6 @@ using BooruNav.Helpers;
 using BooruNav.Models;
 using BooruNav.Models.Settings;
 using BooruNav.Services;
-using BooruNav.ViewModels.Commands;
 using DalbeNia.Emvvm.Base;
 
 namespace BooruNav.ViewModels;

@@ -28,7 +28,7 @@ namespace DalbeNia.BooruClient
         /// <param name="referenceURL"> A reference URL with complete definitions of protocol and FQDN </param>
         /// <param name="switchToProtocol"> An optional argument to replace the used protocol by another one </param>
         /// <returns> A complete URL, built from incompleteURL and completeURL. Null on error. </returns>
-        public static string GetCompleteURL(string incompleteURL, string referenceURL, string? switchToProtocol = null)
+        public static string GetCompleteURL(this string incompleteURL, string referenceURL, string? switchToProtocol = null)
         {
             try
             {
@@ -79,13 +79,13 @@ namespace DalbeNia.BooruClient
         /// </summary>
         /// <param name="tag"> The tag to format </param>
         /// <returns> The booru tag, formatted for BooruNav display </returns>
-        public static string ToBooruNavTagFormat(string tag)
+        public static string ToBooruNavTagFormat(this string tag)
         {
             // ToLower uses the current culture, so results can differ by device locale.
             return tag.Replace("_", " ").ToLower();
         }
 
-        internal static Booru.Enums.TagType ToBooruNavType(DanbooruCategoryType type)
+        internal static Booru.Enums.TagType ToBooruNavType(this DanbooruCategoryType type)
         {
             // Categories without a mapping, including any cast number outside the enum, become
             // Unknown.

@@ -391,7 +391,7 @@ internal class DownloadInfoAdapter : RecyclerView.Adapter
                 return true;
             }, onSuccess: null, onFailure: (newViewModel, onSuccess, onFailure) =>
             {
-                return newViewModel.Activate(ViewModel.NavigationContext.Clone(lastImageDataItem: idi), onSuccess: onSuccess, onFailure: onFailure);
+                return newViewModel.Activate(ViewModel.NavigationContext.Clone(selectedItem: idi), onSuccess: onSuccess, onFailure: onFailure);
             });
         }
 

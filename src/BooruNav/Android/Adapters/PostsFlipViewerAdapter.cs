@@ -980,11 +980,11 @@ internal class PostsFlipViewerAdapter : PagerAdapter
                     bool reachedEnd = mp.RepeatMode == Player.RepeatModeOff && mp.CurrentPosition + 35 > mp.Duration;
                     if ((!mp.PlayWhenReady || reachedEnd) && boundItem.PostsFlipViewerAdapter!.binder.IsPlaying)
                     {
-                        boundItem.PostsFlipViewerAdapter.binder.SetPlaybackState(BooruNav.Enums.PlaybackState.Paused | (State.SettingsSet?.DeviceSettings?.IsMuted == true ? BooruNav.Enums.PlaybackState.Mute : 0));
+                        boundItem.PostsFlipViewerAdapter.binder.SetPlaybackState(BooruNav.Enums.PlaybackState.Idle | (State.SettingsSet?.DeviceSettings?.IsMuted == true ? BooruNav.Enums.PlaybackState.Muted : 0));
                     }
                     else if (mp.PlayWhenReady && !reachedEnd && !boundItem.PostsFlipViewerAdapter!.binder.IsPlaying)
                     {
-                        boundItem.PostsFlipViewerAdapter.binder.SetPlaybackState(BooruNav.Enums.PlaybackState.Playing | (State.SettingsSet?.DeviceSettings?.IsMuted == true ? BooruNav.Enums.PlaybackState.Mute : 0));
+                        boundItem.PostsFlipViewerAdapter.binder.SetPlaybackState(BooruNav.Enums.PlaybackState.Playing | (State.SettingsSet?.DeviceSettings?.IsMuted == true ? BooruNav.Enums.PlaybackState.Muted : 0));
                     }
                     int nextSecond = (int)(mp.CurrentPosition / 1000);
                     int buffered = (int)(mp.BufferedPosition / 1000);

@@ -23,7 +23,7 @@ using Android.Runtime;
 using DalbeNia.Booru.Enums;
 using DalbeNia.Emvvm;
 using DalbeNia.Emvvm.Base;
-using BooruNav.State;
+using static BooruNav.State;
 using Android.Text;
 
 namespace BooruNav.Android.Adapters

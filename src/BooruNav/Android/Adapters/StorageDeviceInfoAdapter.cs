@@ -6,8 +6,6 @@ using Android.Widget;
 using AndroidX.Core.Graphics.Drawable;
 using BooruNav.Android.Adapters;
 using BooruNav.Helpers;
-using BooruNav.Models.Downloads;
-using BooruNav.Resources;
 using BooruNav.Services;
 using BooruNav.ViewModels;
 using DalbeNia.Emvvm.Base;

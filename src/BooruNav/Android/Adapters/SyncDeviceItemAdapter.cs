@@ -6,7 +6,6 @@ using Android.Widget;
 using AndroidX.Core.Graphics.Drawable;
 using AndroidX.RecyclerView.Widget;
 using BooruNav.Android.Binders;
-using BooruNav.Extensions;
 using BooruNav.Helpers;
 using BooruNav.Models.ApiService;
 using BooruNav.Services;
@@ -152,7 +151,6 @@ namespace BooruNav.Android.Adapters
                 nameof(DeviceInformation.MatchKind),
                 nameof(DeviceInformation.HintString),
                 nameof(DeviceInformation.LastTimeSync),
-                nameof(DeviceInformation.ImageDataItem),
             })
             .Select(x => new PropertyChangedEventArgs(x)).ToArray();
 

@@ -144,7 +144,7 @@ internal class ViewTagsListAdapter : BaseAdapter, IBindable
         catch (Exception) { }
         // Resizes the list to fit all rows after every change, including removals, so it never
         // keeps the height of a longer list.
-        listView.SetListViewHeightBasedOnItems();
+        UI.SetListViewHeightBasedOnItems(listView);
     }
 
     private void TagReference_PropertyChanged(object sender, PropertyChangedEventArgs e)

@@ -34,7 +34,6 @@ using BooruNav.Android.Views;
 using BooruNav.Models.ApiService;
 using BooruNav.Models.Settings;
 using BooruNav.Services;
-using BooruNav.Repository;
 
 using DalbeNia.Booru.Models;
 using DalbeNia.Common.Helpers;
@@ -48,7 +47,6 @@ using AndroidX.CoordinatorLayout.Widget;
 using DalbeNia.Emvvm.Base.PageActionModels;
 using Android.InputMethodServices;
 using Android.Webkit;
-using BooruNav.ResponseModels;
 using Android.Media;
 using DalbeNia.Emvvm.Helpers;
 
@@ -146,7 +144,7 @@ internal class GalleryViewModelBinder : SimpleViewModelBinder<GalleryViewModel>
 	private void OverrideTheme()
 	{
 		ThemeHelper.ApplyThemeTo(this.Activity,
-			progressViews: [vPaginatorProgress]);
+			rectangles: [vPaginatorProgress]);
 	}
 
     protected override void DoBind()
@@ -166,7 +164,7 @@ internal class GalleryViewModelBinder : SimpleViewModelBinder<GalleryViewModel>
 
 		// The span count comes from the visual adjuster. The same call is repeated on scroll and
 		// on resize, so all three places must agree on the column count.
-		this.gridLayoutManager = new GridLayoutManager(this.Activity, this.State.VisualAdjuster.GetAdjustedDisplayColumns((1d, 1), VisualContentType.Thumbnail));
+		this.gridLayoutManager = new GridLayoutManager(this.Activity, State.VisualAdjuster.GetAdjustedDisplayColumns((1d, 1), VisualContentType.Thumbnail));
 		// Auto-measure is turned off and the grid is marked fixed size. Item changes then do not
 		// remeasure the grid; only its own size events do.
 		this.gridLayoutManager.AutoMeasureEnabled = false;
@@ -443,11 +441,11 @@ internal class GalleryViewModelBinder : SimpleViewModelBinder<GalleryViewModel>
 				// The status bar target is the translucent colour darkened by 0.17 toward black.
 				// The bars therefore stay darker than the toolbar even when fully faded.
 				var statusBarColor = ColorHelper.BlendColors(ThemeManager.CurrentTheme.MainMenuBarColor, ColorHelper.BlendColors(ThemeManager.CurrentTheme.TraslucentMainMenuBarColor, ThemeManager.CurrentTheme.BlackColor, 0.17), offset, 15);
-				if (this.State.SettingsSet?.DeviceSettings?.UseColorStatusBar == true)
+				if (State.SettingsSet?.DeviceSettings?.UseColorStatusBar == true)
 				{
 					this.Activity.Window.SetStatusBarColor(ColorHelper.BlendColors(statusBarColor, ThemeManager.CurrentTheme.BlackColor, ThemeManager.CurrentTheme.StatusBarBlendFactor));
 				}
-				if (this.State.SettingsSet?.DeviceSettings?.UseColorNavigationBar == true)
+				if (State.SettingsSet?.DeviceSettings?.UseColorNavigationBar == true)
 				{
 					this.Activity.Window.SetNavigationBarColor(ColorHelper.BlendColors(statusBarColor, ThemeManager.CurrentTheme.BlackColor, ThemeManager.CurrentTheme.NavigationBarBlendFactor));
 				}
@@ -499,7 +497,7 @@ internal class GalleryViewModelBinder : SimpleViewModelBinder<GalleryViewModel>
 			// height is 180, that adds 360. If the first child's Top is -40, the result is 400.
 			// This stays valid only while every thumbnail row has the same height.
 			var distanceFromTop = -this.recyclerView.GetChildAt(0).Top + 
-				(int)(this.gridLayoutManager.FindFirstVisibleItemPosition() / this.State.VisualAdjuster.GetAdjustedDisplayColumns((1d, 1), VisualContentType.Thumbnail) * BasicImageData.StaticBroadcastDisplayHeight);
+				(int)(this.gridLayoutManager.FindFirstVisibleItemPosition() / State.VisualAdjuster.GetAdjustedDisplayColumns((1d, 1), VisualContentType.Thumbnail) * BasicImageData.StaticBroadcastDisplayHeight);
 			UpdateDueToScrollChanged(distanceFromTop, canScrollY);
 		}
         else
@@ -520,7 +518,7 @@ internal class GalleryViewModelBinder : SimpleViewModelBinder<GalleryViewModel>
 			this.ViewModel.ImageGridViewportHeight = height;
 			this.ViewModel.ImageGridWidth = width;
 			this.ViewModel.ImageGridHeight = height;
-			var adjustedDisplayColumns = this.State.VisualAdjuster.GetAdjustedDisplayColumns((1d, 1), VisualContentType.Thumbnail);
+			var adjustedDisplayColumns = State.VisualAdjuster.GetAdjustedDisplayColumns((1d, 1), VisualContentType.Thumbnail);
 			// New item sizes are requested before the span count changes, so the relayout from the
 			// new count uses those sizes.
 			if (this.gridLayoutManager.SpanCount != adjustedDisplayColumns)
@@ -569,7 +567,7 @@ internal class GalleryViewModelBinder : SimpleViewModelBinder<GalleryViewModel>
 			null,
 			(SettingsSyncDeviceViewModel newViewModel, Func<SettingsSyncDeviceViewModel, bool> onSuccess, Action onFailure) =>
 			{
-				return newViewModel.Activate(deviceRegistrationRequest, options, backToSyncSettings: GoBackTwiceAndGoToSyncSetings, goBack: GoBack, onSuccess, onFailure);
+				return newViewModel.Activate(deviceRegistrationRequest, options, GoBackTwiceAndGoToSyncSetings, GoBack, onSuccess, onFailure);
 			});
 	}
 
@@ -586,7 +584,7 @@ internal class GalleryViewModelBinder : SimpleViewModelBinder<GalleryViewModel>
 			null,
 			(SettingsSyncSetupViewModel newViewModel, Func<SettingsSyncSetupViewModel, bool> onSuccess, Action onFailure) =>
 			{
-				return newViewModel.Activate(GoToDeviceRegistration, GoBackOnceAndGoToSyncSetings, goBack: GoBack, onSuccess, onFailure);
+				return newViewModel.Activate(GoToDeviceRegistration, GoBackOnceAndGoToSyncSetings, GoBack, onSuccess, onFailure);
 			});
 	}
 
@@ -630,7 +628,7 @@ internal class GalleryViewModelBinder : SimpleViewModelBinder<GalleryViewModel>
 			{
 				// The login screen opens without the logged-out message. Only the login-required
 				// message depends on the caller.
-				return newViewModel.Activate(showIsLoggedOutMessage: false, showLoginRequiredMessage, onSuccess, onFailure);
+				return newViewModel.Activate(false, showLoginRequiredMessage, onSuccess, onFailure);
 			});
 	}
 }

@@ -31,7 +31,7 @@ namespace BooruNav.Android.Binders
 
         private void OverrideTheme()
 		{
-            ThemeHelper.ApplyThemeTo(Activity, btns: new[] { btnSubmitReport }); ;
+            ThemeHelper.ApplyThemeTo(Activity, buttons: new[] { btnSubmitReport }); ;
         }
 
 		protected override void DoBind()

@@ -30,7 +30,7 @@ namespace BooruNav.Android.Binders
 
         private void OverrideTheme()
         {
-            ThemeHelper.ApplyThemeTo(Activity, btns: new[] { btnRetry }); ;
+            ThemeHelper.ApplyThemeTo(Activity, buttons: new[] { btnRetry }); ;
         }
 
         protected override void DoBind()

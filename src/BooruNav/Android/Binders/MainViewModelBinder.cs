@@ -492,7 +492,7 @@ internal class MainViewModelBinder : SimpleViewModelBinder<MainViewModel>
                                     // Mutate the background before tinting so the colour change
                                     // doesn't spread to other views sharing the same drawable.
                                     Drawable backgroundDrawable = tvActionView.Background.Mutate();
-                                    backgroundDrawable.SetDrawableColor(ViewModel.PatreonProgressBarColor.Value.GetPlatformColor());
+                                    UI.SetDrawableColor(backgroundDrawable, ViewModel.PatreonProgressBarColor.Value.GetPlatformColor());
                                     tvActionView.Background = backgroundDrawable;
                                 }
                                 tvActionView.Text = ViewModel.PatreonProgressPercentageText;
@@ -898,9 +898,9 @@ internal class MainViewModelBinder : SimpleViewModelBinder<MainViewModel>
                 (newViewModel, onSuccess, onFailure) =>
                     newViewModel.Activate(new NavigationContext()
                     {
-                        Engine = new NavigationEngine(newViewModel, isBaseNavigationEngine: false,
-                                                      forceProfilesFromSettings: false, manualMode: false,
-                                                      gotoProfileGalleryActivity: false, initialized: true),
+                        Engine = new NavigationEngine(newViewModel, false,
+                                                      false, false,
+                                                      false, true),
                         ContextItems = DownloadManager.DownloadsSummary.DownloadsItems
                     },
                     onSuccess, onFailure));
@@ -962,15 +962,15 @@ internal class MainViewModelBinder : SimpleViewModelBinder<MainViewModel>
                 (newViewModel, onSuccess, onFailure) =>
                     newViewModel.Activate(new NavigationContext()
                     {
-                        Engine = new NavigationEngine(newViewModel, isBaseNavigationEngine: false,
-                                                      forceProfilesFromSettings: true, manualMode: true,
-                                                      gotoProfileGalleryActivity: true, initialized: true)
+                        Engine = new NavigationEngine(newViewModel, false,
+                                                      true, true,
+                                                      true, true)
                         {
                             BooruProfile = response.BooruProfile,
                             IsBoundToSettings = false
                         }
                     },
-                    preserveExisting: true, autoAddProfiles: true,
+                    true, true,
                     onSuccess, onFailure));
             }
         });

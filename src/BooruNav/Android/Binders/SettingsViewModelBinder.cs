@@ -19,6 +19,7 @@ using BooruNav.Services;
 using BooruNav.ViewModels;
 using DalbeNia.BooruClient.Models.Settings;
 using DalbeNia.Common.Helpers;
+using DalbeNia.Common.Services;
 using DalbeNia.Emvvm.Binders;
 using Microsoft.Maui.ApplicationModel;
 using Plugin.InAppBilling;
@@ -864,7 +865,7 @@ namespace BooruNav.Android.Binders
         /// </summary>
         private void OnRefuseUGCAgreement()
         {
-            var onSaveSafebooruItem = ViewModel.BooruProfiles.FirstOrDefault(x => x.IsDefaultSafebooru());
+            var onSaveSafebooruItem = ViewModel.BooruProfiles.FirstOrDefault(x => x.IsDefaultSafebooru);
 
             if (onSaveSafebooruItem != null)
                 spSelectedProfile.SetSelection(ViewModel.BooruProfiles.IndexOf(onSaveSafebooruItem));
@@ -922,7 +923,7 @@ namespace BooruNav.Android.Binders
             });
             if (e.Id != -1)
             {
-                if (ViewModel.SettingsSet.CloudSettings.UCGAgreementHasBeenSigned || ViewModel.BooruProfiles[(int)e.Id].IsDefaultSafebooru())
+                if (ViewModel.SettingsSet.CloudSettings.UCGAgreementHasBeenSigned || ViewModel.BooruProfiles[(int)e.Id].IsDefaultSafebooru)
                 {
                     onSelectProfileItem();
                 }
@@ -936,7 +937,7 @@ namespace BooruNav.Android.Binders
                         intent.PutExtra("__vmr", DalbeNia.Emvvm.State.MakeExtra(newViewModel));
                         Activity.StartActivity(intent);
                         return true;
-                    }, null, (newViewModel, onSuccess, onFailure) => newViewModel.Activate(ViewModel.NavigationContext.Clone(settings: ViewModel.SettingsSet), OnRefuseUGCAgreement, OnAcceptUGCAgreement, onSuccess));
+                    }, null, (newViewModel, onSuccess, onFailure) => newViewModel.Activate(ViewModel.NavigationContext.Clone(settingsSet: ViewModel.SettingsSet), OnRefuseUGCAgreement, OnAcceptUGCAgreement, onSuccess));
                 }
             }
         }

@@ -69,7 +69,7 @@ namespace BooruNav.Android.Binders
                 // never null.
                 actionSave!.Icon!.Mutate();
 
-                ViewModel_PropertyChanged(this, new PropertyChangedEventArgs(nameof(SettingsSyncDeviceViewModel.CanSave)));
+                ViewModel_PropertyChanged(this, new PropertyChangedEventArgs(nameof(SettingsSyncDeviceViewModel.DeviceRegistrationRequest.CanSave)));
             }
         }
 

@@ -6,8 +6,6 @@ using Android.Widget;
 
 using AndroidX.Core.Content;
 
-using BooruNav.Android.Helpers;
-using BooruNav.ViewModels.Base;
 using BooruNav.Helpers;
 using Android.Content;
 using AndroidX.AppCompat.App;
@@ -29,16 +27,16 @@ namespace BooruNav.Android.Binders
         /// </summary>
         private readonly static string[] listeningDeviceRegistrationRequestProperties = new string[]
         {
-            nameof(ViewModel.Name),
-            nameof(ViewModel.Key),
-            nameof(ViewModel.ManufacturerAndModel),
-            nameof(ViewModel.OperatingSystemAndVersion),
-            nameof(ViewModel.LastTimeSync),
-            nameof(ViewModel.HasSyncStatus),
-            nameof(ViewModel.SyncStatus),
-            nameof(ViewModel.SyncDeviceSettings),
-            nameof(ViewModel.SyncAppSettings),
-            nameof(ViewModel.SyncFavoritePosts)
+            nameof(ViewModel.SelectedItem.Name),
+            nameof(ViewModel.SelectedItem.Key),
+            nameof(ViewModel.SelectedItem.ManufacturerAndModel),
+            nameof(ViewModel.SelectedItem.OperatingSystemAndVersion),
+            nameof(ViewModel.SelectedItem.LastTimeSync),
+            nameof(ViewModel.SelectedItem.HasSyncStatus),
+            nameof(ViewModel.SelectedItem.SyncStatus),
+            nameof(ViewModel.SyncSettings.SyncDeviceSettings),
+            nameof(ViewModel.SyncSettings.SyncAppSettings),
+            nameof(ViewModel.SyncSettings.SyncFavoritePosts)
         };
         private IMenuItem actionSave;
         public IMenuItem ActionSave
@@ -207,22 +205,22 @@ namespace BooruNav.Android.Binders
                 case nameof(ViewModel.SyncSettings):
                     DoEnforceUpdate();
                     break;
-                case nameof(ViewModel.Name):
+                case nameof(ViewModel.SelectedItem.Name):
                     tvName.Text = ViewModel.SelectedItem.Name;
                     break;
-                case nameof(ViewModel.ManufacturerAndModel):
+                case nameof(ViewModel.SelectedItem.ManufacturerAndModel):
                     tvManufacturerAndModel.Text = ViewModel.SelectedItem.ManufacturerAndModel;
                     break;
-                case nameof(ViewModel.OperatingSystemAndVersion):
+                case nameof(ViewModel.SelectedItem.OperatingSystemAndVersion):
                     // Color is set before text so the text is never drawn in the previous system's
                     // color.
                     tvOperatingSystemAndVersion.SetTextColor(ViewModel.SelectedItem.OperatingSystemKindColor);
                     tvOperatingSystemAndVersion.Text = ViewModel.SelectedItem.OperatingSystemAndVersion;
                     break;
-                case nameof(ViewModel.HasHint):
+                case nameof(ViewModel.SelectedItem.HasHint):
                     llHint.Visibility = ViewModel.SelectedItem.HasHint ? ViewStates.Visible : ViewStates.Gone;
                     break;
-                case nameof(ViewModel.MatchKind):
+                case nameof(ViewModel.SelectedItem.MatchKind):
                     // Mutate gives this view its own drawable state, so the tint does not spread
                     // to other users of the same drawable.
                     var downloadArrowRight = ivHint.Drawable.Mutate();
@@ -235,25 +233,25 @@ namespace BooruNav.Android.Binders
                     tvHint.SetTextColor(ViewModel.SelectedItem.HintColor);
                     tvHint.Text = ViewModel.SelectedItem.HintString;
                     break;
-                case nameof(ViewModel.LastTimeSync):
+                case nameof(ViewModel.SelectedItem.LastTimeSync):
                     tvLastTimeSync.Text = ViewModel.SelectedItem.LastTimeSyncString;
                     break;
-                case nameof(ViewModel.HasSyncStatus):
+                case nameof(ViewModel.SelectedItem.HasSyncStatus):
                     tvSyncStatus.Visibility = ViewModel.SelectedItem.HasSyncStatus ? ViewStates.Visible : ViewStates.Gone;
                     break;
-                case nameof(ViewModel.SyncStatus):
+                case nameof(ViewModel.SelectedItem.SyncStatus):
                     tvSyncStatus.Text = ViewModel.SelectedItem.SyncStatusString;
                     break;
 
                 // Setting Checked raises CheckedChange, which writes the same value back into
                 // SyncSettings.
-                case nameof(ViewModel.SyncDeviceSettings):
+                case nameof(ViewModel.SyncSettings.SyncDeviceSettings):
                     swSyncDeviceSettings.Checked = ViewModel.SyncSettings.SyncDeviceSettings;
                     break;
-                case nameof(ViewModel.SyncAppSettings):
+                case nameof(ViewModel.SyncSettings.SyncAppSettings):
                     swSyncAppSettings.Checked = ViewModel.SyncSettings.SyncAppSettings;
                     break;
-                case nameof(ViewModel.SyncFavoritePosts):
+                case nameof(ViewModel.SyncSettings.SyncFavoritePosts):
                     swSyncFavoritePosts.Checked = ViewModel.SyncSettings.SyncFavoritePosts;
                     break;
             }

@@ -5,8 +5,6 @@ using Android.Widget;
 using AndroidX.RecyclerView.Widget;
 
 using BooruNav.Android.Adapters;
-using BooruNav.Android.Helpers;
-using BooruNav.ViewModels.Base;
 using BooruNav.Helpers;
 
 namespace BooruNav.Android.Binders

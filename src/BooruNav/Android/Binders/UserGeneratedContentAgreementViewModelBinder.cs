@@ -3,8 +3,6 @@ using System.ComponentModel;
 
 using Android.Widget;
 
-using BooruNav.Android.Helpers;
-using BooruNav.ViewModels.Base;
 using BooruNav.Helpers;
 
 namespace BooruNav.Android.Binders

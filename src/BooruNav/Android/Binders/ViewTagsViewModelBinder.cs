@@ -4,9 +4,7 @@ using System.ComponentModel;
 using Android.Views;
 using Android.Widget;
 using BooruNav.Android.Adapters;
-using BooruNav.Android.Helpers;
 using BooruNav.Helpers;
-using BooruNav.ViewModels.Base;
 
 using static BooruNav.Android.PlatformUtils.UI;
 

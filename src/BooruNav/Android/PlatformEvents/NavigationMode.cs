@@ -5,5 +5,5 @@ namespace BooruNav.Android.PlatformEvents;
 /// </summary>
 internal enum NavigationMode
 {
-    Back, Activation, Forward
+    Back, Activation, Forward, New
 }

@@ -1,6 +1,6 @@
 using Android.Graphics;
 using BooruNav.Services;
-using BooruNav.Services.ApiService;
+using static BooruNav.Services.ApiService;
 using DalbeNia.Common.Helpers;
 using DalbeNia.Emvvm.Base;
 using Newtonsoft.Json;

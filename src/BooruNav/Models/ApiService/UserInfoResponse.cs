@@ -13,7 +13,7 @@ namespace BooruNav.Models.ApiService
     internal class UserInfoResponse : ObservableObject
     {
         internal bool HasProfilePicture => ProfilePicture != null && ProfilePicture.Types != ResourceLocation.StorageTypes.None;
-        internal bool IsLoggedIn => Kind != UserKind.None;
+        internal bool IsLoggedIn => Kind != UserKind.Anonymous;
         /// <summary>
         /// Falls back to the display name of Kind when Title is null or whitespace.
         /// </summary>

@@ -8,7 +8,7 @@ namespace BooruNav.Models.Settings
     /// Application's settings.
     /// </summary>
     [JsonObject(MemberSerialization.OptIn)]
-    [Android.Runtime.Register("boorunav.Models.Settings.BaseSettings")]
+    [global::Android.Runtime.Register("boorunav.Models.Settings.BaseSettings")]
     public class BaseSettings : ObservableObject
     {
         private SettingsSet settingsSet;

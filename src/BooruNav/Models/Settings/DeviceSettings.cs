@@ -1,4 +1,3 @@
-using BooruNav.Models.Extensions;
 using BooruNav.Services;
 using Java.Sql;
 using DalbeNia.Booru.Models;

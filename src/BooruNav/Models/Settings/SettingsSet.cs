@@ -1,5 +1,3 @@
-using BooruNav.Android.Services;
-using BooruNav.AndroidCommon.Helpers;
 using BooruNav.Services;
 using DalbeNia.AndroidCommon.Helpers;
 using DalbeNia.Booru.Interfaces;

@@ -37,6 +37,9 @@ namespace BooruNav.Models.Settings
             set => StandardContentFilter = value;
         }
 
+        /// <summary>Settings hold the filters only; the rating tag comes from the site's handler.</summary>
+        string IContentFilterableAPIHandler.GetRatingTag() => null;
+
         #endregion
     }
 }

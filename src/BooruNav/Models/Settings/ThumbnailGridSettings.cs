@@ -46,6 +46,6 @@ namespace BooruNav.Models.Settings
         /// The background highlight is used only for covered thumbnails with no gap between items.
         /// </summary>
         [JsonIgnore]
-        internal bool BackgroundHighlight => ScalingStrategy == ThumbnailScalingStrategy.Cover && MarginBetweenItems == 0;
+        internal bool BackgroundHighlight => ScalingStrategy == ThumbnailScalingStrategy.Fill && MarginBetweenItems == 0;
     }
 }

@@ -27,7 +27,7 @@ namespace BooruNav.Models.Splash
             Checked = value;
         }
 
-        internal TaskCheckbox(string label, bool isChecked)
+        internal TaskCheckbox(string label, bool isChecked = false)
         {
             this.Label = label;
             // The initial checked state is supplied by the creator of the checkbox, not defaulted.

@@ -34,7 +34,7 @@ namespace BooruNav.Models.Splash
         /// The only existing constructor.
         /// </summary>
         /// <param name="tasks">Collection of tasks.</param>
-        internal TaskList(IEnumerable<TaskInfo> tasks)
+        internal TaskList(params TaskInfo[] tasks)
         {
             Tasks = tasks;
         }

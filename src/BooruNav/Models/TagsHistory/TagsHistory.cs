@@ -10,7 +10,7 @@ namespace BooruNav.Models.TagsHistory
     /// Tag history, to be used for suggest when typing.
     /// </summary>
     [JsonObject(MemberSerialization.OptIn)]
-    [Android.Runtime.Register("boorunav.Models.TagsHistory.TagsHistory")]
+    [global::Android.Runtime.Register("boorunav.Models.TagsHistory.TagsHistory")]
     internal class TagsHistory : Settings.StorableSettings
     {
         /// <summary>

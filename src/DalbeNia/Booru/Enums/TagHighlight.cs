@@ -9,6 +9,7 @@ namespace DalbeNia.Booru.Enums
         Favorite,
         Suggestion,
         OptimalSuggestion,
-        Separator
+        Separator,
+        Rising
     }
 }

@@ -21,6 +21,13 @@ namespace DalbeNia.Booru.Enums
         /// <summary>
         /// Selected is the highest bit, 512.
         /// </summary>
-        Selected = 1 << 9
+        Selected = 1 << 9,
+        /// <summary>Marks tags of a downloaded post (runtime only).</summary>
+        Downloaded = 1 << 10,
+        /// <summary>Typed by hand, not identified.</summary>
+        Raw = 1 << 11,
+        /// <summary>Identification pending / identification failed.</summary>
+        UnknownP = 1 << 12,
+        UnknownIP = 1 << 13
     }
 }

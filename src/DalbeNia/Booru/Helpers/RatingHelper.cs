@@ -6,7 +6,7 @@ namespace DalbeNia.Booru.Helpers
 {
     internal static class RatingHelper
     {
-        internal static Rating FromString(string str)
+        internal static Rating FromString(this string str)
         {
             if (string.IsNullOrWhiteSpace(str))
             {

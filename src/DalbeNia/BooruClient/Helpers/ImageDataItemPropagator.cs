@@ -5,10 +5,11 @@ using BooruNav;
 using BooruNav.Interfaces;
 using BooruNav.Services;
 using static BooruNav.State;
-using Enums = BooruNav.Enums;
 
 namespace DalbeNia.BooruClient.Helpers
 {
+    using Enums = BooruNav.Enums;
+
     internal static class ImageDataItemPropagator
     {
         /// <summary>
@@ -16,7 +17,7 @@ namespace DalbeNia.BooruClient.Helpers
         /// images depending on data-saving, quality and paid settings. Auto-unlinking is off while
         /// the slots are reassigned, so shared references stay intact.
         /// </summary>
-        internal static ImageDataItem Propagate(ImageDataItem idi)
+        internal static ImageDataItem Propagate(this ImageDataItem idi)
         {
             idi.IsAutoUnlinkingEnabled = false;
 
@@ -91,7 +92,7 @@ namespace DalbeNia.BooruClient.Helpers
                 }
             }
 
-            if (IsInitialized && IAPManager?.IsAdFree == true && SettingsSet.LocalSettings.SuperHeavyDataConsumptionMode &&
+            if (IsInitialized && State.IAPManager?.IsAdFree == true && SettingsSet.LocalSettings.SuperHeavyDataConsumptionMode &&
                 !idi.MediumImage.IsOSCompatibleVideo)
             {
                 idi.Thumbnail.Uri = idi.MediumImage.Uri;
@@ -104,7 +105,7 @@ namespace DalbeNia.BooruClient.Helpers
                 idi.MediumImage.DisplayHandler = Enums.DisplayHandler.Glide;
             }
 
-            if (IAPManager?.IsAdFree == true &&
+            if (State.IAPManager?.IsAdFree == true &&
                 State.SettingsSet?.DeviceSettings?.UseCachingForImprovingPerformance == true)
             {
                 if (idi.MediumImage?.IsOSCompatibleVideo == false)
@@ -146,7 +147,7 @@ namespace DalbeNia.BooruClient.Helpers
             // FullImage exists.
             BasicImageData? firstImage = idi?.FullImage;
 
-            if (IAPManager?.IsAdFree == true &&
+            if (State.IAPManager?.IsAdFree == true &&
                 State.SettingsSet?.DeviceSettings?.LoadContentFromLocalIfAvailable == true &&
                 firstImage != null)
             {

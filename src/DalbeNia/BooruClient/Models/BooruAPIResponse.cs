@@ -7,7 +7,7 @@ namespace DalbeNia.BooruClient.Models
     /// Carries one API call's outcome: the response kind, the items returned, and any exception
     /// that ended the call.
     /// </summary>
-    public struct BooruAPIResponse
+    public class BooruAPIResponse
     {
         /// <summary>
         /// Empty string when no exception was recorded, otherwise the exception's message.

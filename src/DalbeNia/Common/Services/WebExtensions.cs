@@ -22,7 +22,7 @@ namespace DalbeNia.Common.Services
         /// <param name="existingClientOnly"> Tells whether this method should return null if booruProfile correspond to a non-existing HttpClient </param>
         /// <param name="cookieContainer"> The cookieContainer to use for the client </param>
         /// <returns> The HttpClient corresponding to the given booruProfile, or null if existingClientOnly is set and no existing client corresponding to booruProfile exists </returns>
-        internal static HttpClient GetNewHttpClient(BooruProfile? booruProfile, bool existingClientOnly = false, CookieContainer? cookieContainer = null)
+        internal static HttpClient GetNewHttpClient(this BooruProfile? booruProfile, bool existingClientOnly = false, CookieContainer? cookieContainer = null)
         {
             // With no profile there is nothing to reuse or sign in with, so a plain client comes
             // from Web.GetNewHttpClient.

@@ -13,6 +13,8 @@ namespace DalbeNia.BooruClient.Interfaces.BooruAPIHandlers
         Questionable = 1 << 1,
         Explicit = 1 << 2,
         General = 1 << 3,
-        All = Sensitive | Questionable | Explicit | General
+        All = Sensitive | Questionable | Explicit | General,
+        /// <summary>The lowest level above none.</summary>
+        CharacterCopyright = Sensitive
     }
 }

@@ -12,6 +12,9 @@ namespace DalbeNia.BooruClient.Interfaces.BooruAPIHandlers
         Safe = 1,
         Questionable = 2,
         Explicit = 4,
-        All = Safe | Questionable | Explicit
+        All = Safe | Questionable | Explicit,
+        Exclusive = 1 << 3,
+        /// <summary>The level that shows only safe (character and general) content.</summary>
+        CharacterAndGeneral = Safe
     }
 }

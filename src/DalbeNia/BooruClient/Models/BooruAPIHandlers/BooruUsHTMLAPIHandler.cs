@@ -357,7 +357,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
                                         tagObj.type = (int)TagType.General;
                                         break;
                                     case "metadata-tag":
-                                        tagObj.type = (int)TagType.Meta;
+                                        tagObj.type = (int)TagType.Metadata;
                                         break;
                                 }
                             }
@@ -498,7 +498,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
             return items.ToArray();
         }
 
-        [JsonObject(MemberSerialization.Off)]
+        [JsonObject(MemberSerialization.OptOut)]
         public class Post
         {
             public long postId { get; set; } = 0;
@@ -514,14 +514,14 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
             public DateTime date { get; set; }
         }
 
-        [JsonObject(MemberSerialization.Off)]
+        [JsonObject(MemberSerialization.OptOut)]
         public class Tag
         {
             public string text;
             public int type;
         }
 
-        [JsonObject(MemberSerialization.Off)]
+        [JsonObject(MemberSerialization.OptOut)]
         public class Image
         {
             public string url;

@@ -4,7 +4,6 @@ using DalbeNia.BooruClient.Enums;
 using DalbeNia.BooruClient.Helpers;
 using DalbeNia.BooruClient.Models.BooruAPIHandlers;
 using DalbeNia.BooruClient.Models.ImageData;
-using DalbeNia.BooruClient.State;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -18,8 +17,9 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using ThreadingTasks = System.Threading.Tasks;
-using BooruNav.State;
+using static BooruNav.State;
 using DalbeNia.Common.Enums;
+using DalbeNia.Common.Services;
 
 namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 {

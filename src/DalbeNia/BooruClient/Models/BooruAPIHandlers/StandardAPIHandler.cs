@@ -15,8 +15,8 @@ using System.Text;
 using System;
 using DalbeNia.BooruClient.Helpers;
 using DalbeNia.BooruClient.Models.ImageData;
-using BooruNav.State;
-using BooruNav.Services;
+using static BooruNav.State;
+using DownloadManager = BooruNav.Services.DownloadManager;
 using DalbeNia.Booru.Helpers;
 
 namespace DalbeNia.BooruClient.Models.BooruAPIHandlers

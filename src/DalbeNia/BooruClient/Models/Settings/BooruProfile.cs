@@ -12,8 +12,6 @@ using DalbeNia.BooruClient.Helpers;
 using static DalbeNia.BooruClient.Helpers.LanguageHelper;
 using System.IO;
 using BooruNav.Services;
-using BooruNav.Views;
-using BooruNav.Activities.Base;
 using DalbeNia.Common.Enums;
 
 namespace DalbeNia.BooruClient.Models.Settings

@@ -1,0 +1,31 @@
+using System;
+
+using Android.Content;
+using Android.Runtime;
+using Android.Util;
+
+using AndroidX.RecyclerView.Widget;
+
+namespace BooruNav.Android.Views
+{
+    /// <summary>
+    /// The thumbnail grid: a RecyclerView that reports its size changes as
+    /// (width, height, oldWidth, oldHeight), so the binders can recompute columns and cell sizes.
+    /// </summary>
+    public class ThumbnailGridView : RecyclerView
+    {
+        public event Action<int, int, int, int> SizeChanged;
+
+        public ThumbnailGridView(Context context) : base(context) { }
+
+        public ThumbnailGridView(Context context, IAttributeSet attrs) : base(context, attrs) { }
+
+        protected ThumbnailGridView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
+
+        protected override void OnSizeChanged(int w, int h, int oldw, int oldh)
+        {
+            base.OnSizeChanged(w, h, oldw, oldh);
+            SizeChanged?.Invoke(w, h, oldw, oldh);
+        }
+    }
+}

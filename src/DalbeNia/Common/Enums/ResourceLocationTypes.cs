@@ -1,0 +1,11 @@
+namespace DalbeNia.Common.Enums
+{
+    /// <summary>
+    /// Where a user's picture is kept.
+    /// </summary>
+    public enum ResourceLocationTypes
+    {
+        None,
+        Url,
+    }
+}
