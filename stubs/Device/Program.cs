@@ -17,6 +17,8 @@ Host.Verbose = args.Contains("-v");
 var app = Assembly.Load("BooruNav");
 Host.Start(app, folder);
 Console.Write(Host.Screen());
+// A prompt after each screen, so that a program typing the commands knows the screen is whole.
+Console.WriteLine("ready>");
 
 string line;
 while ((line = Console.ReadLine()) != null)
@@ -27,5 +29,6 @@ while ((line = Console.ReadLine()) != null)
 	if (line.Length == 0 || line.StartsWith('#')) continue;
 	Console.WriteLine("> " + line);
 	Console.Write(Host.Execute(line));
+	Console.WriteLine("ready>");
 }
 Host.Stop();
