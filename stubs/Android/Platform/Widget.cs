@@ -269,7 +269,7 @@ namespace Android.Widget
 	}
 
 	/// <summary>An image view: keeps the drawable set on it.</summary>
-	public class ImageView : View
+	public class ImageView : View, Bumptech.Glide.Request.Target.ITarget
 	{
 		public ImageView(Context context) : base(context) { }
 		public ImageView(Context context, IAttributeSet attrs) : base(context, attrs) { }
