@@ -408,6 +408,7 @@ internal static class State
                 if (taskCheckboxes.ElementAt(0).Checked)
                 {
                     SettingsSet.DeviceSettings.ShouldRestoreStatePreference = true;
+                    SettingsHelper.SaveSettings(SettingsSet).ConfigureAwait(false);
                 }
 
                 SkipTask(taskCheckboxes);
@@ -417,6 +418,7 @@ internal static class State
                 if (taskCheckboxes.ElementAt(0).Checked)
                 {
                     SettingsSet.DeviceSettings.ShouldRestoreStatePreference = false;
+                    SettingsHelper.SaveSettings(SettingsSet).ConfigureAwait(false);
                 }
 
                 // Starting anew discards the saved state before moving on, just as the NewState

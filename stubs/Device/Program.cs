@@ -7,7 +7,7 @@ const string Help = """
 	commands: show | tap ID | doubletap ID | type ID TEXT | ime ID [Done|Next|Search] | check ID [on|off] | select ID N | item ID N
 	          | menu ID (options or drawer item; "home" = Up) | back | scroll ID [PIXELS] | wait SECONDS
 	          | dialog BUTTON | permissions grant|deny | help | quit
-	ID is a Resource.Id name; ID/N is item N of a list, ID/N/CHILD a view inside it.
+	ID is a Resource.Id name; ID/N is item N of a list, ID/N/CHILD a view inside it (#K: its K-th child).
 	""";
 
 var folder = args.FirstOrDefault(a => !a.StartsWith('-')) ?? Environment.GetEnvironmentVariable("DEVICE_FOLDER") ?? "device-data";

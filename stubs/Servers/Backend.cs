@@ -205,6 +205,9 @@ internal static class Backend
 				body["userAgent"] = r.Headers.UserAgent.ToString();
 				state.Reports.Add(body);
 				return Json(new { id = state.Reports.Count, received = true });
+			case ("GET", bn + "/inappropriate-content-report"):
+				// Not an app endpoint: lets a check read back the reports the stand-in keeps.
+				return Json(state.Reports);
 			case ("POST", "/api/auth/requests"):
 			{
 				var req = new AuthRequest(B64(RandomNumberGenerator.GetBytes(12)), B64(RandomNumberGenerator.GetBytes(24)), DateTime.UtcNow);

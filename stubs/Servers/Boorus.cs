@@ -20,8 +20,8 @@ internal static class Boorus
 	static List<Post> Page(List<Post> posts, int page0, int limit) => posts.Skip(Math.Max(0, page0) * limit).Take(limit).ToList();
 
 	static string Url(Site s, string path) => $"https://{s.Host}{path}";
-	static string FileUrl(Site s, Post p) => Url(s, $"/images/{p.Md5[..2]}/{p.Md5}.png");
-	static string SampleUrl(Site s, Post p) => Url(s, $"/samples/{p.Md5[..2]}/sample_{p.Md5}.jpg");
+	static string FileUrl(Site s, Post p) => Url(s, $"/images/{p.Md5[..2]}/{p.Md5}.{p.Ext}");
+	static string SampleUrl(Site s, Post p) => p.Video ? FileUrl(s, p) : Url(s, $"/samples/{p.Md5[..2]}/sample_{p.Md5}.jpg");
 	static string PreviewUrl(Site s, Post p) => Url(s, $"/thumbnails/{p.Md5[..2]}/thumbnail_{p.Md5}.jpg");
 	static (int W, int H) Sample(Post p) => Data.Fit(p.Width, p.Height, 850);
 	static (int W, int H) Preview(Post p) => Data.Fit(p.Width, p.Height, 150);
@@ -158,7 +158,7 @@ internal static class Boorus
 				return new
 				{
 					id = p.Id, created_at = Iso(p.Created), updated_at = Iso(p.Created),
-					file = new { width = p.Width, height = p.Height, ext = "png", size = p.Width * p.Height / 4, md5 = p.Md5, url = FileUrl(s, p) },
+					file = new { width = p.Width, height = p.Height, ext = p.Ext, size = p.Width * p.Height / 4, md5 = p.Md5, url = FileUrl(s, p) },
 					preview = new { width = pw, height = ph, url = PreviewUrl(s, p) },
 					sample = new { has = true, width = sw, height = sh, url = SampleUrl(s, p) },
 					score = new { up = p.Score, down = 0, total = p.Score },
@@ -208,7 +208,7 @@ internal static class Boorus
 		fav_count = p.Score / 3, source = p.Source, md5 = p.Md5, rating = Letter(p, s), image_width = p.Width, image_height = p.Height,
 		tag_string = p.TagString, tag_string_general = string.Join(' ', p.General), tag_string_artist = string.Join(' ', p.Artist),
 		tag_string_copyright = string.Join(' ', p.Copyright), tag_string_character = string.Join(' ', p.Character),
-		tag_string_meta = string.Join(' ', p.Meta), tag_count = p.Tags.Count(), file_ext = "png", file_size = p.Width * p.Height / 4,
+		tag_string_meta = string.Join(' ', p.Meta), tag_count = p.Tags.Count(), file_ext = p.Ext, file_size = p.Width * p.Height / 4,
 		parent_id = (long?)null, has_children = false, is_deleted = false, file_url = FileUrl(s, p), large_file_url = SampleUrl(s, p),
 		preview_file_url = PreviewUrl(s, p),
 	};

@@ -24,6 +24,9 @@ internal sealed class Post
 	public int Score, Width, Height;
 	public DateTime Created;
 	public string[] General, Artist, Copyright, Character, Meta;
+	/// <summary>A video post: its file is an MP4 and it has no sample.</summary>
+	public bool Video;
+	public string Ext => Video ? "mp4" : "png";
 
 	/// <summary>All tags with their app tag type (General 1, Artist 2, Copyright 4, Character 8, Metadata 128).</summary>
 	public IEnumerable<(string Name, int Type)> Tags =>
@@ -75,13 +78,18 @@ internal static class Data
 	static readonly string[] Metas = ["highres", "absurdres", "commentary_request", "translated"];
 	static readonly (int W, int H)[] Sizes = [(1200, 900), (900, 1200), (1920, 1080), (800, 800), (1000, 1500), (2400, 1600)];
 
-	/// <summary>60 posts, ids 1001..1060, built from a fixed seed so every run serves the same set.</summary>
+	/// <summary>200 posts, ids 1001..1200, built from a fixed seed so every run serves the same set.</summary>
 	public static readonly Post[] Posts = Build();
+
+	/// <summary>Posts with special files: the video, the one whose full file fails unless it failed within the last
+	/// minute (so a retried download succeeds) and the one whose sample answers slowly (so the app can be seen waiting).</summary>
+	public const long VideoPost = 1181, FlakyFilePost = 1185, SlowSamplePost = 1183;
+	static DateTime _flakyFailed;
 
 	static Post[] Build()
 	{
 		var rnd = new Random(4242);
-		var posts = new Post[60];
+		var posts = new Post[200];
 		for (int i = 0; i < posts.Length; i++)
 		{
 			long id = 1001 + i;
@@ -103,7 +111,13 @@ internal static class Data
 				General = Generals.OrderBy(_ => rnd.Next()).Take(rnd.Next(4, 9)).ToArray(),
 				Meta = Metas.OrderBy(_ => rnd.Next()).Take(rnd.Next(0, 2)).ToArray(),
 				Source = i % 3 == 0 ? "" : $"https://art.example/works/{id}",
+				Video = id == VideoPost,
 			};
+			if (id == VideoPost)
+				posts[i].Meta = [.. posts[i].Meta, "video"];
+			// A few old posts carry tags the super-safe filter hides: a choker (general) and wet clothes (sensitive).
+			if (i < 40 && i % 10 is 0 or 7)
+				posts[i].General = [.. posts[i].General, i % 10 == 0 ? "choker" : "wet_clothes"];
 		}
 		return posts;
 	}
@@ -203,11 +217,34 @@ internal static class Data
 		var post = m.Success ? Posts.FirstOrDefault(p => p.Md5 == m.Value) : null;
 		if (post == null)
 			return Results.NotFound();
+		if (post.Video && path.EndsWith(".mp4"))
+			return Results.Bytes(Mp4(post.Width, post.Height, 12000), "video/mp4");
+		if (post.Id == FlakyFilePost && path.Contains("/images/"))
+			lock (ImageCache)
+				if (DateTime.UtcNow - _flakyFailed > TimeSpan.FromMinutes(1))
+				{
+					_flakyFailed = DateTime.UtcNow;
+					return Results.StatusCode(503);
+				}
+		if (post.Id == SlowSamplePost && path.Contains("sample"))
+			Thread.Sleep(12000);
 		// Real pixels stay small; the sizes the APIs declare are the post's own.
 		int box = path.Contains("thumb") || path.StartsWith("/t") || path.EndsWith("-t") ? 75
 			: path.Contains("sample") || path.EndsWith("-m") ? 160 : 240;
 		var (w, h) = Fit(post.Width, post.Height, box);
 		return Results.Bytes(ImageCache.GetOrAdd(post.Md5 + w, _ => Png(w, h, Convert.FromHexString(post.Md5))), "image/png");
+	}
+
+	/// <summary>The headers of an MP4 (ftyp; moov with mvhd and one track's tkhd) giving its size and duration; no frames.</summary>
+	static byte[] Mp4(int w, int h, int durationMs)
+	{
+		static byte[] Box(string type, byte[] body) => [.. BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(8 + body.Length)), .. Encoding.ASCII.GetBytes(type), .. body];
+		static void Put(byte[] b, int at, int v) => System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(b.AsSpan(at), v);
+		byte[] mvhd = new byte[100], tkhd = new byte[84];
+		Put(mvhd, 12, 1000); Put(mvhd, 16, durationMs); Put(mvhd, 20, 0x10000); Put(mvhd, 96, 2);
+		Put(tkhd, 0, 3); Put(tkhd, 12, 1); Put(tkhd, 20, durationMs); Put(tkhd, 76, w << 16); Put(tkhd, 80, h << 16);
+		return [.. Box("ftyp", [.. Encoding.ASCII.GetBytes("isom"), 0, 0, 2, 0, .. Encoding.ASCII.GetBytes("isommp41")]),
+			.. Box("moov", [.. Box("mvhd", mvhd), .. Box("trak", Box("tkhd", tkhd))])];
 	}
 
 	/// <summary>A 16x16 icon (ICO holding a PNG) for /favicon.ico.</summary>

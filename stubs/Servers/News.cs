@@ -47,20 +47,20 @@ internal static class News
 		}),
 	};
 
-	/// <summary>Per-site super-safe data: posts rated questionable or explicit, and tags found only on them.</summary>
+	/// <summary>Per-site super-safe data: tags found only on posts rated above general; no post is banned outright (banned ids
+	/// are hidden even with the filter off).</summary>
 	static object SuperSafe(Site s)
 	{
 		var posts = Data.Visible(s).ToList();
-		var unsafePosts = posts.Where(p => p.Rating is 'q' or 'e').ToList();
-		var safeTags = posts.Except(unsafePosts).SelectMany(p => p.Tags).Select(t => t.Name).ToHashSet();
+		var safeTags = posts.Where(p => p.Rating == 'g').SelectMany(p => p.Tags).Select(t => t.Name).ToHashSet();
 		return new
 		{
 			fqdn = s.Host, initialPageWithTags = 0, initialPageWithoutTags = 0, dontTrustPostsAfterId = -1, trustPostsBeforeId = -1,
 			enforceSafe = true, enforceAcceptable = true,
 			forbiddenSearchableApproximateTags = Array.Empty<string>(), forbiddenApproximateTags = Array.Empty<string>(),
 			forbiddenSearchableExactTags = new[] { "rating:explicit", "rating:questionable", "rating:e", "rating:q" },
-			forbiddenExactTags = unsafePosts.SelectMany(p => p.Tags).Select(t => t.Name).Distinct().Where(t => !safeTags.Contains(t)).Select(t => t.Replace('_', ' ')),
-			forbiddenPostsIds = unsafePosts.Select(p => p.Id),
+			forbiddenExactTags = posts.Where(p => p.Rating != 'g').SelectMany(p => p.Tags).Select(t => t.Name).Distinct().Where(t => !safeTags.Contains(t)).Select(t => t.Replace('_', ' ')),
+			forbiddenPostsIds = Array.Empty<long>(),
 		};
 	}
 }

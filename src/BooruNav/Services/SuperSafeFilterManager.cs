@@ -362,9 +362,9 @@ namespace BooruNav.Services
                 }
                 return true;
             }
-            // Only posts rated Safe can pass. This is checked before any tag scan because it is
-            // the cheapest test.
-            if (idi.Rating != Rating.Safe)
+            // Only posts rated Safe (or General, the four-level scheme's safest) can pass. This is
+            // checked before any tag scan because it is the cheapest test.
+            if (idi.Rating != Rating.Safe && idi.Rating != Rating.General)
                 return false;
             if (ssfdd != null)
             {

@@ -226,6 +226,11 @@ namespace BooruNav.ViewModels
             }
 
             /// <summary>
+            /// A device is registered only under a name.
+            /// </summary>
+            protected override bool CanExecute(DeviceInformation parameter) => parameter?.CanSave == true && base.CanExecute(parameter);
+
+            /// <summary>
             /// Defines the method that will be called whenever this command is invoked/
             /// </summary>
             /// <param name="parameter">The selected device.</param>

@@ -144,8 +144,8 @@ internal class SplashViewModel : ObservableViewModel
         CurrentTask = null;
         if (task?.State == TaskState.Failed)
         {
+            // Skip raises NotifyStopped, whose handler already moves on to the next stage.
             task.Skip();
-            StartCurrentStage();
         }
     }
 

@@ -408,12 +408,14 @@ namespace Android.StandIn
 			readonly HashSet<string> _granted = new();
 			/// <summary>Whether requests are granted.</summary>
 			public bool Grant { get; set; } = true;
-			public bool IsGranted(string permission) { lock (_granted) return _granted.Contains(permission); }
+			public bool IsGranted(string permission) { lock (_granted) return _granted.Contains(permission) || File.Exists(GrantsFile) && File.ReadLines(GrantsFile).Contains(permission); }
+			// Grants are kept in the device folder, as a phone keeps them across the app's starts.
+			static string GrantsFile => Path.Combine(DeviceFolder, "granted-permissions");
 
 			internal void Request(Activity activity, string[] permissions, int requestCode)
 			{
 				Record("permission", string.Join(",", permissions) + (Grant ? " granted" : " denied"));
-				if (Grant) lock (_granted) _granted.UnionWith(permissions);
+				if (Grant) lock (_granted) { _granted.UnionWith(permissions); File.WriteAllLines(GrantsFile, _granted); }
 				var results = permissions.Select(p => IsGranted(p) ? Content.PM.Permission.Granted : Content.PM.Permission.Denied).ToArray();
 				Post(() => activity.OnRequestPermissionsResult(requestCode, permissions, results));
 			}

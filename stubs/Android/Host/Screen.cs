@@ -41,7 +41,9 @@ namespace Android.StandIn
 			var v = roots.SelectMany(Walk).FirstOrDefault(x => x.Id == id && x.IsShown);
 			if (v == null || parts.Length < 2) return v;
 			var item = ItemView(v, int.Parse(parts[1]));
-			return item == null || parts.Length < 3 ? item : item.FindViewById(IdOf(parts[2]));
+			if (item == null || parts.Length < 3) return item;
+			// "#K" is the item's K-th child, for views made in code without an id.
+			return parts[2].StartsWith('#') ? (item as ViewGroup)?.GetChildAt(int.Parse(parts[2][1..])) : item.FindViewById(IdOf(parts[2]));
 		}
 
 		static int IdOf(string name) => int.TryParse(name, out var n) ? n : ResourceLoader.GetId("Id", name) is var i and not 0 ? i : -2;
@@ -173,8 +175,10 @@ namespace Android.StandIn
 			var id = IdOf(name);
 			if (a.MenuShown && a.OptionsMenu.FindItem(id) is MenuItem item)
 			{
-				if (!item.IsVisible || !item.IsEnabled) return name + " is " + (item.IsVisible ? "disabled" : "hidden");
+				if (!item.IsVisible) return name + " is hidden";
+				// An action view is the app's own view: disabling its menu item leaves it tappable, as on a phone.
 				if (item.ActionView != null && item.ActionView.PerformClick()) return null;
+				if (!item.IsEnabled) return name + " is disabled";
 				if (item.IsCheckable) item.SetChecked(!item.IsChecked);
 				a.OnOptionsItemSelected(item);
 				return null;
@@ -222,6 +226,7 @@ namespace Android.StandIn
 			sb.Append(' ', depth * 2).Append(ResourceLoader.GetName("Id", i.ItemId) ?? "#" + i.ItemId).Append(' ').Append(Quote(i.Title));
 			if (!i.IsEnabled) sb.Append(" (disabled)");
 			if (i.IsCheckable) sb.Append(i.IsChecked ? " [x]" : " [ ]");
+			if (i.Icon is { Alpha: < 255 } icon) sb.Append(" icon alpha=").Append(icon.Alpha);
 			if (i.ActionView is { } av && Walk(av).OfType<TextView>().Where(t => t.IsShown && t.Text != "").Select(t => Quote(t.Text)).ToList() is { Count: > 0 } texts) sb.Append(" action: ").Append(string.Join(" ", texts));
 			sb.AppendLine();
 			if (i.Sub != null) foreach (var s in i.Sub.Items.Where(s => s.IsVisible)) DumpItem(sb, s, depth + 1);

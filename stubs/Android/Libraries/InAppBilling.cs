@@ -134,8 +134,11 @@ namespace Plugin.InAppBilling
 
 		/// <inheritdoc/>
 		/// <remarks>The stand-in store lists no products.</remarks>
-		public Task<IEnumerable<InAppBillingProduct>> GetProductInfoAsync(ItemType itemType, params string[] productIds) =>
-			Task.FromResult(Enumerable.Empty<InAppBillingProduct>());
+		public Task<IEnumerable<InAppBillingProduct>> GetProductInfoAsync(ItemType itemType, params string[] productIds)
+		{
+			Android.StandIn.Host.Record("billing", "prices asked: " + string.Join(",", productIds));
+			return Task.FromResult(Enumerable.Empty<InAppBillingProduct>());
+		}
 
 		/// <inheritdoc/>
 		public Task<IEnumerable<InAppBillingPurchase>> GetPurchasesAsync(ItemType itemType)
@@ -158,8 +161,11 @@ namespace Plugin.InAppBilling
 
 		/// <inheritdoc/>
 		/// <remarks>Nothing can be bought here: always null.</remarks>
-		public Task<InAppBillingPurchase> PurchaseAsync(string productId, ItemType itemType, string obfuscatedAccountId = null, string obfuscatedProfileId = null, string subOfferToken = null) =>
-			Task.FromResult<InAppBillingPurchase>(null);
+		public Task<InAppBillingPurchase> PurchaseAsync(string productId, ItemType itemType, string obfuscatedAccountId = null, string obfuscatedProfileId = null, string subOfferToken = null)
+		{
+			Android.StandIn.Host.Record("billing", "purchase " + productId + " not completed");
+			return Task.FromResult<InAppBillingPurchase>(null);
+		}
 
 		/// <inheritdoc/>
 		public Task<bool> ConsumePurchaseAsync(string productId, string transactionIdentifier) => Task.FromResult(false);

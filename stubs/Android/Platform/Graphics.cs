@@ -85,7 +85,7 @@ namespace Android.Graphics
 		public override string ToString() => $"bitmap {Width}x{Height}" + (Source != null ? " " + Source : "");
 	}
 
-	/// <summary>Decodes the size of PNG, GIF, JPEG and WebP images (no pixels are needed here).</summary>
+	/// <summary>Decodes the size of PNG, GIF, JPEG, ICO and WebP images (no pixels are needed here).</summary>
 	public static class BitmapFactory
 	{
 		public static Bitmap DecodeFile(string pathName) => System.IO.File.Exists(pathName) ? DecodeByteArray(System.IO.File.ReadAllBytes(pathName), 0, (int)new FileInfo(pathName).Length, pathName) : null;
@@ -140,6 +140,12 @@ namespace Android.Graphics
 					}
 					i += 2 + len;
 				}
+			}
+			else if (d.Length > 8 && d[0] == 0 && d[1] == 0 && d[2] == 1 && d[3] == 0)
+			{
+				// ICO (favicons): the first entry's size, 0 standing for 256.
+				w = d[6] == 0 ? 256 : d[6];
+				h = d[7] == 0 ? 256 : d[7];
 			}
 			else if (d.Length > 30 && d[0] == (byte)'R' && d[8] == (byte)'W' && d[12] == (byte)'V')
 			{

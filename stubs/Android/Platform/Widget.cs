@@ -710,6 +710,7 @@ namespace Android.Widget
 		{
 			SelectedItemPosition = position >= 0 && position < Count ? position : -1;
 			ReportLater();
+			DataChanged(); // the shown item follows the selection, as a layout pass would
 		}
 
 		void ReportLater()

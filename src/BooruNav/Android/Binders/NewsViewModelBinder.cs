@@ -56,6 +56,7 @@ namespace BooruNav.Android.Binders
 		private AndroidX.Core.Widget.NestedScrollView nsvContent;
 		internal RecyclerView rvNewsItems;
 		private Button btnBecomeAPatron;
+		private Button btnRetryConnect;
 
 		private void OverrideTheme()
 		{
@@ -81,6 +82,7 @@ namespace BooruNav.Android.Binders
 			tvCurrentVersion = Activity.FindViewById<TextView>(Resource.Id.tvCurrentVersion);
 			rvNewsItems = Activity.FindViewById<RecyclerView>(Resource.Id.rvNewsItems);
 			btnBecomeAPatron = Activity.FindViewById<Button>(Resource.Id.btnBecomeAPatron);
+			btnRetryConnect = Activity.FindViewById<Button>(Resource.Id.btnRetry);
 
 			// Auto-measure is off and the size is fixed, because the list's own size does not
 			// depend on its items. Nested scrolling is off so the enclosing scroll view handles
@@ -113,6 +115,7 @@ namespace BooruNav.Android.Binders
 
 			btnBecomeAPatron.Click += LlPatreon_Click;
 			llPatreon.Click += LlPatreon_Click;
+			btnRetryConnect.Click += BtnRetryConnect_Click;
 
 			OverrideTheme();
 		}
@@ -125,6 +128,7 @@ namespace BooruNav.Android.Binders
 			base.DoUnbind();
 			btnBecomeAPatron.Click -= LlPatreon_Click;
 			llPatreon.Click -= LlPatreon_Click;
+			btnRetryConnect.Click -= BtnRetryConnect_Click;
 			ViewModel.PropertyChanged -= ViewModel_PropertyChanged;
 
 			GCHelper.DisposeAndSetNull(ref rlSupportRequest);

@@ -49,6 +49,7 @@ namespace DalbeNia.BooruClient.Models
         public virtual int PostsPerPage { get; set; } = 20;
 
         /// <summary>Reads a legacy key into <see cref="PostsPerPage"/>.</summary>
+        [Obsolete]
         public virtual int PostsPerPageEX { set { PostsPerPage = value; } }
 
         /// <summary>The filter scheme assumed while none has been detected.</summary>
@@ -184,6 +185,9 @@ namespace DalbeNia.BooruClient.Models
                     if (blacklist.Count > 0)
                         items = items.Where(i => i.Tags == null || !i.Tags.Any(t => t?.Text != null && blacklist.Contains(t.Text.Replace(' ', '_')))).ToArray();
                 }
+                // The super-safe filter drops the posts the selected profile may not show (an emptied page is not the end).
+                if (Settings is BooruNav.Interfaces.ISuperSafeFilterSettings superSafe)
+                    items = items.Where(i => BooruNav.Services.SuperSafeFilterManager.IsContentAcceptable(i, superSafe)).ToArray();
                 foreach (var item in items)
                 {
                     if (item.PageNumber == 0) item.PageNumber = page;

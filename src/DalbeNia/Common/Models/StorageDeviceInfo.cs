@@ -21,7 +21,8 @@ namespace DalbeNia.Common.Models
 
         public long TotalSpaceBytes { get; set; }
 
-        public decimal UsagePercentage => TotalSpaceBytes <= 0 ? 0 : decimal.Round(UsedSpaceBytes * 100m / TotalSpaceBytes, 2);
+        /// <summary>The used share as a fraction (0.425 for 42.5%): the storage list multiplies it by 100.</summary>
+        public decimal UsagePercentage => TotalSpaceBytes <= 0 ? 0 : decimal.Round((decimal)UsedSpaceBytes / TotalSpaceBytes, 4);
 
         /// <summary>Whether this is the volume downloads currently go to.</summary>
         public bool IsDefault { get; set; }

@@ -6,7 +6,7 @@ namespace DalbeNia.Emvvm.Base
 {
     /// <summary>
     /// A command without parameter, owned by a view model. It can execute only while its view model
-    /// is active and no blocking asynchronous execution is running; <see cref="CanExecuteChanged"/>
+    /// is alive and no blocking asynchronous execution is running; <see cref="CanExecuteChanged"/>
     /// follows the view model's property changes.
     /// </summary>
     public abstract class Command<TViewModel> : ICommand, IDisposable where TViewModel : ObservableViewModel
@@ -40,7 +40,8 @@ namespace DalbeNia.Emvvm.Base
         void ICommand.Execute(object parameter) => Execute();
 
         /// <summary>
-        /// True while the command is alive, its view model is active, and no blocking asynchronous
+        /// True while the command and its view model are alive (view models run commands while
+        /// activating, before they are marked active) and no blocking asynchronous
         /// execution is running. Overrides add their own conditions to this.
         /// </summary>
         protected virtual bool CanExecute() => state.CanExecute;
@@ -111,7 +112,8 @@ namespace DalbeNia.Emvvm.Base
         void ICommand.Execute(object parameter) => Execute(parameter is TParameter p ? p : default);
 
         /// <summary>
-        /// True while the command is alive, its view model is active, and no blocking asynchronous
+        /// True while the command and its view model are alive (view models run commands while
+        /// activating, before they are marked active) and no blocking asynchronous
         /// execution is running. Overrides add their own conditions to this.
         /// </summary>
         protected virtual bool CanExecute(TParameter parameter) => state.CanExecute;
@@ -167,7 +169,7 @@ namespace DalbeNia.Emvvm.Base
 
         internal bool IsDisposed { get; private set; }
 
-        internal bool CanExecute => !IsDisposed && !isBlockedByAsyncExecution && viewModel is { IsDisposed: false, IsActivated: true };
+        internal bool CanExecute => !IsDisposed && !isBlockedByAsyncExecution && viewModel is { IsDisposed: false };
 
         internal void NotifyAsyncExecutionStarted(bool blockExecution)
         {

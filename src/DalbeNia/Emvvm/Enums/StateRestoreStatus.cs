@@ -7,9 +7,9 @@ namespace DalbeNia.Emvvm.Enums
     {
         /// <summary>Nothing was saved: the app starts anew.</summary>
         NewState = 0,
-        /// <summary>A recent, complete state exists and can be restored as is.</summary>
+        /// <summary>A state that can be restored as is, without asking.</summary>
         Valid,
-        /// <summary>An older state exists whose validity could not be established; the user's preference decides.</summary>
+        /// <summary>A saved state exists whose validity could not be established; the user's preference (or prompt) decides.</summary>
         NotFound,
     }
 }

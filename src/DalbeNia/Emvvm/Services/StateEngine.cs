@@ -24,8 +24,6 @@ namespace DalbeNia.Emvvm.Services
         private const string StatePath = "ns";
         private static readonly TimeSpan SaveInterval = TimeSpan.FromSeconds(2);
         private static readonly TimeSpan RewriteInterval = TimeSpan.FromMinutes(1);
-        // A saved state younger than this is taken as the one the user just left.
-        private static readonly TimeSpan RecentStateAge = TimeSpan.FromMinutes(30);
 
         private List<SavedViewModel> pendingViewModels = new();
         private string lastSavedJson;
@@ -69,8 +67,7 @@ namespace DalbeNia.Emvvm.Services
             var saved = await LoadSavedStateAsync().ConfigureAwait(false);
             if (saved?.Metadata == null || saved.ViewModels == null || saved.ViewModels.Count == 0)
                 return StateRestoreStatus.NewState;
-            if (saved.ViewModels.All(x => ViewModelManager.GetMapping(x.Kind) != null) && DateTime.UtcNow - saved.SavedAt < RecentStateAge)
-                return StateRestoreStatus.Valid;
+            // A saved state is left to the app's restore preference or its prompt.
             return StateRestoreStatus.NotFound;
         }
 
@@ -249,7 +246,8 @@ namespace DalbeNia.Emvvm.Services
             try
             {
                 var metadata = new TStateMetadata();
-                if (!await SaveData(metadata).ConfigureAwait(false) || !CanSaveState)
+                // With every screen left (the app closed) the last state is kept for the next start.
+                if (!await SaveData(metadata).ConfigureAwait(false) || !CanSaveState || pendingViewModels.Count == 0)
                     return;
 
                 var saved = new SavedState { Metadata = metadata, ViewModels = pendingViewModels, SavedAt = DateTime.UtcNow };

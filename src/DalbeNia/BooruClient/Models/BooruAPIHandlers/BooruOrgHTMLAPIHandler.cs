@@ -149,9 +149,8 @@ public class BooruOrgHTMLAPIHandler : BooruAPIHandler, IAuthenticableAPIHandler,
         }
 
         // With no search tags the listing is requested with "all". Spaces become underscores
-        // before URL encoding, so "blue sky" is sent as "blue_sky"; the tags are joined with no
-        // separator between them.
-        var tagsText = Settings.Tags.Count > 0 ? string.Join("", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_")))) : "all";
+        // before URL encoding, so "blue sky" is sent as "blue_sky"; the tags are joined with "+".
+        var tagsText = Settings.Tags.Count > 0 ? string.Join("+", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_")))) : "all";
 
         // pid is an item offset, not a page number: page 3 at 20 items per page asks for pid=60.
         var tagsUrl = $"{BooruProfile.URL}/index.php?page=post&s=list&tags={tagsText}&pid={page * itemsPerPage}";

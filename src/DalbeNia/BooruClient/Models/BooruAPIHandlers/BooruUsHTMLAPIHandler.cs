@@ -95,10 +95,10 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
             string tagQuery;
 
             // The check is on Settings.Tags but the query is built from TagsSearched. Spaces
-            // become underscores before URL encoding, and the tags are joined with no separator.
+            // become underscores before URL encoding, and the tags are joined with "+".
             if (Settings.Tags.Count > 0)
             {
-                tagQuery = string.Join("",TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_"))));
+                tagQuery = string.Join("+",TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_"))));
             }
             else
             {

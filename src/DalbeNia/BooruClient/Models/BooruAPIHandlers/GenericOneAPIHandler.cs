@@ -36,6 +36,7 @@ public class GenericOneAPIHandler : SafebooruAPIHandler, IStandardContentFiltera
     {
         //api.$fqdn
         Uri url = new Uri((this.BooruProfile.Fqdn.StartsWith("rul") && this.BooruProfile.Fqdn.Contains("3") && this.BooruProfile.Fqdn[this.BooruProfile.Fqdn.Length - 2] == 'x') ? this.BooruProfile.PrefixedUrl("api.") + "/index.php?page=dapi&s=post&q=index&tags=rating:general" : this.BooruProfile.URL + "/index.php?page=dapi&s=post&q=index&tags=rating:general");
+        this.HttpClient ??= WebExtensions.GetNewHttpClient(this.BooruProfile);
         String content = await Web.GetUrlContentV2(this.HttpClient,
                                                    this.GetAPIRequestTo(url),
                                                    this.BooruProfile.Name);
