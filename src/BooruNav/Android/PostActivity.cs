@@ -148,7 +148,7 @@ namespace BooruNav.Android
             // back icons below use the same pair so that all toolbar buttons match.
             DrawableCompat.SetTint(containerBackgroundDrawableCheckActiveDownloadsItem, ColorHelper.SetAlpha(ThemeManager.CurrentTheme.BackgroundColor, ThemeManager.CurrentTheme.ImageViewerButtonsBackgroundAlpha));
             actionContainerCheckActiveDownloadsItem.SetBackgroundDrawable(containerBackgroundDrawableCheckActiveDownloadsItem);
-            actionViewCheckActiveDownloadsItem.FindViewById<ImageView>(Resource.Id.image_viewer_icon_image).SetColorFilter(new PorterDuffColorFilter(ColorHelper.SetAlpha(ThemeManager.CurrentTheme.DefaultActionIconColor, ThemeManager.CurrentTheme.ImageViewerButtonsAlpha), PorterDuff.Mode.SrcIn));
+            actionViewCheckActiveDownloadsItem.FindViewById<ImageView>(Resource.Id.imageViewIcon).SetColorFilter(new PorterDuffColorFilter(ColorHelper.SetAlpha(ThemeManager.CurrentTheme.DefaultActionIconColor, ThemeManager.CurrentTheme.ImageViewerButtonsAlpha), PorterDuff.Mode.SrcIn));
             // The original icon is kept on the binder, because the action view hides it from the
             // toolbar.
             ViewModelBinder.CheckActiveDownloadsItemIcon = ViewModelBinder.CheckActiveDownloadsItem.Icon;
@@ -168,7 +168,7 @@ namespace BooruNav.Android
             Drawable containerBackgroundDrawableFavoriteItem = actionContainerFavoriteItem.Background.Mutate();
             DrawableCompat.SetTint(containerBackgroundDrawableFavoriteItem, ColorHelper.SetAlpha(ThemeManager.CurrentTheme.BackgroundColor, ThemeManager.CurrentTheme.ImageViewerButtonsBackgroundAlpha));
             actionContainerFavoriteItem.SetBackgroundDrawable(containerBackgroundDrawableFavoriteItem);
-            actionViewFavoriteItem.FindViewById<ImageView>(Resource.Id.image_viewer_icon_image).SetColorFilter(new PorterDuffColorFilter(ColorHelper.SetAlpha(ThemeManager.CurrentTheme.DefaultActionIconColor, ThemeManager.CurrentTheme.ImageViewerButtonsAlpha), PorterDuff.Mode.SrcIn));
+            actionViewFavoriteItem.FindViewById<ImageView>(Resource.Id.imageViewIcon).SetColorFilter(new PorterDuffColorFilter(ColorHelper.SetAlpha(ThemeManager.CurrentTheme.DefaultActionIconColor, ThemeManager.CurrentTheme.ImageViewerButtonsAlpha), PorterDuff.Mode.SrcIn));
             ViewModelBinder.FavoriteItemIcon = ViewModelBinder.FavoriteItem.Icon;
             ViewModelBinder.FavoriteItem.ActionView.Click += delegate
             {
@@ -184,7 +184,7 @@ namespace BooruNav.Android
             Drawable containerBackgroundDrawableDownloadItem = actionContainerDownloadItem.Background.Mutate();
             DrawableCompat.SetTint(containerBackgroundDrawableDownloadItem, ColorHelper.SetAlpha(ThemeManager.CurrentTheme.BackgroundColor, ThemeManager.CurrentTheme.ImageViewerButtonsBackgroundAlpha));
             actionContainerDownloadItem.SetBackgroundDrawable(containerBackgroundDrawableDownloadItem);
-            actionViewDownloadItem.FindViewById<ImageView>(Resource.Id.image_viewer_icon_image).SetColorFilter(new PorterDuffColorFilter(ColorHelper.SetAlpha(ThemeManager.CurrentTheme.DefaultActionIconColor, ThemeManager.CurrentTheme.ImageViewerButtonsAlpha), PorterDuff.Mode.SrcIn));
+            actionViewDownloadItem.FindViewById<ImageView>(Resource.Id.imageViewIcon).SetColorFilter(new PorterDuffColorFilter(ColorHelper.SetAlpha(ThemeManager.CurrentTheme.DefaultActionIconColor, ThemeManager.CurrentTheme.ImageViewerButtonsAlpha), PorterDuff.Mode.SrcIn));
             ViewModelBinder.DownloadItemIcon = ViewModelBinder.DownloadItem.Icon;
             ViewModelBinder.DownloadItem.ActionView.Click += delegate
             {
@@ -199,7 +199,7 @@ namespace BooruNav.Android
             Drawable containerBackgroundDrawableViewTagsItem = actionContainerViewTagsItem.Background.Mutate();
             DrawableCompat.SetTint(containerBackgroundDrawableViewTagsItem, ColorHelper.SetAlpha(ThemeManager.CurrentTheme.BackgroundColor, ThemeManager.CurrentTheme.ImageViewerButtonsBackgroundAlpha));
             actionContainerViewTagsItem.SetBackgroundDrawable(containerBackgroundDrawableViewTagsItem);
-            actionViewViewTagsItem.FindViewById<ImageView>(Resource.Id.image_viewer_icon_image).SetColorFilter(new PorterDuffColorFilter(ColorHelper.SetAlpha(ThemeManager.CurrentTheme.DefaultActionIconColor, ThemeManager.CurrentTheme.ImageViewerButtonsAlpha), PorterDuff.Mode.SrcIn));
+            actionViewViewTagsItem.FindViewById<ImageView>(Resource.Id.imageViewIcon).SetColorFilter(new PorterDuffColorFilter(ColorHelper.SetAlpha(ThemeManager.CurrentTheme.DefaultActionIconColor, ThemeManager.CurrentTheme.ImageViewerButtonsAlpha), PorterDuff.Mode.SrcIn));
             ViewModelBinder.ViewTagsItemIcon = ViewModelBinder.ViewTagsItem.Icon;
             ViewModelBinder.ViewTagsItem.ActionView.Click += delegate
             {

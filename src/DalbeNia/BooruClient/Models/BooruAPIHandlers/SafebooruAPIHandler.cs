@@ -158,7 +158,7 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
                     XElement xmlElement = null;
                     // This picks one layout for the whole response, reading values from either
                     // attributes or child elements, and applies it to every post.
-                    bool usesAttributes = !posts.Any(x => x.Attribute("file_url") != null);
+                    bool usesAttributes = posts.Any(x => x.Attribute("file_url") != null);
                     Result<SafebooruAPIHandler.Post> apiCallResults = new Result<SafebooruAPIHandler.Post>();
                     // Count and offset stay 0 when the attribute is absent, blank or not an
                     // invariant-culture integer.

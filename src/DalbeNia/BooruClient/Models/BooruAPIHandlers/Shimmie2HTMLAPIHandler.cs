@@ -107,8 +107,8 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
                 return items.ToArray();
 
             // Each search tag has its spaces turned into underscores and is URL-encoded before
-            // going into the path. With no tags the segment is left out.
-            string tagsStr = Settings.Tags.Count > 0 ? string.Join("", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_")))) : "";
+            // going into the path, joined by encoded spaces. With no tags the segment is left out.
+            string tagsStr = Settings.Tags.Count > 0 ? string.Join("%20", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_")))) : "";
             string ctt = BooruProfile.URL;
             // The page number is zero-based here but one-based on the site. For example, page 0
             // with tag "cat" requests "{URL}/post/list/cat/1".
