@@ -445,7 +445,7 @@ internal static class Backend
 		long id = Long(body["p"]) ?? 0;
 		string fqdn = (string)body["b"]?["f"] ?? "";
 		int removed = state.Gallery.RemoveAll(x => items.Contains(x) && x.PostId == id && x.Fqdn == fqdn);
-		return Json(new { dc = removed, g = Long(body["g"]) });
+		return Json(new { ac = removed, dc = removed, g = Long(body["g"]) });
 	}
 
 	/// <summary>One bit per asked post (group order, then id order), most significant bit first, as base64.</summary>

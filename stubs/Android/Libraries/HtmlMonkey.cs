@@ -77,6 +77,7 @@ namespace SoftCircuits.HtmlMonkey
 		/// <summary>
 		/// The element's tag name, lower case.
 		/// </summary>
+		public string TagName => Element.LocalName;
 
 		/// <summary>
 		/// The element's attributes.

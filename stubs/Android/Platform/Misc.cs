@@ -55,11 +55,20 @@ namespace Android.Text
 {
 	public class TextChangedEventArgs : EventArgs
 	{
-		public TextChangedEventArgs(ICharSequence text, int start, int before, int after) { Text = text?.ToString() ?? ""; Start = start; }
+		public TextChangedEventArgs(ICharSequence text, int start, int before, int after) { Text = text?.ToString() ?? ""; Start = start; BeforeCount = before; AfterCount = after; }
 		public IEnumerable<char> Text { get; }
 		public int Start { get; }
+		public int BeforeCount { get; }
+		public int AfterCount { get; }
 	}
 
+	public class AfterTextChangedEventArgs : EventArgs
+	{
+		public AfterTextChangedEventArgs(IEditable editable) { Editable = editable; }
+		public IEditable Editable { get; }
+	}
+
+	public interface IEditable : ICharSequence { }
 
 	public class SpannableString : Java.Lang.Object, ICharSequence
 	{
@@ -79,7 +88,9 @@ namespace Android.Text
 		public sealed class TruncateAt : Java.Lang.Object
 		{
 			public static TruncateAt End { get; } = new();
+			public static TruncateAt Middle { get; } = new();
 			public static TruncateAt Start { get; } = new();
+			public static TruncateAt Marquee { get; } = new();
 		}
 	}
 }
@@ -88,7 +99,8 @@ namespace Android.Text.Style
 {
 	public class ForegroundColorSpan : Java.Lang.Object
 	{
-		public ForegroundColorSpan(Android.Graphics.Color color) { }
+		public ForegroundColorSpan(Android.Graphics.Color color) { ForegroundColor = color; }
+		public Android.Graphics.Color ForegroundColor { get; }
 	}
 
 	public class StyleSpan : Java.Lang.Object
@@ -135,8 +147,12 @@ namespace Android.Util
 		};
 	}
 
-	/// <summary>Attributes of a view from layout XML (passed to the views' constructors).</summary>
-	public interface IAttributeSet : Runtime.IJavaObject { }
+	/// <summary>Attributes of a view from layout XML (name without namespace prefix to value).</summary>
+	public interface IAttributeSet : Runtime.IJavaObject
+	{
+		int AttributeCount { get; }
+		string GetAttributeValue(string @namespace, string name);
+	}
 
 	/// <summary>Log lines go to the host's log.</summary>
 	public sealed class Log

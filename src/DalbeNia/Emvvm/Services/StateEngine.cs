@@ -50,6 +50,16 @@ namespace DalbeNia.Emvvm.Services
         public bool IsClearingState { get; protected set; }
 
         /// <summary>
+        /// When a save last succeeded.
+        /// </summary>
+        public DateTime LastSuccessfulSave { get; private set; }
+
+        /// <summary>
+        /// Failed save attempts since the last success.
+        /// </summary>
+        public int FailedSaveAttempts { get; private set; }
+
+        /// <summary>
         /// Tells whether there is a saved state and how it should be treated.
         /// </summary>
         public async Task<StateRestoreStatus> CheckIfThereIsAnStateToRestore()
@@ -109,14 +119,21 @@ namespace DalbeNia.Emvvm.Services
         }
 
         /// <summary>
-        /// Told when part of the state was saved; nothing here depends on the outcome.
+        /// Records that part of the state was saved.
         /// </summary>
-        public void NotifySuccessfulStateSavingAttempt() { }
+        public void NotifySuccessfulStateSavingAttempt()
+        {
+            LastSuccessfulSave = DateTime.Now;
+            FailedSaveAttempts = 0;
+        }
 
         /// <summary>
-        /// Told when saving part of the state failed; the next save tries again.
+        /// Records that saving part of the state failed.
         /// </summary>
-        public void NotifyFailedStateSavingAttempt() { }
+        public void NotifyFailedStateSavingAttempt()
+        {
+            FailedSaveAttempts++;
+        }
 
         /// <summary>
         /// Deletes the saved state.
