@@ -98,6 +98,9 @@ public class DownloadTests
 		device.Do("menu action_downloads_cancel_all");
 		WaitForMatch(device, Row(0, @"tvSizeProgress TextView ""Cancelled"""));
 		Assert.Matches(Row(1, @"tvDownloadProgress TextView ""Done!"""), device.Screen);
+		// Neither a finished nor a cancelled row shows an error or information icon.
+		Assert.DoesNotMatch(Row(0, "ivDownloadStatus"), device.Screen);
+		Assert.DoesNotMatch(Row(1, "ivDownloadStatus"), device.Screen);
 		Assert.Equal(2, Directory.GetFiles(Folder(device, "Pictures")).Length);
 
 		var opened = device.Do("tap rvDownloads/2");

@@ -132,6 +132,9 @@ public class ProfileTests
 		using var phone = new Device();
 		phone.StartToMain();
 		OpenProfiles(phone);
+		// The blank row and "<Delete selected profile>" are no site: neither asks for the agreement.
+		Assert.Contains("spinner_selected_profile Spinner sel=0 of 5", phone.Do("select spinner_selected_profile 1"));
+		Assert.Contains("spinner_selected_profile Spinner sel=0 of 5", phone.Do("select spinner_selected_profile 4"));
 		phone.Do("select spinner_selected_profile 2");
 		var screen = phone.Do("tap btnNoIRefuse");
 		Assert.Contains("screen: SettingsActivity", screen);

@@ -220,8 +220,8 @@ internal class DownloadInfo : ObservableObject, IComparable<DownloadInfo> {
 	}
 
 	/// <summary>
-	/// The error message is applied only after the record file is removed, and removal failures are
-	/// ignored so the message and state still update.
+	/// The error message is applied only when the record file could not be removed; the state
+	/// updates either way.
 	/// </summary>
 	internal void UnlogFromFile(string? errorMessage) {
 		if (!this.IsLoggedToFile) {
@@ -244,14 +244,12 @@ internal class DownloadInfo : ObservableObject, IComparable<DownloadInfo> {
 				}
 			}
 			catch (Exception) {
-				// Ignore
+				if (errorMessage != null) {
+					this.ErrorMessage = errorMessage;
+				}
 			}
 			finally {
 				this.LoggedTo = StatefulLocation.None;
-			}
-
-			if (errorMessage != null) {
-				this.ErrorMessage = errorMessage;
 			}
 		});
 	}

@@ -865,7 +865,7 @@ namespace BooruNav.Android.Binders
         /// </summary>
         private void OnRefuseUGCAgreement()
         {
-            var onSaveSafebooruItem = ViewModel.BooruProfiles.FirstOrDefault(x => x.IsDefaultSafebooru);
+            var onSaveSafebooruItem = ViewModel.BooruProfiles.FirstOrDefault(x => SettingsHelper.IsDefaultSafebooru(x));
 
             if (onSaveSafebooruItem != null)
                 spSelectedProfile.SetSelection(ViewModel.BooruProfiles.IndexOf(onSaveSafebooruItem));
@@ -923,7 +923,7 @@ namespace BooruNav.Android.Binders
             });
             if (e.Id != -1)
             {
-                if (ViewModel.SettingsSet.CloudSettings.UCGAgreementHasBeenSigned || ViewModel.BooruProfiles[(int)e.Id].IsDefaultSafebooru)
+                if (ViewModel.SettingsSet.CloudSettings.UCGAgreementHasBeenSigned || SettingsHelper.IsDefaultSafebooru(ViewModel.BooruProfiles[(int)e.Id]))
                 {
                     onSelectProfileItem();
                 }
