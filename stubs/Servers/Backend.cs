@@ -369,18 +369,21 @@ internal static class Backend
 			return parts.Length == 3 && parts[2] == "timestamp" ? Json(Stamp(e)) : Json(new { i = e.Id, j = e.Json, g = e.Global, c = e.Created, u = e.Updated, t = e.Target });
 		}
 		// POST /settings {i (null = new), j, g, t, u (the update time the client last saw)}.
+		// One global entry per user and target: a push without an id updates the one the user has (the update-time
+		// check applies when the push names the time it last saw).
 		long? sid = Long(body["i"]);
-		var entry = sid == null ? null : mine.FirstOrDefault(x => x.Id == sid);
+		bool global = (bool?)body["g"] ?? false;
+		int target = (int)(Long(body["t"]) ?? 0);
+		var entry = sid != null ? mine.FirstOrDefault(x => x.Id == sid) : global ? mine.FirstOrDefault(x => x.Global && x.Target == target) : null;
 		long now = DateTime.UtcNow.Ticks;
 		if (entry == null)
 		{
-			bool global = (bool?)body["g"] ?? false;
 			state.Settings.Add(entry = new BackendState.SettingsEntry
 			{
-				Id = NextId(), UserId = user.Id, DeviceId = global ? 0 : device, Global = global, Target = (int)(Long(body["t"]) ?? 0), Created = now,
+				Id = NextId(), UserId = user.Id, DeviceId = global ? 0 : device, Global = global, Target = target, Created = now,
 			});
 		}
-		else if (entry.Updated != (Long(body["u"]) ?? 0))
+		else if ((sid != null || body["u"] != null) && entry.Updated != (Long(body["u"]) ?? 0))
 			return Json(Stamp(entry), "UT", ctx);
 		entry.Json = body["j"]?.DeepClone();
 		entry.Updated = Math.Max(now, entry.Updated + 1);

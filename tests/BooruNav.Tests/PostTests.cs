@@ -72,6 +72,12 @@ public class PostTests
 		var zoomed = device.Do($"doubletap vpImageFlipViewer/{count - 1}");
 		Assert.Contains("post_content_horizontal HorizontalScrollView", zoomed);
 		Assert.DoesNotContain("vpImageFlipViewer PostFlipViewer", zoomed);
+		// Zooming in and back by double taps leaves the overlays as they were (the zoom view takes its second double tap).
+		device.Do("doubletap post_content_horizontal");
+		var unzoomed = device.Do("doubletap post_content_horizontal");
+		Assert.Contains("vpImageFlipViewer PostFlipViewer", unzoomed);
+		Assert.Contains("toolbar Toolbar", unzoomed);
+		Assert.Contains("tvPaginatorStatus", unzoomed);
 	}
 
 	[Fact]

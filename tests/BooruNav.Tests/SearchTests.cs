@@ -79,6 +79,9 @@ public class SearchTests
 		device.Do("menu main_action_set_tags");
 		device.Do("type actvAddTagsAddNewTag");
 		Assert.Contains("tvSetTagsNoTags TextView \"No tags\"", device.Do("ime actvAddTagsAddNewTag Next"));
+		// With no history to match, the tag-suggestion server's answer opens the list when it arrives.
+		device.Do("type actvAddTagsAddNewTag ho");
+		PostTests.WaitForMatch(device, @"suggestions: ""ho[^""]*""");
 		device.Do("type actvAddTagsAddNewTag Cat");
 		device.Do("ime actvAddTagsAddNewTag Next");
 		device.Do("type actvAddTagsAddNewTag sky");

@@ -107,16 +107,7 @@ public class SyncTests
 		Assert.Contains("swSyncAppSettings Switch [x]", screen);
 		phone.Do("back");
 
-		// An app setting changed on the phone is pushed to the stand-in (every 47 s)...
-		phone.Do("menu main_action_settings");
-		Assert.Contains("auto_loop_videos_switch Switch", phone.Do("tap llCategoryViewer"));
-		bool loop = phone.Screen.Contains("auto_loop_videos_switch Switch [x]");
-		phone.Do($"check auto_loop_videos_switch {(loop ? "off" : "on")}");
-		phone.Do("menu miSave");
-		Until(() => Backend(phone, "settings").AsArray().Where(e => ((int)e["t"] & 1) != 0).MaxBy(e => (long)e["u"]) is { } newest
-			&& (bool)newest["j"]["alv"] == !loop, 120, "the changed app setting did not reach the stand-in");
-
-		// ...and a second device that syncs app settings takes it; there the phone is offered as similar.
+		// A second device that syncs app settings, registered before the first upload; there the phone is offered as similar.
 		using var tablet = new Device();
 		tablet.StartToMain();
 		LoginTests.LogIn(tablet);
@@ -125,9 +116,30 @@ public class SyncTests
 		tablet.Do("back");
 		RegisterNewDevice(tablet, "Tablet J21");
 		tablet.Do("menu action_goBackAndSave");
+		JsonNode AppSettings() => Backend(phone, "settings").AsArray().Where(e => ((int)e["t"] & 1) != 0).MaxBy(e => (long)e["u"]);
+
+		// An app setting changed on the tablet is pushed to the stand-in (every 47 s)...
 		tablet.Do("menu main_action_settings");
-		Assert.Contains($"auto_loop_videos_switch Switch [{(loop ? " " : "x")}]", tablet.Do("tap llCategoryViewer"));
-		tablet.Do("back");
+		tablet.Do("tap llCategoryTagsDownloads");
+		tablet.Do("check group_tags_by_type_checkbox off");
+		tablet.Do("menu miSave");
+		Until(() => AppSettings() is { } first && !(bool)first["j"]["gtbt"], 120, "the tablet's app setting did not reach the stand-in");
+
+		// ...then one changed on the phone goes into the same entry, and the tablet takes it.
+		phone.Do("menu main_action_settings");
+		Assert.Contains("auto_loop_videos_switch Switch", phone.Do("tap llCategoryViewer"));
+		bool loop = phone.Screen.Contains("auto_loop_videos_switch Switch [x]");
+		phone.Do($"check auto_loop_videos_switch {(loop ? "off" : "on")}");
+		phone.Do("menu miSave");
+		Until(() => (bool)AppSettings()["j"]["alv"] == !loop, 120, "the changed app setting did not reach the stand-in");
+		Assert.Single(Backend(phone, "settings").AsArray(), e => (bool)e["g"] && ((int)e["t"] & 1) != 0);
+		Until(() =>
+		{
+			tablet.Do("menu main_action_settings");
+			var viewer = tablet.Do("tap llCategoryViewer");
+			tablet.Do("back");
+			return viewer.Contains($"auto_loop_videos_switch Switch [{(loop ? " " : "x")}]");
+		}, 90, "the phone's app setting did not reach the tablet");
 
 		// Unlinking logs the tablet out.
 		tablet.Do("menu home");

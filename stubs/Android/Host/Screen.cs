@@ -130,7 +130,7 @@ namespace Android.StandIn
 						var i = int.Parse(rest ?? "0");
 						switch (v)
 						{
-							case AutoCompleteTextView ac: if (ac.Adapter == null || i >= ac.Adapter.Count) return "no suggestion " + i; ac.PerformCompletion(i); return null;
+							case AutoCompleteTextView ac: if (!ac.IsPopupShowing) return "no suggestions shown"; if (i >= ac.Adapter.Count) return "no suggestion " + i; ac.PerformCompletion(i); return null;
 							case AbsSpinner s: s.SetSelection(i); return null;
 							case AdapterView av: return i < av.Count ? (av.PerformItemClick(av.GetChildAt(i), i, av.RawAdapter.GetItemId(i)) ? null : "no item click handler") : "no item " + i;
 							case RecyclerView r: return r.PerformItemClick(i) ? null : "item " + i + " is not shown or has no click handler";

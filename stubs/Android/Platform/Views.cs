@@ -591,6 +591,7 @@ namespace Android.Views
 	{
 		readonly IOnGestureListener _listener;
 		long _lastUp = -1000;
+		int _taps;
 
 		public GestureDetector(Context context, IOnGestureListener listener) { _listener = listener; }
 		public GestureDetector(IOnGestureListener listener) { _listener = listener; }
@@ -598,11 +599,12 @@ namespace Android.Views
 		public event EventHandler<DoubleTapEventArgs> DoubleTap;
 		public event EventHandler<SingleTapConfirmedEventArgs> SingleTapConfirmed;
 
-		/// <summary>An Up within 300 ms of the last is a double tap; otherwise a confirmed single tap.</summary>
+		/// <summary>An Up within 300 ms of the last is a double tap; a single tap is confirmed 300 ms after its Up when no second tap came.</summary>
 		public virtual bool OnTouchEvent(MotionEvent ev)
 		{
 			if (ev.Action == MotionEventActions.Down) return _listener?.OnDown(ev) ?? true;
 			if (ev.Action != MotionEventActions.Up) return false;
+			var tap = ++_taps;
 			if (ev.EventTime - _lastUp < 300)
 			{
 				_lastUp = -1000;
@@ -612,10 +614,13 @@ namespace Android.Views
 				return a.Handled;
 			}
 			_lastUp = ev.EventTime;
-			var s = new SingleTapConfirmedEventArgs(true, ev);
-			SingleTapConfirmed?.Invoke(this, s);
-			if (_listener is IOnDoubleTapListener l) l.OnSingleTapConfirmed(ev);
-			return s.Handled;
+			Host.PostDelayed(() =>
+			{
+				if (tap != _taps) return;
+				SingleTapConfirmed?.Invoke(this, new SingleTapConfirmedEventArgs(true, ev));
+				if (_listener is IOnDoubleTapListener l) l.OnSingleTapConfirmed(ev);
+			}, 300);
+			return true;
 		}
 
 		public interface IOnGestureListener : IJavaObject { bool OnDown(MotionEvent e); }

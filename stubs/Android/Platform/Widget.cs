@@ -112,7 +112,17 @@ namespace Android.Widget
 
 		ListView _popup;
 
-		public IListAdapter Adapter { get; set; }
+		IListAdapter _adapter;
+		public IListAdapter Adapter
+		{
+			get => _adapter;
+			set
+			{
+				if (_adapter is BaseAdapter old) old.Changed -= AdapterChanged;
+				_adapter = value;
+				if (value is BaseAdapter b) b.Changed += AdapterChanged;
+			}
+		}
 		public virtual int Threshold { get; set; } = 2;
 		public bool IsPopupShowing { get; private set; }
 		public event EventHandler<AdapterView.ItemClickEventArgs> ItemClick;
@@ -133,6 +143,14 @@ namespace Android.Widget
 			IsPopupShowing = false;
 			if (_popup != null) _popup.Adapter = null;
 		}
+
+		/// <summary>As Android's popup observer: data arriving while the box has focus and enough text shows the list; none hides it.</summary>
+		void AdapterChanged() => Host.Post(() =>
+		{
+			if (_completing) return;
+			if (Adapter?.Count > 0 && IsFocused && Text.Length >= Threshold) { if (!IsPopupShowing) ShowDropDown(); }
+			else if (IsPopupShowing) DismissDropDown();
+		});
 
 		internal override void OnTextChangedInternal(string text)
 		{
