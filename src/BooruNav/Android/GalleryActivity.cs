@@ -70,7 +70,6 @@ namespace BooruNav.Android
             }
 
             OnNavigatedTo(new NavigationEventArgs(DalbeNia.Emvvm.State.GetExtra<GalleryViewModel>(Intent.GetIntExtra("__vmr", -1))));
-            OnConfigurationChanged(null);
 
             ViewModelBinder = new GalleryViewModelBinder();
             ViewModelBinder.BindTo(this, ApplicationContext, ViewModel);

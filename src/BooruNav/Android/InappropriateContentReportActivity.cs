@@ -71,7 +71,6 @@ namespace BooruNav.Android
             }
 
             OnNavigatedTo(new NavigationEventArgs(DalbeNia.Emvvm.State.GetExtra<InappropriateContentReportViewModel>(Intent.GetIntExtra("__vmr", -1))));
-            OnConfigurationChanged(null);
 
             ViewModelBinder = new InappropriateContentReportViewModelBinder();
             ViewModelBinder.BindTo(this, ApplicationContext, ViewModel);

@@ -71,7 +71,6 @@ namespace BooruNav.Android
             }
 
             OnNavigatedTo(new NavigationEventArgs(DalbeNia.Emvvm.State.GetExtra<LoginViewModel>(Intent.GetIntExtra("__vmr", -1))));
-            OnConfigurationChanged(null);
 
             ViewModelBinder = new LoginViewModelBinder();
             ViewModelBinder.BindTo(this, ApplicationContext, ViewModel);

@@ -3,7 +3,6 @@ using System;
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
-using Android.Content.Res;
 using Android.Graphics.Drawables;
 using Android.OS;
 using Android.Runtime;
@@ -76,7 +75,6 @@ namespace BooruNav.Android
             }
 
             OnNavigatedTo(new NavigationEventArgs(DalbeNia.Emvvm.State.GetExtra<MainViewModel>(Intent.GetIntExtra("__vmr", -1))));
-            OnConfigurationChanged(null);
 
             ViewModelBinder = new MainViewModelBinder();
             ViewModelBinder.BindTo(this, ApplicationContext, ViewModel);
@@ -136,11 +134,6 @@ namespace BooruNav.Android
             if (item.ActionView == null) item.SetActionView(Resource.Layout.main_action_item_layout);
             item.ActionView.Click += delegate { OnOptionsItemSelected(item); };
             return item;
-        }
-
-        public override void OnConfigurationChanged(Configuration newConfig)
-        {
-            if (newConfig != null) base.OnConfigurationChanged(newConfig);
         }
 
         private void OnNavigatedTo(NavigationEventArgs e)

@@ -19,7 +19,6 @@ namespace BooruNav.Helpers
     /// </summary>
     internal class IAPManager : ObservableObject
     {
-        private readonly ApiService apiService;
         private readonly Dictionary<string, InAppBillingProduct> products = new Dictionary<string, InAppBillingProduct>();
         private readonly HashSet<string> requestedProducts = new HashSet<string>();
         private HashSet<string> ownedProducts = new HashSet<string>();
@@ -27,7 +26,6 @@ namespace BooruNav.Helpers
 
         internal IAPManager(ApiService apiService)
         {
-            this.apiService = apiService;
         }
 
         private bool isInitialized;

@@ -5,7 +5,6 @@ using System.Linq;
 
 using Android.App;
 using Android.Content;
-using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 
@@ -41,14 +40,9 @@ namespace BooruNav.Android.Adapters
         private NewsViewModelBinder viewModelBinder;
         private CollectionBinder collectionBinder = new CollectionBinder();
 
-        public ObservableCollection<NewsItem> Items => items;
         public bool IsBound { get; private set; }
         public bool IsDisposing { get; set; }
         public override int ItemCount => items?.Count ?? 0;
-
-        public NewsItemAdapter(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
-
-        public NewsItemAdapter() : base() { }
 
         ~NewsItemAdapter()
         {
@@ -180,8 +174,6 @@ namespace BooruNav.Android.Adapters
                 : base(activity, context, viewModel, viewModelBinder, collectionBinder, rootLayout)
             {
             }
-
-            public NewsItemBinding(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
             protected override void Dispose(bool isDisposing)
             {

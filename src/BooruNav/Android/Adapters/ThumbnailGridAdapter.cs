@@ -7,7 +7,6 @@ using System.Linq;
 
 using Android.App;
 using Android.Content;
-using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 
@@ -50,10 +49,6 @@ internal class ThumbnailGridAdapter<TViewModel> : RecyclerView.Adapter where TVi
 
     public bool IsBound { get; private set; }
     public override int ItemCount => items.Count;
-
-    public ThumbnailGridAdapter() { }
-
-    public ThumbnailGridAdapter(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
     /// <summary>
     /// Shows the view model's items, or its ungrouped list of items and group headers while it

@@ -1,7 +1,6 @@
 using System;
 
 using Android.Content;
-using Android.Runtime;
 using Android.Util;
 
 using AndroidX.ViewPager.Widget;
@@ -16,11 +15,7 @@ namespace BooruNav.Android.Views
     {
         public event Action<int, int, int, int> SizeChanged;
 
-        public PostFlipViewer(Context context) : base(context) { }
-
         public PostFlipViewer(Context context, IAttributeSet attrs) : base(context, attrs) { }
-
-        protected PostFlipViewer(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         protected override void OnSizeChanged(int w, int h, int oldw, int oldh)
         {

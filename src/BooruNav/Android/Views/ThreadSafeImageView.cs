@@ -1,8 +1,5 @@
-using System;
-
 using Android.Content;
 using Android.Graphics;
-using Android.Runtime;
 using Android.Util;
 using Android.Widget;
 
@@ -18,8 +15,6 @@ namespace BooruNav.Android.Views
         public ThreadSafeImageView(Context context) : base(context) { }
 
         public ThreadSafeImageView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-
-        protected ThreadSafeImageView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         public override void SetImageBitmap(Bitmap bm)
         {

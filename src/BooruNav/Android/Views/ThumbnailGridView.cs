@@ -1,7 +1,6 @@
 using System;
 
 using Android.Content;
-using Android.Runtime;
 using Android.Util;
 
 using AndroidX.RecyclerView.Widget;
@@ -16,11 +15,7 @@ namespace BooruNav.Android.Views
     {
         public event Action<int, int, int, int> SizeChanged;
 
-        public ThumbnailGridView(Context context) : base(context) { }
-
         public ThumbnailGridView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-
-        protected ThumbnailGridView(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
         protected override void OnSizeChanged(int w, int h, int oldw, int oldh)
         {
