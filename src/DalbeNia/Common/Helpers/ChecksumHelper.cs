@@ -20,13 +20,13 @@ namespace DalbeNia.Common.Helpers
         public static string GetChecksumFor(string text, ChecksumAlgorithm algorithm)
         {
             var bytes = (algorithm == ChecksumAlgorithm.SHA1B ? Encoding.Unicode : Encoding.UTF8).GetBytes(text ?? string.Empty);
+            // The length follows the CRC, so keys made from it (16 digits) are long enough to slice.
+            if (algorithm == ChecksumAlgorithm.CRC32) return Crc32(bytes).ToString("x8") + bytes.Length.ToString("x8");
             byte[] digest = algorithm switch
             {
                 ChecksumAlgorithm.MD5 => MD5.HashData(bytes),
                 ChecksumAlgorithm.SHA1 or ChecksumAlgorithm.SHA1B => SHA1.HashData(bytes),
                 ChecksumAlgorithm.SHA256 => SHA256.HashData(bytes),
-                // The length follows the CRC, so keys made from it (16 digits) are long enough to slice.
-                ChecksumAlgorithm.CRC32 => Convert.FromHexString(Crc32(bytes).ToString("x8") + bytes.Length.ToString("x8")),
                 _ => throw new ArgumentOutOfRangeException(nameof(algorithm)),
             };
             return Convert.ToHexString(digest).ToLowerInvariant();

@@ -50,16 +50,6 @@ namespace DalbeNia.Emvvm.Services
         public bool IsClearingState { get; protected set; }
 
         /// <summary>
-        /// When a save last succeeded.
-        /// </summary>
-        public DateTime LastSuccessfulSave { get; private set; }
-
-        /// <summary>
-        /// Failed save attempts since the last success.
-        /// </summary>
-        public int FailedSaveAttempts { get; private set; }
-
-        /// <summary>
         /// Tells whether there is a saved state and how it should be treated.
         /// </summary>
         public async Task<StateRestoreStatus> CheckIfThereIsAnStateToRestore()
@@ -119,21 +109,14 @@ namespace DalbeNia.Emvvm.Services
         }
 
         /// <summary>
-        /// Records that part of the state was saved.
+        /// Told when part of the state was saved; nothing here depends on the outcome.
         /// </summary>
-        public void NotifySuccessfulStateSavingAttempt()
-        {
-            LastSuccessfulSave = DateTime.Now;
-            FailedSaveAttempts = 0;
-        }
+        public void NotifySuccessfulStateSavingAttempt() { }
 
         /// <summary>
-        /// Records that saving part of the state failed.
+        /// Told when saving part of the state failed; the next save tries again.
         /// </summary>
-        public void NotifyFailedStateSavingAttempt()
-        {
-            FailedSaveAttempts++;
-        }
+        public void NotifyFailedStateSavingAttempt() { }
 
         /// <summary>
         /// Deletes the saved state.

@@ -195,11 +195,9 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
             public DateTime? created_at { get; set; }
             public int score { get; set; }
             public string source { get; set; }
-            public string md5 { get; set; }
             public string rating { get; set; }
             public int image_width { get; set; }
             public int image_height { get; set; }
-            public string file_ext { get; set; }
             public long? parent_id { get; set; }
             public string file_url { get; set; }
             public string large_file_url { get; set; }

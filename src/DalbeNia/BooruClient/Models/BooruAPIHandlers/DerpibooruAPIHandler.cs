@@ -182,7 +182,6 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
         public class SearchResult
         {
             public List<Image> images { get; set; }
-            public int total { get; set; }
         }
 
         [JsonObject(MemberSerialization.OptOut)]
@@ -193,8 +192,6 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
             public int score { get; set; }
             public int width { get; set; }
             public int height { get; set; }
-            public string format { get; set; }
-            public string sha512_hash { get; set; }
             public string source_url { get; set; }
             public List<string> tags { get; set; }
             public Representations representations { get; set; }

@@ -112,7 +112,6 @@ public class RailsAPIHandler : KonachanAPIHandler
         public String tags { get; set; }
         public String rating { get; set; }
         public Int32 score { get; set; }
-        public String md5 { get; set; }
         public Int64? parent_id { get; set; }
         public JToken created_at { get; set; }
         public Int32 height { get; set; }
