@@ -40,8 +40,6 @@ namespace Android.StandIn
 		public static List<(string Kind, string Text)> Records { get; } = new();
 		/// <summary>Exceptions the app let escape on the UI thread (the app would crash on a phone).</summary>
 		public static List<Exception> Errors { get; } = new();
-		/// <summary>Log lines (Android.Util.Log and stand-in warnings).</summary>
-		public static List<string> LogLines { get; } = new();
 		public static PermissionPolicy Permissions { get; } = new();
 		/// <summary>Echo log lines to stderr.</summary>
 		public static bool Verbose { get; set; }
@@ -58,7 +56,7 @@ namespace Android.StandIn
 				var ctor = applicationType.GetConstructor(new[] { typeof(IntPtr), typeof(JniHandleOwnership) });
 				Application = (Application)(ctor != null ? ctor.Invoke(new object[] { IntPtr.Zero, JniHandleOwnership.DoNotTransfer }) : Activator.CreateInstance(applicationType));
 				Application.OnCreate();
-				StartActivity(Application, new Intent(Application, launcherActivity).AddFlags(ActivityFlags.NewTask), -1);
+				StartActivity(new Intent(Application, launcherActivity).AddFlags(ActivityFlags.NewTask));
 			});
 			WaitIdle(TimeSpan.FromSeconds(10));
 		}
@@ -203,9 +201,7 @@ namespace Android.StandIn
 
 		public static void Log(string level, string tag, string message)
 		{
-			var line = $"{level}/{tag}: {message}";
-			lock (LogLines) LogLines.Add(line);
-			if (Verbose) Console.Error.WriteLine(line);
+			if (Verbose) Console.Error.WriteLine($"{level}/{tag}: {message}");
 		}
 
 		internal static void ShowToast(string text) { lock (Toasts) Toasts.Add(text); Log("I", "Toast", text); }
@@ -243,17 +239,17 @@ namespace Android.StandIn
 		// ---- activities ----
 
 		/// <summary>Starts an activity (after the current UI message) or records a system intent.</summary>
-		internal static void StartActivity(Context from, Intent intent, int requestCode)
+		internal static void StartActivity(Intent intent)
 		{
 			if (intent.Component == null)
 			{
 				Record(intent.Action == Intent.ActionView ? "browser" : "intent", intent.Data?.ToString() ?? intent.ToString());
 				return;
 			}
-			Post(() => Launch(intent, from as Activity, requestCode));
+			Post(() => Launch(intent));
 		}
 
-		static void Launch(Intent intent, Activity caller, int requestCode)
+		static void Launch(Intent intent)
 		{
 			var type = intent.Component;
 			var flags = intent.Flags;
@@ -281,8 +277,6 @@ namespace Android.StandIn
 			if (top != null && top.State == LifeState.Resumed) top.Call(LifeState.Paused);
 			var activity = (Activity)Activator.CreateInstance(type);
 			activity.Intent = intent;
-			activity.Caller = caller;
-			activity.RequestCode = requestCode;
 			lock (_stack) _stack.Add(activity);
 			activity.Call(LifeState.Created);
 			activity.Call(LifeState.Started);
@@ -316,7 +310,6 @@ namespace Android.StandIn
 				var below = wasTop ? CurrentActivity : null;
 				if (below != null)
 				{
-					if (a.RequestCode >= 0 && a.Caller == below) below.CallActivityResult(a.RequestCode, a.ResultCode, a.ResultData);
 					Bring(below);
 				}
 				Destroy(a);
@@ -334,7 +327,7 @@ namespace Android.StandIn
 			if (a.State is LifeState.Paused or LifeState.Started or LifeState.Created) a.Call(LifeState.Stopped);
 			a.Call(LifeState.Destroyed);
 			lock (_stack) _stack.Remove(a);
-			if (a.Content != null) Attach(a.Content, false);
+			if (a.Content != null) Detach(a.Content);
 			lock (Dialogs) Dialogs.RemoveAll(d => d.Owner == a);
 		}
 
@@ -344,7 +337,7 @@ namespace Android.StandIn
 			if (a.MenuShown || a.State != LifeState.Resumed) return;
 			var menu = new Menu(a);
 			a.OptionsMenu = menu;
-			try { if (a.OnCreateOptionsMenu(menu) && a.OnPrepareOptionsMenu(menu)) a.MenuShown = true; }
+			try { if (a.OnCreateOptionsMenu(menu)) a.MenuShown = true; }
 			catch (Exception e) { ReportError(e); }
 		}
 
@@ -371,10 +364,10 @@ namespace Android.StandIn
 
 		internal static bool IsWindowRoot(ViewGroup g) { lock (_stack) return _stack.Any(a => a.Content == g); }
 
-		internal static void Attach(View v, bool attached)
+		/// <summary>A view left the window: it (or a descendant) no longer holds focus.</summary>
+		internal static void Detach(View v)
 		{
-			foreach (var x in Walk(v)) x.CallAttached(attached);
-			if (!attached && _focused != null && Walk(v).Contains(_focused)) _focused = null;
+			if (_focused != null && Walk(v).Contains(_focused)) _focused = null;
 		}
 
 		/// <summary>A view and all its descendants, depth-first.</summary>

@@ -178,12 +178,6 @@ namespace Android.StandIn
 
 		public static string GetString(int id) => Value("@string/" + GetName("String", id)) ?? "";
 
-		public static Color GetColor(int id)
-		{
-			var v = Value("@color/" + GetName("Color", id));
-			return v != null && v.StartsWith("#") ? Color.ParseColor(v) : Color.Transparent;
-		}
-
 		/// <summary>Pixels from "12dp", "12sp", "12px", "12dip" or "@dimen/x".</summary>
 		static int Dimension(string v)
 		{
@@ -304,7 +298,7 @@ namespace Android.StandIn
 		{
 			var name = e.Name.LocalName == "view" ? A(e, "class") : e.Name.LocalName;
 			var type = ViewType(name);
-			var attrs = new XmlAttributes(e);
+			var attrs = new XmlAttributes();
 			View v;
 			if (type == null)
 			{
@@ -392,14 +386,8 @@ namespace Android.StandIn
 
 		static int Size(string v) => v switch { "match_parent" or "fill_parent" => ViewGroup.LayoutParams.MatchParent, "wrap_content" => ViewGroup.LayoutParams.WrapContent, _ => Dimension(v) };
 
-		/// <summary>The element's attributes, by local name.</summary>
-		sealed class XmlAttributes : Java.Lang.Object, IAttributeSet
-		{
-			readonly XElement _e;
-			public XmlAttributes(XElement e) { _e = e; }
-			public int AttributeCount => _e.Attributes().Count();
-			public string GetAttributeValue(string @namespace, string name) => A(_e, name);
-		}
+		/// <summary>The attribute set handed to view constructors (the inflater applies the attributes itself).</summary>
+		sealed class XmlAttributes : Java.Lang.Object, IAttributeSet { }
 
 		// ---- menus ----
 

@@ -28,7 +28,6 @@ namespace Android.StandIn
 		/// Finds a shown view: "name" (an id of Resource.Id, depth-first), "name/N" (item N of that list, pager or
 		/// recycler), "name/N/child" (a view inside item N). Options-menu action views are searched too.
 		/// </summary>
-		public static View FindView(string path) => RunOnUi(() => Find(path));
 
 		static View Find(string path)
 		{

@@ -92,7 +92,6 @@ namespace AndroidX.AppCompat.App
 			public virtual Builder SetIcon(int iconId) => this;
 				public virtual Builder SetPositiveButton(string text, EventHandler<DialogClickEventArgs> handler) { _d.Buttons[0] = (text, handler); return this; }
 			public virtual Builder SetNegativeButton(string text, EventHandler<DialogClickEventArgs> handler) { _d.Buttons[1] = (text, handler); return this; }
-			public virtual Builder SetNeutralButton(string text, EventHandler<DialogClickEventArgs> handler) { _d.Buttons[2] = (text, handler); return this; }
 			public virtual AlertDialog Create() => _d;
 			public virtual AlertDialog Show() { _d.Show(); return _d; }
 		}
@@ -112,10 +111,6 @@ namespace AndroidX.AppCompat.Widget
 		public virtual ICharSequence TitleFormatted { get => Title == null ? null : new Java.Lang.String(Title); set => Title = value?.ToString(); }
 		public virtual Drawable NavigationIcon { get; set; }
 		public virtual Drawable OverflowIcon { get; set; }
-		public event EventHandler<NavigationClickEventArgs> NavigationClick;
-		public void PerformNavigationClick() => NavigationClick?.Invoke(this, new NavigationClickEventArgs());
-
-		public class NavigationClickEventArgs : EventArgs { }
 	}
 
 	public class AppCompatButton : Button
@@ -233,14 +228,13 @@ namespace AndroidX.RecyclerView.Widget
 {
 	/// <summary>
 	/// A recycler view: binds a window of items through the adapter's view holders after each layout pass,
-	/// re-binds on data changes, and scrolls by rows (ScrollBy / ScrollToPosition), raising the scroll events.
+	/// re-binds on data changes, and scrolls by rows (ScrollBy), raising the scroll events.
 	/// </summary>
 	public class RecyclerView : ViewGroup
 	{
 		Adapter _adapter;
 		LayoutManager _layout;
 		readonly List<ViewHolder> _holders = new();
-		readonly List<OnScrollListener> _scrollListeners = new();
 		bool _dirty;
 		int _first;
 
@@ -258,7 +252,6 @@ namespace AndroidX.RecyclerView.Widget
 
 		public virtual bool HasFixedSize { get; set; }
 		public virtual Adapter GetAdapter() => _adapter;
-		public virtual LayoutManager GetLayoutManager() => _layout;
 		/// <summary>The position of the first bound item.</summary>
 		public int FirstPosition => _first;
 		/// <summary>The bound view holders, in position order.</summary>
@@ -283,8 +276,6 @@ namespace AndroidX.RecyclerView.Widget
 			MarkDirty();
 		}
 
-		public void AddOnScrollListener(OnScrollListener listener) => _scrollListeners.Add(listener);
-		public void RemoveOnScrollListener(OnScrollListener listener) => _scrollListeners.Remove(listener);
 
 		internal void MarkDirty()
 		{
@@ -332,23 +323,20 @@ namespace AndroidX.RecyclerView.Widget
 
 		public override int ComputeVerticalScrollRange() => _adapter == null ? 0 : Rows(_adapter.ItemCount) * RowH;
 		public override int ComputeVerticalScrollExtent() => Height;
-		public override int ComputeVerticalScrollOffset() => ScrollY;
 
-		/// <summary>Scrolls by pixels (rows of RowHeight): rebinds the window there and raises OnScrolled and ScrollChange.</summary>
+		/// <summary>Scrolls by pixels (rows of RowHeight): rebinds the window there and raises ScrollChange.</summary>
 		public override void ScrollBy(int x, int y)
 		{
 			int max = System.Math.Max(0, ComputeVerticalScrollRange() - ComputeVerticalScrollExtent());
-			int to = System.Math.Clamp(ScrollY + y, 0, max), dy = to - ScrollY;
-			if (dy == 0) return;
+			int to = System.Math.Clamp(ScrollY + y, 0, max);
+			if (to == ScrollY) return;
 			int from = ScrollY;
 			_first = to / RowH * Span;
 			SetScroll(ScrollX, to);
 			if (_adapter != null) Bind();
 			RaiseScrollChanged(ScrollX, to, ScrollX, from);
-			foreach (var l in _scrollListeners.ToArray()) l.OnScrolled(this, 0, dy);
 		}
 
-		public virtual void ScrollToPosition(int position) => ScrollBy(0, position / Span * RowH - ScrollY);
 
 		/// <summary>A tap on item N: clicks its item view.</summary>
 		public bool PerformItemClick(int position)
@@ -379,11 +367,6 @@ namespace AndroidX.RecyclerView.Widget
 
 			void Changed() { foreach (var v in _views) v.MarkDirty(); }
 			public void NotifyDataSetChanged() => Changed();
-			public void NotifyItemChanged(int position) => Changed();
-			public void NotifyItemInserted(int position) => Changed();
-			public void NotifyItemRemoved(int position) => Changed();
-			public void NotifyItemMoved(int fromPosition, int toPosition) => Changed();
-			public void NotifyItemRangeChanged(int positionStart, int itemCount) => Changed();
 			public void NotifyItemRangeInserted(int positionStart, int itemCount) => Changed();
 			public void NotifyItemRangeRemoved(int positionStart, int itemCount) => Changed();
 		}
@@ -396,7 +379,6 @@ namespace AndroidX.RecyclerView.Widget
 			public View ItemView { get; }
 			public int ItemViewType { get; internal set; }
 			internal int Position = -1;
-			public int AdapterPosition => Position;
 		}
 
 		/// <summary>Lays out the items; sizes come from the recycler view.</summary>
@@ -418,11 +400,6 @@ namespace AndroidX.RecyclerView.Widget
 
 		public class Recycler : Java.Lang.Object { }
 		public class State : Java.Lang.Object { }
-
-		public abstract class OnScrollListener : Java.Lang.Object
-		{
-			public virtual void OnScrolled(RecyclerView recyclerView, int dx, int dy) { }
-		}
 	}
 
 	public class LinearLayoutManager : RecyclerView.LayoutManager

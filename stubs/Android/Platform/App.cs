@@ -20,10 +20,6 @@ namespace Android.App
 		internal ViewGroup Content;
 		internal Menu OptionsMenu;
 		internal bool MenuShown;
-		internal int RequestCode = -1;
-		internal Activity Caller;
-		internal Result ResultCode = Result.Canceled;
-		internal Intent ResultData;
 		internal LifeState State;
 		internal bool Finishing;
 
@@ -39,39 +35,27 @@ namespace Android.App
 		public virtual Application Application => Host.Application;
 		public virtual bool IsInMultiWindowMode => false;
 		public virtual bool IsFinishing => Finishing || State == LifeState.Destroyed;
-		public virtual bool IsDestroyed => State == LifeState.Destroyed;
 		public virtual string Title { get => _title ?? GetType().GetCustomAttribute<ActivityAttribute>()?.Label ?? GetType().Name; set => _title = value; }
 
-		/// <summary>The root of the content view, for the host.</summary>
-		public View ContentView => Content;
 
 		// The base lifecycle methods deliver the step to the application's lifecycle callbacks, as Android's do.
 		protected virtual void OnCreate(Bundle savedInstanceState) => Host.Dispatch(this, LifeState.Created);
 		protected virtual void OnStart() => Host.Dispatch(this, LifeState.Started);
-		protected virtual void OnRestart() { }
 		protected virtual void OnResume() => Host.Dispatch(this, LifeState.Resumed);
-		protected virtual void OnPostResume() { }
 		protected virtual void OnPause() => Host.Dispatch(this, LifeState.Paused);
 		protected virtual void OnStop() => Host.Dispatch(this, LifeState.Stopped);
 		protected virtual void OnDestroy() => Host.Dispatch(this, LifeState.Destroyed);
 		protected virtual void OnNewIntent(Intent intent) { }
 		protected virtual void OnRestoreInstanceState(Bundle savedInstanceState) { }
-		protected virtual void OnSaveInstanceState(Bundle outState) { }
-		protected virtual void OnActivityResult(int requestCode, Result resultCode, Intent data) { }
 		public virtual void OnConfigurationChanged(Configuration newConfig) { }
 		public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults) { }
 		public virtual bool OnCreateOptionsMenu(IMenu menu) => true;
-		public virtual bool OnPrepareOptionsMenu(IMenu menu) => true;
 		public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
 
 		/// <summary>Back: finishes this activity, returning to the one below.</summary>
 		public virtual void OnBackPressed() => Finish();
 		public virtual void Finish() => Host.Finish(this);
 		public virtual void FinishAfterTransition() => Finish();
-
-		public virtual void StartActivityForResult(Intent intent, int requestCode) => Host.StartActivity(this, intent, requestCode);
-		public void SetResult(Result resultCode) => SetResult(resultCode, null);
-		public void SetResult(Result resultCode, Intent data) { ResultCode = resultCode; ResultData = data; }
 
 		/// <summary>Rebuilds the options menu after the current UI message.</summary>
 		public virtual void InvalidateOptionsMenu() { MenuShown = false; Host.Post(() => Host.EnsureMenu(this)); }
@@ -81,14 +65,14 @@ namespace Android.App
 
 		public virtual void SetContentView(int layoutResID)
 		{
-			if (Content != null) Host.Attach(Content, false);
+			if (Content != null) Host.Detach(Content);
 			Content = new FrameLayout(this) { Id = global::Android.Resource.Id.Content };
 			LayoutInflater.Inflate(layoutResID, Content, true);
 		}
 
 		public virtual void SetContentView(View view)
 		{
-			if (Content != null) Host.Attach(Content, false);
+			if (Content != null) Host.Detach(Content);
 			Content = new FrameLayout(this) { Id = global::Android.Resource.Id.Content };
 			Content.AddView(view);
 		}
@@ -102,8 +86,8 @@ namespace Android.App
 			{
 				case LifeState.Created: OnCreate(bundle); break;
 				case LifeState.Started: OnStart(); break;
-				case LifeState.Restarted: OnRestart(); return;
-				case LifeState.Resumed: OnResume(); OnPostResume(); break;
+				case LifeState.Restarted: return;
+				case LifeState.Resumed: OnResume(); break;
 				case LifeState.Paused: OnPause(); break;
 				case LifeState.Stopped: OnStop(); break;
 				case LifeState.Destroyed: OnDestroy(); break;
@@ -112,12 +96,9 @@ namespace Android.App
 		}
 
 		internal void CallNewIntent(Intent intent) => OnNewIntent(intent);
-		internal void CallActivityResult(int code, Result result, Intent data) => OnActivityResult(code, result, data);
 	}
 
 	internal enum LifeState { New, Created, Started, Restarted, Resumed, Paused, Stopped, Destroyed }
-
-	public enum Result { Canceled = 0, Ok = -1, FirstUser = 1 }
 
 	/// <summary>The process-wide application object.</summary>
 	public class Application : ContextWrapper
@@ -162,7 +143,6 @@ namespace Android.App
 		public SoftInput WindowSoftInputMode { get; set; }
 		public ScreenOrientation ScreenOrientation { get; set; }
 		public LaunchMode LaunchMode { get; set; }
-		public bool Exported { get; set; }
 		public string Name { get; set; }
 		public string Icon { get; set; }
 	}
@@ -178,19 +158,7 @@ namespace Android.App
 		public string Label { get; set; }
 		public string Icon { get; set; }
 		public string Theme { get; set; }
-		public bool AllowBackup { get; set; }
 		public string Name { get; set; }
-	}
-
-	[AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-	public sealed class IntentFilterAttribute : Attribute
-	{
-		public IntentFilterAttribute(string[] actions) { Actions = actions; }
-		public string[] Actions { get; }
-		public string[] Categories { get; set; }
-		public string DataScheme { get; set; }
-		public string DataHost { get; set; }
-		public string DataPathPrefix { get; set; }
 	}
 
 	/// <summary>A dialog window; shown dialogs are listed on the host until dismissed.</summary>
@@ -219,7 +187,6 @@ namespace Android.App
 		{
 			public long AvailMem;
 			public long TotalMem;
-			public bool LowMemory;
 		}
 	}
 

@@ -37,7 +37,7 @@ namespace Android.Content
 		};
 
 		/// <summary>Starts the activity the intent names (or records a system intent), after the current UI message.</summary>
-		public virtual void StartActivity(Intent intent) => Host.StartActivity(this, intent, -1);
+		public virtual void StartActivity(Intent intent) => Host.StartActivity(intent);
 
 		/// <summary>Recorded; the media scanner has nothing to do here.</summary>
 		public virtual void SendBroadcast(Intent intent) => Host.Record("broadcast", intent.Action + " " + intent.Data);
@@ -47,10 +47,9 @@ namespace Android.Content
 	public class ContextWrapper : Context
 	{
 		public ContextWrapper() { }
-		public ContextWrapper(Context baseContext) { BaseContext = baseContext; }
+		public ContextWrapper(Context baseContext) { }
 		public ContextWrapper(IntPtr handle, Runtime.JniHandleOwnership transfer) : base(handle, transfer) { }
 
-		public Context BaseContext { get; }
 	}
 
 	public class ContentResolver : Java.Lang.Object { }
@@ -74,8 +73,6 @@ namespace Android.Content
 		public Net.Uri Data { get; set; }
 		public ActivityFlags Flags { get; set; }
 
-		/// <summary>The extras, for the host and tests.</summary>
-		public IReadOnlyDictionary<string, object> Extras => _extras;
 
 		public virtual Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
 		public virtual Intent SetData(Net.Uri data) { Data = data; return this; }
@@ -157,9 +154,8 @@ namespace Android.Content.Res
 	/// <summary>A colour per view state; the default colour stands for all.</summary>
 	public class ColorStateList : Java.Lang.Object
 	{
-		public ColorStateList(int[][] states, int[] colors) { States = states; Colors = colors; }
+		public ColorStateList(int[][] states, int[] colors) { Colors = colors; }
 
-		public int[][] States { get; }
 		public int[] Colors { get; }
 		public int DefaultColor => Colors is { Length: > 0 } ? Colors[^1] : 0;
 

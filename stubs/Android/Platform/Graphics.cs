@@ -68,20 +68,6 @@ namespace Android.Graphics
 		public void Recycle() => IsRecycled = true;
 		public static Bitmap CreateScaledBitmap(Bitmap src, int dstWidth, int dstHeight, bool filter) => new Bitmap(dstWidth, dstHeight, src.Source) { Data = src.Data };
 
-		/// <summary>Writes the image's encoded bytes as they came (no re-encoding here).</summary>
-		public bool Compress(CompressFormat format, int quality, Stream stream)
-		{
-			if (Data == null) return false;
-			stream.Write(Data);
-			return true;
-		}
-
-		public sealed class CompressFormat : Java.Lang.Object
-		{
-			public static CompressFormat Jpeg { get; } = new();
-			public static CompressFormat Png { get; } = new();
-			public static CompressFormat Webp { get; } = new();
-		}
 		public override string ToString() => $"bitmap {Width}x{Height}" + (Source != null ? " " + Source : "");
 	}
 
@@ -165,16 +151,9 @@ namespace Android.Graphics
 	{
 		public int X;
 		public int Y;
-		public Point() { }
-		public Point(int x, int y) { X = x; Y = y; }
 	}
 
-	public class Rect : Java.Lang.Object
-	{
-		public int Left, Top, Right, Bottom;
-		public Rect() { }
-		public Rect(int left, int top, int right, int bottom) { Left = left; Top = top; Right = right; Bottom = bottom; }
-	}
+	public class Rect : Java.Lang.Object { }
 
 	public class Paint : Java.Lang.Object
 	{

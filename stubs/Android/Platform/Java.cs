@@ -92,11 +92,6 @@ namespace Java.Lang
 		public IllegalStateException(string message) : base(message) { }
 	}
 
-	public class IllegalArgumentException : Exception
-	{
-		public IllegalArgumentException(string message) : base(message) { }
-	}
-
 	public class NoSuchFieldException : Exception
 	{
 		public NoSuchFieldException(string message) : base(message) { }
@@ -132,7 +127,6 @@ namespace Java.IO
 		public string AbsolutePath => System.IO.Path.GetFullPath(Path);
 		public string Name => System.IO.Path.GetFileName(Path);
 		public bool Exists() => System.IO.File.Exists(Path) || Directory.Exists(Path);
-		public bool Mkdirs() { Directory.CreateDirectory(Path); return true; }
 		public override string ToString() => Path;
 	}
 

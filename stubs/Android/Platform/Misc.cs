@@ -55,20 +55,11 @@ namespace Android.Text
 {
 	public class TextChangedEventArgs : EventArgs
 	{
-		public TextChangedEventArgs(ICharSequence text, int start, int before, int after) { Text = text?.ToString() ?? ""; Start = start; BeforeCount = before; AfterCount = after; }
+		public TextChangedEventArgs(ICharSequence text, int start, int before, int after) { Text = text?.ToString() ?? ""; Start = start; }
 		public IEnumerable<char> Text { get; }
 		public int Start { get; }
-		public int BeforeCount { get; }
-		public int AfterCount { get; }
 	}
 
-	public class AfterTextChangedEventArgs : EventArgs
-	{
-		public AfterTextChangedEventArgs(IEditable editable) { Editable = editable; }
-		public IEditable Editable { get; }
-	}
-
-	public interface IEditable : ICharSequence { }
 
 	public class SpannableString : Java.Lang.Object, ICharSequence
 	{
@@ -88,9 +79,7 @@ namespace Android.Text
 		public sealed class TruncateAt : Java.Lang.Object
 		{
 			public static TruncateAt End { get; } = new();
-			public static TruncateAt Middle { get; } = new();
 			public static TruncateAt Start { get; } = new();
-			public static TruncateAt Marquee { get; } = new();
 		}
 	}
 }
@@ -99,8 +88,7 @@ namespace Android.Text.Style
 {
 	public class ForegroundColorSpan : Java.Lang.Object
 	{
-		public ForegroundColorSpan(Android.Graphics.Color color) { ForegroundColor = color; }
-		public Android.Graphics.Color ForegroundColor { get; }
+		public ForegroundColorSpan(Android.Graphics.Color color) { }
 	}
 
 	public class StyleSpan : Java.Lang.Object
@@ -147,12 +135,8 @@ namespace Android.Util
 		};
 	}
 
-	/// <summary>Attributes of a view from layout XML (name without namespace prefix to value).</summary>
-	public interface IAttributeSet : Runtime.IJavaObject
-	{
-		int AttributeCount { get; }
-		string GetAttributeValue(string @namespace, string name);
-	}
+	/// <summary>Attributes of a view from layout XML (passed to the views' constructors).</summary>
+	public interface IAttributeSet : Runtime.IJavaObject { }
 
 	/// <summary>Log lines go to the host's log.</summary>
 	public sealed class Log

@@ -27,14 +27,12 @@ namespace Android.Runtime
 		public RegisterAttribute(string name) { Name = name; }
 		public RegisterAttribute(string name, string signature, string connector) { Name = name; }
 		public string Name { get; }
-		public bool DoNotGenerateAcw { get; set; }
 	}
 
 	[AttributeUsage(AttributeTargets.All)]
 	public sealed class PreserveAttribute : Attribute
 	{
 		public bool AllMembers;
-		public bool Conditional;
 	}
 
 	[AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue)]

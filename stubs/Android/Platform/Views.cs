@@ -51,7 +51,6 @@ namespace Android.Views
 		public int Height { get; private set; }
 		public int Top { get; internal set; }
 		public int Left { get; internal set; }
-		public int Bottom => Top + Height;
 		public int MeasuredWidth => Width;
 		public int MeasuredHeight => Height;
 		public bool IsShown => Visibility == ViewStates.Visible && (Parent is not View p || p.IsShown);
@@ -112,14 +111,6 @@ namespace Android.Views
 		public virtual bool DispatchKeyEventPreIme(KeyEvent e) => false;
 		public virtual bool DispatchKeyShortcutEvent(KeyEvent e) => false;
 
-		/// <summary>Raises UnhandledKeyEvent; true when a handler took it.</summary>
-		public bool DispatchUnhandledKey(KeyEvent e)
-		{
-			var a = new UnhandledKeyEventEventArgs(false, e);
-			UnhandledKeyEvent?.Invoke(this, a);
-			return a.Handled;
-		}
-
 		public bool RequestFocus()
 		{
 			if (!Focusable || !Enabled) return false;
@@ -136,7 +127,6 @@ namespace Android.Views
 		public virtual bool Post(Action action) { Host.Post(action); return true; }
 		public virtual bool PostDelayed(Action action, long delayMillis) { Host.PostDelayed(action, delayMillis); return true; }
 		public virtual void RequestLayout() => Host.RequestLayout();
-		public virtual void Invalidate() => Host.RequestLayout();
 		public virtual void BringToFront() { if (Parent is ViewGroup g) { g.RemoveView(this); g.AddView(this); } }
 
 		public virtual void ScrollTo(int x, int y)
@@ -162,14 +152,11 @@ namespace Android.Views
 
 		public virtual int ComputeVerticalScrollRange() => Height;
 		public virtual int ComputeVerticalScrollExtent() => Height;
-		public virtual int ComputeVerticalScrollOffset() => _scrollY;
 
 		public void Measure(int widthMeasureSpec, int heightMeasureSpec) { if (Width == 0 && Height == 0) SetSize(Host.Metrics.WidthPixels, Host.Layout.DefaultHeight(this)); }
 
 		protected virtual void OnSizeChanged(int w, int h, int oldw, int oldh) { }
 		protected virtual void OnLayout(bool changed, int left, int top, int right, int bottom) { }
-		protected virtual void OnAttachedToWindow() { }
-		protected virtual void OnDetachedFromWindow() { }
 
 		/// <summary>Gives the view its size from the host's layout pass.</summary>
 		internal void SetSize(int w, int h)
@@ -181,7 +168,6 @@ namespace Android.Views
 		}
 
 		internal void CallLayout(bool changed) => OnLayout(changed, Left, Top, Left + Width, Top + Height);
-		internal void CallAttached(bool attached) { if (attached) OnAttachedToWindow(); else OnDetachedFromWindow(); }
 
 		public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
 		public View FindViewById(int id) => id == -1 ? null : FindViewTraversal(id);
@@ -218,12 +204,10 @@ namespace Android.Views
 
 		public class ScrollChangeEventArgs : EventArgs
 		{
-			public ScrollChangeEventArgs(View v, int scrollX, int scrollY, int oldScrollX, int oldScrollY) { V = v; ScrollX = scrollX; ScrollY = scrollY; OldScrollX = oldScrollX; OldScrollY = oldScrollY; }
+			public ScrollChangeEventArgs(View v, int scrollX, int scrollY, int oldScrollX, int oldScrollY) { V = v; ScrollX = scrollX; ScrollY = scrollY; }
 			public View V { get; }
 			public int ScrollX { get; }
 			public int ScrollY { get; }
-			public int OldScrollX { get; }
-			public int OldScrollY { get; }
 		}
 
 		public class UnhandledKeyEventEventArgs : EventArgs
@@ -266,7 +250,6 @@ namespace Android.Views
 			if (index < 0 || index > _children.Count) _children.Add(child); else _children.Insert(index, child);
 			child.Parent = this;
 			child.LayoutParameters ??= GenerateDefaultLayoutParams();
-			if (IsAttachedToWindow) Host.Attach(child, true);
 			Host.RequestLayout();
 		}
 
@@ -275,11 +258,10 @@ namespace Android.Views
 			if (view == null || !_children.Remove(view)) return;
 			var attached = IsAttachedToWindow;
 			view.Parent = null;
-			if (attached) Host.Attach(view, false);
+			if (attached) Host.Detach(view);
 			Host.RequestLayout();
 		}
 
-		public virtual void RemoveViewAt(int index) => RemoveView(GetChildAt(index));
 		public virtual void RemoveAllViews() { foreach (var c in _children.ToArray()) RemoveView(c); }
 
 		protected virtual LayoutParams GenerateDefaultLayoutParams() => new MarginLayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
@@ -307,7 +289,6 @@ namespace Android.Views
 		public class LayoutParams : Java.Lang.Object
 		{
 			public const int MatchParent = -1;
-			public const int FillParent = -1;
 			public const int WrapContent = -2;
 
 			public LayoutParams(int width, int height) { Width = width; Height = height; }
@@ -337,8 +318,6 @@ namespace Android.Views
 		readonly List<IOnPreDrawListener> _preDraw = new();
 
 		public event EventHandler ScrollChanged;
-		public event EventHandler GlobalLayout;
-		public bool IsAlive => true;
 
 		public void AddOnPreDrawListener(IOnPreDrawListener listener) { _preDraw.Add(listener); Host.RequestLayout(); }
 		public void RemoveOnPreDrawListener(IOnPreDrawListener victim) => _preDraw.Remove(victim);
@@ -347,7 +326,6 @@ namespace Android.Views
 
 		internal void Draw()
 		{
-			GlobalLayout?.Invoke(this, EventArgs.Empty);
 			foreach (var l in _preDraw.ToArray()) l.OnPreDraw();
 		}
 
@@ -403,10 +381,8 @@ namespace Android.Views
 		IMenuItem GetItem(int index);
 		int Size();
 		void Clear();
-		bool HasVisibleItems { get; }
 	}
 
-	public interface ISubMenu : IMenu { }
 
 	public interface IMenuItem : IJavaObject
 	{
@@ -419,8 +395,6 @@ namespace Android.Views
 		bool IsEnabled { get; }
 		bool IsChecked { get; }
 		bool IsCheckable { get; }
-		bool HasSubMenu { get; }
-		ISubMenu SubMenu { get; }
 		IMenuItem SetActionView(int resId);
 		IMenuItem SetActionView(View view);
 		IMenuItem SetEnabled(bool enabled);
@@ -437,7 +411,7 @@ namespace Android.Views
 	public enum ShowAsAction { Never = 0, IfRoom = 1, Always = 2, WithText = 4, CollapseActionView = 8 }
 
 	/// <summary>A menu: items in order, each possibly with a sub-menu.</summary>
-	public class Menu : Java.Lang.Object, ISubMenu
+	public class Menu : Java.Lang.Object, IMenu
 	{
 		readonly List<MenuItem> _items = new();
 		internal Menu(Context context) { Context = context; }
@@ -445,7 +419,6 @@ namespace Android.Views
 		internal Context Context { get; }
 		/// <summary>The items, for the host.</summary>
 		public IReadOnlyList<MenuItem> Items => _items;
-		public bool HasVisibleItems => _items.Any(i => i.IsVisible);
 
 		public IMenuItem FindItem(int id)
 		{
@@ -486,8 +459,6 @@ namespace Android.Views
 		public bool IsCheckable { get; private set; }
 		public ShowAsAction ShowAsAction { get; private set; }
 		internal Menu Sub;
-		public bool HasSubMenu => Sub != null;
-		public ISubMenu SubMenu => Sub;
 
 		public IMenuItem SetActionView(int resId) => SetActionView(ResourceLoader.InflateLayout(_menu.Context, resId, null, false));
 		public IMenuItem SetActionView(View view) { ActionView = view; return this; }
@@ -511,7 +482,6 @@ namespace Android.Views
 		public WindowManagerFlags Flags { get; private set; }
 		public Color StatusBarColor { get; private set; }
 		public Color NavigationBarColor { get; private set; }
-		public View DecorView => _activity.Content;
 		public virtual void AddFlags(WindowManagerFlags flags) => Flags |= flags;
 		public virtual void ClearFlags(WindowManagerFlags flags) => Flags &= ~flags;
 		public virtual void SetNavigationBarColor(Color color) => NavigationBarColor = color;
@@ -560,16 +530,12 @@ namespace Android.Views
 		float _x, _y;
 		MotionEvent() { }
 
-		public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, float x, float y, int metaState) => new MotionEvent { Action = action, _x = x, _y = y, DownTime = downTime, EventTime = eventTime };
+		public static MotionEvent Obtain(long downTime, long eventTime, MotionEventActions action, float x, float y, int metaState) => new MotionEvent { Action = action, _x = x, _y = y, EventTime = eventTime };
 		public MotionEventActions Action { get; private set; }
-		public MotionEventActions ActionMasked => Action;
-		public long DownTime { get; private set; }
 		public long EventTime { get; private set; }
 		public int PointerCount { get; set; } = 1;
 		public float GetX() => _x;
 		public float GetY() => _y;
-		public float RawX => _x;
-		public float RawY => _y;
 		public void Recycle() { }
 	}
 
@@ -671,15 +637,11 @@ namespace Android.Views
 		public interface IOnScaleGestureListener : IJavaObject
 		{
 			bool OnScale(ScaleGestureDetector detector);
-			bool OnScaleBegin(ScaleGestureDetector detector);
-			void OnScaleEnd(ScaleGestureDetector detector);
 		}
 
 		public class SimpleOnScaleGestureListener : Java.Lang.Object, IOnScaleGestureListener
 		{
 			public virtual bool OnScale(ScaleGestureDetector detector) => false;
-			public virtual bool OnScaleBegin(ScaleGestureDetector detector) => true;
-			public virtual void OnScaleEnd(ScaleGestureDetector detector) { }
 		}
 	}
 
@@ -688,7 +650,6 @@ namespace Android.Views
 	{
 		public TextureView(Context context) : base(context) { }
 		public TextureView(Context context, IAttributeSet attrs) : base(context, attrs) { }
-		public bool IsAvailable => true;
 	}
 
 	/// <summary>A plain view group (the placeholder kind for unknown containers).</summary>
@@ -705,20 +666,16 @@ namespace Android.Views.Animations
 	{
 		public virtual long Duration { get; set; }
 		public virtual bool FillAfter { get; set; }
-		public virtual IInterpolator Interpolator { get; set; }
 
-		public event EventHandler<AnimationStartEventArgs> AnimationStart;
 		public event EventHandler<AnimationEndEventArgs> AnimationEnd;
 
 		internal virtual void Run(View view)
 		{
-			AnimationStart?.Invoke(this, new AnimationStartEventArgs(this));
 			Host.Post(() => { Apply(view); AnimationEnd?.Invoke(this, new AnimationEndEventArgs(this)); });
 		}
 
 		internal virtual void Apply(View view) { }
 
-		public class AnimationStartEventArgs : EventArgs { public AnimationStartEventArgs(Animation animation) { Animation = animation; } public Animation Animation { get; } }
 		public class AnimationEndEventArgs : EventArgs { public AnimationEndEventArgs(Animation animation) { Animation = animation; } public Animation Animation { get; } }
 	}
 

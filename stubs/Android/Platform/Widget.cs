@@ -29,7 +29,6 @@ namespace Android.Widget
 			set => SetText(value, BufferType.Normal);
 		}
 
-		public ICharSequence TextFormatted { get => new Java.Lang.String(_text); set => Text = value?.ToString(); }
 		public virtual string Hint { get; set; }
 		public virtual Color CurrentTextColor { get; private set; } = Color.Black;
 		public virtual float TextSize { get; set; } = 14 * 2.625f;
@@ -39,15 +38,12 @@ namespace Android.Widget
 		public virtual int MinHeight { get; set; }
 		public virtual int MaxLines { get; set; } = int.MaxValue;
 		public virtual ImeAction ImeOptions { get; set; }
-		public virtual InputTypes InputType { get; set; }
 		public virtual Drawable TextCursorDrawable { get; set; }
 		public virtual Drawable TextSelectHandle { get; set; }
 		public virtual Drawable TextSelectHandleLeft { get; set; }
 		public virtual Drawable TextSelectHandleRight { get; set; }
 
-		public event EventHandler<TextChangedEventArgs> BeforeTextChanged;
 		public event EventHandler<TextChangedEventArgs> TextChanged;
-		public event EventHandler<AfterTextChangedEventArgs> AfterTextChanged;
 		public event EventHandler<EditorActionEventArgs> EditorAction;
 
 		/// <summary>Sets the text and raises the text-change events synchronously.</summary>
@@ -55,10 +51,8 @@ namespace Android.Widget
 		{
 			text ??= "";
 			var old = _text;
-			BeforeTextChanged?.Invoke(this, new TextChangedEventArgs(new Java.Lang.String(old), 0, old.Length, text.Length));
 			_text = text;
 			TextChanged?.Invoke(this, new TextChangedEventArgs(new Java.Lang.String(text), 0, old.Length, text.Length));
-			AfterTextChanged?.Invoke(this, new AfterTextChangedEventArgs(null));
 			OnTextChangedInternal(text);
 		}
 
@@ -90,9 +84,6 @@ namespace Android.Widget
 			public KeyEvent Event { get; }
 		}
 	}
-
-	[Flags]
-	public enum InputTypes { Null = 0, ClassText = 1, ClassNumber = 2, TextVariationPassword = 0x80, TextVariationUri = 0x10, TextFlagNoSuggestions = 0x80000 }
 
 	public class EditText : TextView
 	{
@@ -127,8 +118,6 @@ namespace Android.Widget
 		public bool IsPopupShowing { get; private set; }
 		public event EventHandler<AdapterView.ItemClickEventArgs> ItemClick;
 
-		/// <summary>The drop-down list: while it shows, it builds its rows through the adapter (GetView), as Android's popup does.</summary>
-		public ListView DropDown => _popup;
 
 		public virtual void ShowDropDown()
 		{
@@ -253,7 +242,6 @@ namespace Android.Widget
 		public RadioGroup(Context context, IAttributeSet attrs) : base(context, attrs) { }
 
 		public event EventHandler<CheckedChangeEventArgs> CheckedChange;
-		public int CheckedRadioButtonId => _checkedId;
 
 		public override void AddView(View child, int index)
 		{
@@ -262,7 +250,6 @@ namespace Android.Widget
 		}
 
 		public void Check(int id) { if (FindViewById(id) is CompoundButton b) b.Checked = true; }
-		public void ClearCheck() { foreach (var b in Children.OfType<RadioButton>()) b.Checked = false; SetChecked(-1); }
 
 		internal void ChildChecked(CompoundButton button)
 		{
@@ -280,8 +267,7 @@ namespace Android.Widget
 
 		public class CheckedChangeEventArgs : EventArgs
 		{
-			public CheckedChangeEventArgs(RadioGroup group, int checkedId) { Group = group; CheckedId = checkedId; }
-			public RadioGroup Group { get; }
+			public CheckedChangeEventArgs(RadioGroup group, int checkedId) { CheckedId = checkedId; }
 			public int CheckedId { get; }
 		}
 	}
@@ -299,7 +285,6 @@ namespace Android.Widget
 
 		public virtual void SetImageBitmap(Bitmap bm) => SetImageDrawable(bm == null ? null : new BitmapDrawable(bm));
 		public virtual void SetImageDrawable(Drawable drawable) => Drawable = drawable;
-		public virtual void SetImageResource(int resId) => SetImageDrawable(ResourceLoader.LoadDrawable(resId));
 		public void SetColorFilter(Color color, PorterDuff.Mode mode) => ColorFilter = new PorterDuffColorFilter(color, mode);
 		public void SetColorFilter(ColorFilter cf) => ColorFilter = cf;
 		public void ClearColorFilter() => ColorFilter = null;
@@ -332,7 +317,6 @@ namespace Android.Widget
 		public virtual Drawable ProgressDrawable { get; set; }
 		public virtual ColorStateList ProgressTintList { get; set; }
 		public virtual ColorStateList SecondaryProgressTintList { get; set; }
-		public virtual ColorStateList IndeterminateTintList { get; set; }
 		public virtual void SetProgress(int progress, bool animate) => Progress = progress;
 
 		internal void SetProgressInternal(int value, bool fromUser)
@@ -396,7 +380,6 @@ namespace Android.Widget
 		public LinearLayout(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
 		public virtual Orientation Orientation { get; set; }
-		public virtual void SetGravity(GravityFlags gravity) { }
 		protected override ViewGroup.LayoutParams GenerateDefaultLayoutParams() => new LayoutParams(LayoutParams.WrapContent, LayoutParams.WrapContent);
 
 		public new class LayoutParams : MarginLayoutParams
@@ -440,7 +423,6 @@ namespace Android.Widget
 			public Dictionary<LayoutRules, int> Rules { get; } = new();
 			public virtual void AddRule(LayoutRules verb) => Rules[verb] = -1;
 			public virtual void AddRule(LayoutRules verb, int subject) => Rules[verb] = subject;
-			public virtual void RemoveRule(LayoutRules verb) => Rules.Remove(verb);
 		}
 	}
 
@@ -524,11 +506,10 @@ namespace Android.Widget
 	{
 		readonly Context _context;
 		readonly int _resource, _textViewId;
-		int _dropDownResource;
 		internal List<object> Items = new();
 
 		public ArrayAdapter(Context context, int textViewResourceId) : this(context, textViewResourceId, 0) { }
-		public ArrayAdapter(Context context, int resource, int textViewResourceId) { _context = context; _resource = _dropDownResource = resource; _textViewId = textViewResourceId; }
+		public ArrayAdapter(Context context, int resource, int textViewResourceId) { _context = context; _resource = resource; _textViewId = textViewResourceId; }
 		public ArrayAdapter(IntPtr javaReference, JniHandleOwnership transfer) : base(javaReference, transfer) { }
 
 		protected Context Context => _context;
@@ -536,10 +517,9 @@ namespace Android.Widget
 		public override Java.Lang.Object GetItem(int position) => Items[position] switch { Java.Lang.Object o => o, int i => i, var v => v?.ToString() };
 		public override long GetItemId(int position) => position;
 		public virtual Filter Filter => null;
-		public void SetDropDownViewResource(int resource) => _dropDownResource = resource;
 
 		public override View GetView(int position, View convertView, ViewGroup parent) => Row(_resource, position, convertView, parent);
-		public override View GetDropDownView(int position, View convertView, ViewGroup parent) => Row(_dropDownResource, position, convertView, parent);
+		public override View GetDropDownView(int position, View convertView, ViewGroup parent) => Row(_resource, position, convertView, parent);
 
 		View Row(int resource, int position, View convertView, ViewGroup parent)
 		{
@@ -703,7 +683,6 @@ namespace Android.Widget
 		public ListView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 
 		public virtual int DividerHeight { get; set; } = 2;
-		public virtual Drawable Divider { get; set; }
 	}
 
 	/// <summary>A spinner: the selection changes raise ItemSelected after the current UI message, as on Android.</summary>
