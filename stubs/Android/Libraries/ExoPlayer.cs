@@ -20,8 +20,6 @@ namespace Com.Google.Android.Exoplayer2
 		/// <summary>Repeat the current item.</summary>
 		public const int RepeatModeOne = 1;
 
-		/// <summary>Repeat the whole list.</summary>
-		public const int RepeatModeAll = 2;
 	}
 
 	/// <summary>

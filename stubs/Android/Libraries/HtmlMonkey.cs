@@ -77,7 +77,6 @@ namespace SoftCircuits.HtmlMonkey
 		/// <summary>
 		/// The element's tag name, lower case.
 		/// </summary>
-		public string TagName => Element.LocalName;
 
 		/// <summary>
 		/// The element's attributes.

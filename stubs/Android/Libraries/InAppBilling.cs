@@ -1,5 +1,5 @@
 // Stands in for Plugin.InAppBilling (Google Play Billing): a store that answers unpaid. Nothing is owned and nothing
-// can be bought; only a test's own call (InAppBillingStandIn.SetOwned) makes a product owned.
+// can be bought.
 namespace Plugin.InAppBilling
 {
 	/// <summary>
@@ -17,14 +17,6 @@ namespace Plugin.InAppBilling
 	public enum PurchaseState
 	{
 		Purchased,
-		Canceled,
-		Purchasing,
-		Failed,
-		Restored,
-		Deferred,
-		FreeTrial,
-		PaymentPending,
-		Unknown,
 	}
 
 	/// <summary>
@@ -34,9 +26,6 @@ namespace Plugin.InAppBilling
 	{
 		private static readonly Lazy<IInAppBilling> _current = new Lazy<IInAppBilling>(() => new InAppBillingStandIn());
 
-		/// <summary>Whether billing exists on this platform.</summary>
-		public static bool IsSupported => true;
-
 		/// <summary>The billing implementation.</summary>
 		public static IInAppBilling Current => _current.Value;
 	}
@@ -44,11 +33,8 @@ namespace Plugin.InAppBilling
 	/// <summary>
 	/// Billing: connection, products, purchases.
 	/// </summary>
-	public interface IInAppBilling : IDisposable
+	public interface IInAppBilling
 	{
-		/// <summary>Whether connected to the store.</summary>
-		bool IsConnected { get; }
-
 		/// <summary>Connects to the store.</summary>
 		Task<bool> ConnectAsync(bool enablePendingPurchases = true);
 
@@ -63,12 +49,6 @@ namespace Plugin.InAppBilling
 
 		/// <summary>Buys a product; null when not bought.</summary>
 		Task<InAppBillingPurchase> PurchaseAsync(string productId, ItemType itemType, string obfuscatedAccountId = null, string obfuscatedProfileId = null, string subOfferToken = null);
-
-		/// <summary>Consumes a consumable purchase.</summary>
-		Task<bool> ConsumePurchaseAsync(string productId, string transactionIdentifier);
-
-		/// <summary>Acknowledges purchases.</summary>
-		Task<IEnumerable<(string Id, bool Success)>> FinalizePurchaseAsync(params string[] transactionIdentifier);
 	}
 
 	/// <summary>
@@ -77,11 +57,8 @@ namespace Plugin.InAppBilling
 	public class InAppBillingProduct
 	{
 		public string ProductId { get; set; }
-		public string Name { get; set; }
-		public string Description { get; set; }
 		public string LocalizedPrice { get; set; }
 		public string CurrencyCode { get; set; }
-		public long MicrosPrice { get; set; }
 	}
 
 	/// <summary>
@@ -89,48 +66,20 @@ namespace Plugin.InAppBilling
 	/// </summary>
 	public class InAppBillingPurchase
 	{
-		public string Id { get; set; }
 		public string ProductId { get; set; }
-		public IList<string> ProductIds { get; set; }
-		public DateTime TransactionDateUtc { get; set; }
-		public bool AutoRenewing { get; set; }
-		public string PurchaseToken { get; set; }
 		public PurchaseState State { get; set; }
-		public bool? IsAcknowledged { get; set; }
-		public int Quantity { get; set; } = 1;
 	}
 
 	/// <summary>
-	/// The stand-in store: unpaid. Tests may mark products owned; nothing else does.
+	/// The stand-in store: unpaid.
 	/// </summary>
 	public sealed class InAppBillingStandIn : IInAppBilling
 	{
-		private static readonly Dictionary<string, ItemType> Owned = new();
-
-		/// <summary>Test hook: marks a product owned (a subscription unless said otherwise).</summary>
-		public static void SetOwned(string productId, ItemType itemType = ItemType.Subscription)
-		{
-			lock (Owned) Owned[productId] = itemType;
-		}
-
-		/// <summary>Test hook: forgets every owned product.</summary>
-		public static void ClearOwned()
-		{
-			lock (Owned) Owned.Clear();
-		}
+		/// <inheritdoc/>
+		public Task<bool> ConnectAsync(bool enablePendingPurchases = true) => Task.FromResult(true);
 
 		/// <inheritdoc/>
-		public bool IsConnected { get; private set; }
-
-		/// <inheritdoc/>
-		public Task<bool> ConnectAsync(bool enablePendingPurchases = true) => Task.FromResult(IsConnected = true);
-
-		/// <inheritdoc/>
-		public Task DisconnectAsync()
-		{
-			IsConnected = false;
-			return Task.CompletedTask;
-		}
+		public Task DisconnectAsync() => Task.CompletedTask;
 
 		/// <inheritdoc/>
 		/// <remarks>The stand-in store lists no products.</remarks>
@@ -141,23 +90,8 @@ namespace Plugin.InAppBilling
 		}
 
 		/// <inheritdoc/>
-		public Task<IEnumerable<InAppBillingPurchase>> GetPurchasesAsync(ItemType itemType)
-		{
-			lock (Owned)
-			{
-				return Task.FromResult<IEnumerable<InAppBillingPurchase>>(Owned.Where(o => o.Value == itemType).Select(o => new InAppBillingPurchase
-				{
-					Id = "test-" + o.Key,
-					ProductId = o.Key,
-					ProductIds = new[] { o.Key },
-					PurchaseToken = "test-" + o.Key,
-					State = PurchaseState.Purchased,
-					AutoRenewing = itemType == ItemType.Subscription,
-					IsAcknowledged = true,
-					TransactionDateUtc = DateTime.UtcNow,
-				}).ToList());
-			}
-		}
+		/// <remarks>Nothing is owned here.</remarks>
+		public Task<IEnumerable<InAppBillingPurchase>> GetPurchasesAsync(ItemType itemType) => Task.FromResult(Enumerable.Empty<InAppBillingPurchase>());
 
 		/// <inheritdoc/>
 		/// <remarks>Nothing can be bought here: always null.</remarks>
@@ -166,15 +100,5 @@ namespace Plugin.InAppBilling
 			Android.StandIn.Host.Record("billing", "purchase " + productId + " not completed");
 			return Task.FromResult<InAppBillingPurchase>(null);
 		}
-
-		/// <inheritdoc/>
-		public Task<bool> ConsumePurchaseAsync(string productId, string transactionIdentifier) => Task.FromResult(false);
-
-		/// <inheritdoc/>
-		public Task<IEnumerable<(string Id, bool Success)>> FinalizePurchaseAsync(params string[] transactionIdentifier) =>
-			Task.FromResult<IEnumerable<(string Id, bool Success)>>(transactionIdentifier.Select(t => (t, false)).ToList());
-
-		/// <inheritdoc/>
-		public void Dispose() => IsConnected = false;
 	}
 }
