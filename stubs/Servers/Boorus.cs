@@ -67,12 +67,12 @@ internal static class Boorus
 	static IResult Gelbooru(Site s, HttpRequest r, string path)
 	{
 		if (path == "/autocomplete.php")
-			return Json(Data.Suggest(s, Q(r, "q"), 10).Select(t => new { label = $"{t.Name} ({t.Count})", value = t.Name }));
+			return Json(Data.Suggest(s, Q(r, "q"), 10).Select(t => new { value = t.Name }));
 		if (path != "/index.php")
 			return null;
 		string page = Q(r, "page");
 		if (page == "autocomplete2")
-			return Json(Data.Suggest(s, Q(r, "term"), 10).Select(t => new { type = "tag", label = t.Name, value = t.Name, post_count = t.Count,
+			return Json(Data.Suggest(s, Q(r, "term"), 10).Select(t => new { label = t.Name, post_count = t.Count,
 				category = t.Type switch { 2 => "artist", 4 => "copyright", 8 => "character", 128 => "metadata", _ => "tag" } }));
 		if (page == "autocomplete")
 			return Json(Data.Suggest(s, Q(r, "term"), 10).Select(t => t.Name));
@@ -96,9 +96,9 @@ internal static class Boorus
 		[
 			("height", p.Height), ("score", p.Score), ("file_url", FileUrl(s, p)), ("parent_id", ""), ("sample_url", SampleUrl(s, p)),
 			("sample_width", sw), ("sample_height", sh), ("preview_url", PreviewUrl(s, p)), ("rating", Data.RatingWord(p, s)),
-			("tags", $" {p.TagString} "), ("id", p.Id), ("width", p.Width), ("change", Unix(p.Created)), ("md5", p.Md5), ("creator_id", 1),
-			("has_children", "false"), ("created_at", new DateTimeOffset(p.Created).ToString("ddd MMM dd HH:mm:ss zzz yyyy", System.Globalization.CultureInfo.InvariantCulture)),
-			("status", "active"), ("source", p.Source), ("has_notes", "false"), ("has_comments", "false"), ("preview_width", pw), ("preview_height", ph),
+			("tags", $" {p.TagString} "), ("id", p.Id), ("width", p.Width), ("change", Unix(p.Created)), ("md5", p.Md5),
+			("created_at", new DateTimeOffset(p.Created).ToString("ddd MMM dd HH:mm:ss zzz yyyy", System.Globalization.CultureInfo.InvariantCulture)),
+			("source", p.Source), ("preview_width", pw), ("preview_height", ph),
 		];
 		return new XElement("post", f.Select(x => new XAttribute(x.Item1, x.Item2)), f.Select(x => new XElement(x.Item1, x.Item2)));
 	}
@@ -121,19 +121,17 @@ internal static class Boorus
 			var (pw, ph) = Preview(p);
 			return new
 			{
-				id = p.Id, tags = p.TagString, created_at = Unix(p.Created), creator_id = 1, author = "uploader", change = Unix(p.Created),
-				source = p.Source, score = p.Score, md5 = p.Md5, file_size = p.Width * p.Height / 4, file_url = FileUrl(s, p),
-				preview_url = PreviewUrl(s, p), preview_width = pw, preview_height = ph, actual_preview_width = pw * 2, actual_preview_height = ph * 2,
+				id = p.Id, tags = p.TagString, created_at = Unix(p.Created), source = p.Source, score = p.Score, md5 = p.Md5, file_url = FileUrl(s, p),
+				preview_url = PreviewUrl(s, p), preview_width = pw, preview_height = ph,
 				sample_url = SampleUrl(s, p), sample_width = sw, sample_height = sh, jpeg_url = Url(s, $"/jpeg/{p.Md5[..2]}/{p.Md5}.jpg"),
-				jpeg_width = p.Width, jpeg_height = p.Height, rating = Letter(p, s), has_children = false, parent_id = (long?)null,
-				status = "active", width = p.Width, height = p.Height,
+				jpeg_width = p.Width, jpeg_height = p.Height, rating = Letter(p, s), parent_id = (long?)null, width = p.Width, height = p.Height,
 			};
 		}));
 	}
 
 	static IResult TagIndex(Site s, HttpRequest r) =>
 		Json(Data.Suggest(s, Q(r, "name"), Math.Clamp(Int(Q(r, "limit"), 5), 1, 100))
-			.Select(t => new { id = Data.TagId(t.Name), name = t.Name, count = t.Count, type = Data.DanbooruCategory(t.Type), ambiguous = false }));
+			.Select(t => new { name = t.Name, count = t.Count, type = Data.DanbooruCategory(t.Type) }));
 	#endregion
 
 	#region E621 (v2 API: {"posts":[...]})
@@ -142,8 +140,7 @@ internal static class Boorus
 		if (path == "/tags/autocomplete.json")
 			return Json(Data.Suggest(s, Q(r, "search[name_matches]"), Math.Clamp(Int(Q(r, "limit"), 10), 1, 100)).Select(t => new
 			{
-				id = Data.TagId(t.Name), name = t.Name, post_count = t.Count, antecedent_name = (string)null,
-				category = t.Type switch { 2 => 1, 4 => 3, 8 => 4, 128 => 7, _ => 0 },
+				name = t.Name, post_count = t.Count, category = t.Type switch { 2 => 1, 4 => 3, 8 => 4, 128 => 7, _ => 0 },
 			}));
 		if (path != "/posts.json")
 			return null;
@@ -157,26 +154,25 @@ internal static class Boorus
 				var (pw, ph) = Preview(p);
 				return new
 				{
-					id = p.Id, created_at = Iso(p.Created), updated_at = Iso(p.Created),
+					id = p.Id, created_at = Iso(p.Created),
 					file = new { width = p.Width, height = p.Height, ext = p.Ext, size = p.Width * p.Height / 4, md5 = p.Md5, url = FileUrl(s, p) },
 					preview = new { width = pw, height = ph, url = PreviewUrl(s, p) },
 					sample = new { has = true, width = sw, height = sh, url = SampleUrl(s, p) },
-					score = new { up = p.Score, down = 0, total = p.Score },
+					score = new { total = p.Score },
 					tags = new Dictionary<string, string[]>
 					{
 						["general"] = p.General, ["species"] = [], ["character"] = p.Character, ["copyright"] = p.Copyright,
 						["artist"] = p.Artist, ["invalid"] = [], ["lore"] = [], ["meta"] = p.Meta,
 					},
-					rating = Letter(p, s), fav_count = p.Score / 3, sources = string.IsNullOrEmpty(p.Source) ? Array.Empty<string>() : [p.Source],
-					relationships = new { parent_id = (long?)null, has_children = false, children = Array.Empty<long>() },
-					description = "", flags = new { deleted = false, pending = false },
+					rating = Letter(p, s), sources = string.IsNullOrEmpty(p.Source) ? Array.Empty<string>() : [p.Source],
+					relationships = new { parent_id = (long?)null },
 				};
 			}),
 		});
 	}
 	#endregion
 
-	#region Danbooru 2 (posts.json array, tags.json, autocompletes, counts)
+	#region Danbooru 2 (posts.json array, tags.json, tag autocomplete)
 	static IResult Danbooru(Site s, HttpRequest r, string path)
 	{
 		switch (path)
@@ -184,19 +180,11 @@ internal static class Boorus
 			case "/posts.json":
 				var found = Data.Search(s, Data.Terms(Q(r, "tags")));
 				return Json(Page(found, Int(Q(r, "page"), 1) - 1, Math.Clamp(Int(Q(r, "limit"), 20), 1, 200)).Select(p => DanbooruPost(s, p)));
-			case "/counts/posts.json":
-				return Json(new { counts = new { posts = Data.Search(s, Data.Terms(Q(r, "tags"))).Count } });
 			case "/tags.json":
 			case "/tags/autocomplete.json":
 				return Json(Data.Suggest(s, Q(r, "search[name_matches]"), Math.Clamp(Int(Q(r, "limit"), 10), 1, 100)).Select(t => new
 				{
-					id = Data.TagId(t.Name), name = t.Name, post_count = t.Count, category = Data.DanbooruCategory(t.Type),
-					is_deprecated = false, antecedent_name = (string)null,
-				}));
-			case "/autocomplete.json":
-				return Json(Data.Suggest(s, Q(r, "search[query]"), Math.Clamp(Int(Q(r, "limit"), 10), 1, 100)).Select(t => new
-				{
-					type = "tag-word", label = t.Name.Replace('_', ' '), value = t.Name, category = Data.DanbooruCategory(t.Type), post_count = t.Count,
+					name = t.Name, post_count = t.Count, category = Data.DanbooruCategory(t.Type),
 				}));
 		}
 		return null;
@@ -204,12 +192,10 @@ internal static class Boorus
 
 	static object DanbooruPost(Site s, Post p) => new
 	{
-		id = p.Id, created_at = Iso(p.Created), updated_at = Iso(p.Created), uploader_id = 1, score = p.Score, up_score = p.Score, down_score = 0,
-		fav_count = p.Score / 3, source = p.Source, md5 = p.Md5, rating = Letter(p, s), image_width = p.Width, image_height = p.Height,
+		id = p.Id, created_at = Iso(p.Created), score = p.Score, source = p.Source, md5 = p.Md5, rating = Letter(p, s), image_width = p.Width, image_height = p.Height,
 		tag_string = p.TagString, tag_string_general = string.Join(' ', p.General), tag_string_artist = string.Join(' ', p.Artist),
 		tag_string_copyright = string.Join(' ', p.Copyright), tag_string_character = string.Join(' ', p.Character),
-		tag_string_meta = string.Join(' ', p.Meta), tag_count = p.Tags.Count(), file_ext = p.Ext, file_size = p.Width * p.Height / 4,
-		parent_id = (long?)null, has_children = false, is_deleted = false, file_url = FileUrl(s, p), large_file_url = SampleUrl(s, p),
+		tag_string_meta = string.Join(' ', p.Meta), file_ext = p.Ext, parent_id = (long?)null, file_url = FileUrl(s, p), large_file_url = SampleUrl(s, p),
 		preview_file_url = PreviewUrl(s, p),
 	};
 	#endregion
@@ -229,11 +215,9 @@ internal static class Boorus
 			{
 				tags = tags.Select(t => new
 				{
-					id = Data.TagId(t.Name), name = DerpiName(t.Name, t.Type), slug = t.Name.Replace('_', '+'), images = t.Count,
+					name = DerpiName(t.Name, t.Type), images = t.Count,
 					category = t.Type switch { 2 => "origin", 8 => "character", 4 => "content-official", _ => (string)null },
-					aliases = Array.Empty<string>(), implied_tags = Array.Empty<string>(), description = "", short_description = "",
 				}),
-				total = tags.Count,
 			});
 		}
 		if (path != "/api/v1/json/search/images")
@@ -243,20 +227,10 @@ internal static class Boorus
 		{
 			images = Page(found, Int(Q(r, "page"), 1) - 1, Math.Clamp(Int(Q(r, "per_page"), 25), 1, 50)).Select(p => new
 			{
-				id = p.Id, created_at = Iso(p.Created), updated_at = Iso(p.Created), first_seen_at = Iso(p.Created), width = p.Width, height = p.Height,
-				aspect_ratio = (double)p.Width / p.Height, score = p.Score, upvotes = p.Score, downvotes = 0, faves = p.Score / 3, comment_count = 0,
-				tags = p.Tags.Select(t => DerpiName(t.Name, t.Type)).Prepend(Data.DerpiRating(p)).ToArray(), tag_count = p.Tags.Count() + 1,
-				source_url = p.Source, format = "png", mime_type = "image/png", sha512_hash = p.Md5, orig_sha512_hash = p.Md5, name = p.Md5 + ".png",
-				animated = false, duration = 0.04, spoilered = false, processed = true, thumbnails_generated = true, hidden_from_users = false,
-				view_url = FileUrl(s, p), description = "", uploader = "uploader",
-				representations = new
-				{
-					full = FileUrl(s, p), large = SampleUrl(s, p), medium = SampleUrl(s, p), small = PreviewUrl(s, p), tall = SampleUrl(s, p),
-					thumb = PreviewUrl(s, p), thumb_small = PreviewUrl(s, p), thumb_tiny = PreviewUrl(s, p),
-				},
+				id = p.Id, created_at = Iso(p.Created), width = p.Width, height = p.Height, score = p.Score,
+				tags = p.Tags.Select(t => DerpiName(t.Name, t.Type)).Prepend(Data.DerpiRating(p)).ToArray(), source_url = p.Source,
+				representations = new { full = FileUrl(s, p), large = SampleUrl(s, p), medium = SampleUrl(s, p), thumb = PreviewUrl(s, p) },
 			}),
-			total = found.Count,
-			interactions = Array.Empty<object>(),
 		});
 	}
 	#endregion
@@ -311,7 +285,7 @@ internal static class Boorus
 		Json(Page(Data.Search(s, Data.Terms(Q(r, "q"))), Int(Q(r, "page"), 0), Math.Clamp(Int(Q(r, "limit"), 20), 1, 100)).Select(p => new
 		{
 			id = p.Id, tags = p.TagString, rating = Letter(p, s), width = p.Width, height = p.Height, server = "i1",
-			path = $"images/{p.Md5[..2]}/{p.Md5}.png", md5 = p.Md5, format = "png",
+			path = $"images/{p.Md5[..2]}/{p.Md5}.png",
 		}));
 	#endregion
 

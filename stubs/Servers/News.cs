@@ -36,14 +36,14 @@ internal static class News
 		}),
 		superSafeFilterData = Data.Sites.Where(s => s.Kind != Kind.Denied).Select(SuperSafe),
 		availableServers = new[] { "https://app.example/api" },
-		availableTSServers = Data.Sites.SelectMany(s => Tags.ChecksumKeys(s.Host)).Distinct().ToDictionary(k => k, _ => Tags.BaseUrl),
-		availableTBServers = Data.Sites.Select(s => s.Host).Append("macro").SelectMany(h => Tags.ChecksumKeys(h, HashAlgorithmName.SHA1)).Distinct().ToDictionary(k => k, _ => Tags.BaseUrl),
+		availableTSServers = Data.Sites.ToDictionary(s => Tags.Key(s.Host), _ => Tags.BaseUrl),
+		availableTBServers = Data.Sites.Select(s => s.Host).Append("macro").ToDictionary(h => Tags.Key(h, true), _ => Tags.BaseUrl),
 		availableAAServers = new Dictionary<string, string>(),
-		// Hints: a = base64(SHA256(handler name)), f = base64 of the host's checksum under each algorithm the app may use.
+		// Hints: a = base64(SHA256(handler name)), f = base64(SHA256(host)) as the app looks hosts up.
 		ah = Data.Sites.Where(s => s.Kind != Kind.Standard).GroupBy(s => s.Handler).Select(g => new
 		{
 			a = B64Hash(SHA256.HashData, g.Key),
-			f = g.SelectMany(s => new[] { B64Hash(MD5.HashData, s.Host), B64Hash(SHA1.HashData, s.Host), B64Hash(SHA256.HashData, s.Host) }),
+			f = g.Select(s => B64Hash(SHA256.HashData, s.Host)),
 		}),
 	};
 

@@ -14,23 +14,14 @@ internal static class Tags
 	/// <summary>Pseudo-host of the bundle that holds every site's tags.</summary>
 	const string Macro = "macro";
 
-	static string Hex(HashAlgorithmName alg, string text) => Convert.ToHexStringLower(alg.Name switch
-	{
-		"MD5" => MD5.HashData(Encoding.UTF8.GetBytes(text)),
-		"SHA1" => SHA1.HashData(Encoding.UTF8.GetBytes(text)),
-		_ => SHA256.HashData(Encoding.UTF8.GetBytes(text)),
-	});
-
-	/// <summary>Every hex checksum the app may key a host by (its helper's default algorithm is its own choice), both cases.</summary>
-	public static IEnumerable<string> ChecksumKeys(string host, params HashAlgorithmName[] algs) =>
-		(algs.Length == 0 ? [HashAlgorithmName.MD5, HashAlgorithmName.SHA1, HashAlgorithmName.SHA256] : algs)
-			.Select(a => Hex(a, host)).SelectMany(h => new[] { h, h.ToUpperInvariant() });
+	/// <summary>The key the app gives a host: lowercase hex SHA-256 (tag suggestions) or SHA-1 (tag bundles).</summary>
+	public static string Key(string host, bool sha1 = false) =>
+		Convert.ToHexStringLower(sha1 ? SHA1.HashData(Encoding.UTF8.GetBytes(host)) : SHA256.HashData(Encoding.UTF8.GetBytes(host)));
 
 	static IEnumerable<string> BundleHosts => Data.Sites.Select(s => s.Host).Append(Macro);
 
 	/// <summary>The host a checksum key names, or null.</summary>
-	static string HostFor(string key, bool sha1Only) =>
-		BundleHosts.FirstOrDefault(h => (sha1Only ? ChecksumKeys(h, HashAlgorithmName.SHA1) : ChecksumKeys(h)).Contains(key));
+	static string HostFor(string key, bool sha1) => BundleHosts.FirstOrDefault(h => Key(h, sha1) == key);
 
 	static readonly ConcurrentDictionary<string, byte[]> Bundles = new();
 
