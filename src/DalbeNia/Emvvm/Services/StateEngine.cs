@@ -32,6 +32,7 @@ namespace DalbeNia.Emvvm.Services
         private bool isSavingDisabled;
         private DateTime lastSaveTime = DateTime.MinValue;
         private DateTime lastWriteTime = DateTime.MinValue;
+        private Task invalidStateClearing = Task.CompletedTask;
 
         /// <summary>
         /// Whether saving is allowed now: a restore was attempted, saving is on, and no restore or
@@ -73,6 +74,8 @@ namespace DalbeNia.Emvvm.Services
             bool restored = false;
             try
             {
+                // A state found invalid before the restore is gone once its clearing ends.
+                await invalidStateClearing.ConfigureAwait(false);
                 var saved = await LoadSavedStateAsync().ConfigureAwait(false);
                 if (saved?.Metadata != null && saved.ViewModels?.Count > 0 && await RestoreData(saved.Metadata).ConfigureAwait(false))
                     await Marshaller.MarshalTask(() => restored = NavigateToSavedViewModels(frame, saved.ViewModels), frame).ConfigureAwait(false);
@@ -95,7 +98,7 @@ namespace DalbeNia.Emvvm.Services
         /// </summary>
         public virtual void NotifyInvalidState()
         {
-            ClearState().ConfigureAwait(false);
+            invalidStateClearing = ClearState();
         }
 
         /// <summary>
