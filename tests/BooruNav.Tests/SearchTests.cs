@@ -56,19 +56,24 @@ public class SearchTests
 		return device.Do($"tap {list}/{row.Groups[1].Value}/#{(child >= 0 ? child : row.Groups[2].Success ? 1 : 0)}");
 	}
 
-	/// <summary>Waits for the saved settings to hold the search tags; returns the tag history.</summary>
-	internal static string Stored(Device device, params string[] tags)
+	/// <summary>Waits for the saved settings to hold the search tags and for the tag history, saved after them,
+	/// to hold the first.</summary>
+	internal static void Stored(Device device, params string[] tags)
 	{
-		string data = Path.Combine(device.Folder, "files", "Data"), saved = null;
+		string data = Path.Combine(device.Folder, "files", "Data"), saved = null, history = null;
 		for (int i = 0; i < 60; i++, Thread.Sleep(500))
 		{
-			try { saved = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "Settings.json")))["LocalSettings"]["Tags"].ToJsonString(); }
+			try
+			{
+				saved = JsonNode.Parse(File.ReadAllText(Path.Combine(data, "Settings.json")))["LocalSettings"]["Tags"].ToJsonString();
+				history = File.ReadAllText(Path.Combine(data, "TagsHistory.json"));
+			}
 			catch (IOException) { }
-			if (saved != null && tags.All(t => saved.Contains($"\"{t}\"")) && saved.Count(c => c == '"') == tags.Length * 2)
-				return File.ReadAllText(Path.Combine(data, "TagsHistory.json"));
+			if (saved != null && tags.All(t => saved.Contains($"\"{t}\"")) && saved.Count(c => c == '"') == tags.Length * 2
+				&& history != null && history.Contains($"\"Text\":\"{tags[0]}\""))
+				return;
 		}
-		Assert.Fail($"saved tags {saved}, wanted {string.Join(", ", tags)}");
-		return null;
+		Assert.Fail($"saved tags {saved}, wanted {string.Join(", ", tags)}; tag history {history}");
 	}
 
 	[Fact]
@@ -96,7 +101,7 @@ public class SearchTests
 		device.Do("ime actvAddTagsAddNewTag Next");
 		device.Do("menu miConfirm");
 		Assert.Equal(Expected(0, "cat"), Count(ToEnd(device)));
-		Assert.Contains("\"Text\":\"cat\"", Stored(device, "cat"));
+		Stored(device, "cat");
 
 		// History first, then the tag-suggestion server's (at most 3, without the tags in use), 5 at most.
 		device.Do("menu main_action_set_tags");
@@ -108,6 +113,6 @@ public class SearchTests
 		Assert.Contains("tvSetTagsSetStartFromPageSliderShowValue TextView \"2\"", device.Do("select sbSetTagsSetStartFromPage 1"));
 		device.Do("menu miConfirm");
 		Assert.Equal(Expected(1, picked, "-cat"), Count(ToEnd(device)));
-		Assert.Contains($"\"Text\":\"{picked}\"", Stored(device, picked, "-cat"));
+		Stored(device, picked, "-cat");
 	}
 }

@@ -7,7 +7,15 @@ namespace BooruNav.Tests;
 /// <summary>The settings screen (J15) and its store block (J18).</summary>
 public class SettingsTests
 {
-	static string TagsHistory(Device phone) => File.ReadAllText(Path.Combine(phone.Folder, "files", "Data", "TagsHistory.json"));
+	/// <summary>Waits until the stored tag history holds a text.</summary>
+	static void TagsHistory(Device phone, string text)
+	{
+		var file = Path.Combine(phone.Folder, "files", "Data", "TagsHistory.json");
+		string json = "";
+		for (var end = DateTime.UtcNow.AddSeconds(20); !json.Contains(text) && DateTime.UtcNow < end; Thread.Sleep(300))
+			try { json = File.ReadAllText(file); } catch (IOException) { }
+		Assert.True(json.Contains(text), $"TagsHistory.json lacks {text}:\n{json}");
+	}
 
 	[Fact]
 	public async Task SaveStoresAndAppliesTheOptionsWhileBackLeavesThemUnsaved()
@@ -57,14 +65,12 @@ public class SettingsTests
 		phone.Do("tap btnAddTagsAdd");
 		phone.Do("menu miConfirm");
 		phone.WaitFor("main_tb Toolbar");
-		Thread.Sleep(1000);
-		Assert.Contains("\"Text\":\"cat\"", TagsHistory(phone));
+		TagsHistory(phone, "\"Text\":\"cat\"");
 		phone.Do("menu main_action_settings");
 		phone.Do("tap llCategoryTagsDownloads");
 		phone.Do("tap clear_tags_history_button");
 		phone.Do("menu miSave");
-		Thread.Sleep(1000);
-		Assert.Contains("\"TagRecords\":[]", TagsHistory(phone));
+		TagsHistory(phone, "\"TagRecords\":[]");
 	}
 
 	[Fact]
