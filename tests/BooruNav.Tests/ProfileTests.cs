@@ -40,15 +40,15 @@ public class ProfileTests
 		return phone.WaitFor($"main_tb Toolbar \"{name}\"");
 	}
 
-	/// <summary>Waits until the app's stored settings hold (or no longer hold) a text; returns them.</summary>
-	public static string SettingsFile(Device phone, string text, bool holds = true)
+	/// <summary>Waits until the app's stored settings (or another of its data files) hold, or no longer hold, a text; returns them.</summary>
+	public static string SettingsFile(Device phone, string text, bool holds = true, string file = "Settings.json")
 	{
-		var file = Path.Combine(phone.Folder, "files", "Data", "Settings.json");
+		file = Path.Combine(phone.Folder, "files", "Data", file);
 		var end = DateTime.UtcNow.AddSeconds(20);
 		string json;
 		while ((json = File.Exists(file) ? File.ReadAllText(file) : "").Contains(text) != holds && DateTime.UtcNow < end)
 			Thread.Sleep(300);
-		Assert.True(json.Contains(text) == holds, $"Settings.json {(holds ? "lacks" : "holds")} {text}:\n{json}");
+		Assert.True(json.Contains(text) == holds, $"{Path.GetFileName(file)} {(holds ? "lacks" : "holds")} {text}:\n{json}");
 		return json;
 	}
 

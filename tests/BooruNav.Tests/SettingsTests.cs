@@ -7,16 +7,6 @@ namespace BooruNav.Tests;
 /// <summary>The settings screen (J15) and its store block (J18).</summary>
 public class SettingsTests
 {
-	/// <summary>Waits until the stored tag history holds a text.</summary>
-	static void TagsHistory(Device phone, string text)
-	{
-		var file = Path.Combine(phone.Folder, "files", "Data", "TagsHistory.json");
-		string json = "";
-		for (var end = DateTime.UtcNow.AddSeconds(20); !json.Contains(text) && DateTime.UtcNow < end; Thread.Sleep(300))
-			try { json = File.ReadAllText(file); } catch (IOException) { }
-		Assert.True(json.Contains(text), $"TagsHistory.json lacks {text}:\n{json}");
-	}
-
 	[Fact]
 	public async Task SaveStoresAndAppliesTheOptionsWhileBackLeavesThemUnsaved()
 	{
@@ -65,12 +55,12 @@ public class SettingsTests
 		phone.Do("tap btnAddTagsAdd");
 		phone.Do("menu miConfirm");
 		phone.WaitFor("main_tb Toolbar");
-		TagsHistory(phone, "\"Text\":\"cat\"");
+		ProfileTests.SettingsFile(phone, "\"Text\":\"cat\"", file: "TagsHistory.json");
 		phone.Do("menu main_action_settings");
 		phone.Do("tap llCategoryTagsDownloads");
 		phone.Do("tap clear_tags_history_button");
 		phone.Do("menu miSave");
-		TagsHistory(phone, "\"TagRecords\":[]");
+		ProfileTests.SettingsFile(phone, "\"TagRecords\":[]", file: "TagsHistory.json");
 	}
 
 	[Fact]
