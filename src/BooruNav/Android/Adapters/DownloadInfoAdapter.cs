@@ -366,9 +366,13 @@ internal class DownloadInfoAdapter : RecyclerView.Adapter
                     tvSizeProgress.Text = BoundItem.DownloadSizeProgressText;
                     break;
                 case nameof(DownloadInfo.ImageDataItem):
-                    // callDoItemPropedChanged false keeps this from re-entering this row's own
-                    // change handler.
-                    ThumbnailBinding.ForcePropertyChanged(listeningThumbnailProperties, callDoItemPropedChanged: false);
+                    // The thumbnail binding is moved to the new item's thumbnail; while this row is
+                    // binding, DoBind attaches it instead.
+                    if (ThumbnailBinding.BoundItem != null && ThumbnailBinding.BoundItem != BoundItem.ImageDataItem.Thumbnail)
+                    {
+                        ThumbnailBinding.Unbind();
+                        ThumbnailBinding.BindTo(BoundItem.ImageDataItem.Thumbnail);
+                    }
                     break;
                 default:
                     break;
