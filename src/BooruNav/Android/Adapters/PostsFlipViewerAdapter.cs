@@ -645,7 +645,7 @@ internal class PostsFlipViewerAdapter : PagerAdapter
             }
             // The target is matched against each page's ImageView to find which page finished
             // loading.
-            Binding? binding = bindings.Find(x => x.ImageView == p2);
+            Binding? binding = bindings.Find(x => x.ImageView == p2 || (p2 is ViewTarget vt && x.ImageView == vt.View));
             if (binding?.Overlay == null)
             {
                 return true;
@@ -1180,11 +1180,11 @@ internal class PostsFlipViewerAdapter : PagerAdapter
             {
                 return;
             }
-            // Stopping keeps Rendering once a frame has been shown, so the first-frame setup is
-            // not repeated; otherwise it drops back to Prepared.
+            // Stopping drops to Unprepared once a frame has been shown, so the next start prepares
+            // the stopped player again; otherwise it drops back to Prepared.
             if (VideoPlaybackState >= VideoPlaybackState.Rendering)
             {
-                VideoPlaybackState = VideoPlaybackState.Rendering;
+                VideoPlaybackState = VideoPlaybackState.Unprepared;
             }
             else
             {
