@@ -94,11 +94,18 @@ internal class ProfileSpinnerAdapter : ArrayAdapter
     /// </summary>
     ~ProfileSpinnerAdapter()
     {
+        if (items == null)
+        {
+            return;
+        }
+
+        var oldItems = items;
+
         // Replaying the items as a Remove lets the binding helper drop and dispose the bindings
-        // before the collection handler is detached.
-        Items_CollectionChanged(null, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, items));
+        // on the UI thread.
+        Marshaller.MarshalTask(() => { Items_CollectionChanged(null, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, oldItems)); }, activity);
         
-        items!.CollectionChanged -= Items_CollectionChanged;
+        oldItems.CollectionChanged -= Items_CollectionChanged;
     }
 
     /// <summary>
@@ -110,7 +117,9 @@ internal class ProfileSpinnerAdapter : ArrayAdapter
         // keep bindings and raise updates into this adapter.
         Items_CollectionChanged(null, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, items));
         
+        items!.CollectionChanged -= Items_CollectionChanged;
         items = viewModel.BooruProfiles;
+        items.CollectionChanged += Items_CollectionChanged;
         
         Items_CollectionChanged(null, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, items));
     }
