@@ -72,8 +72,8 @@ namespace BooruNav.Android.Adapters
 				SetTagsListAdapter adapter = BoundItem;
 
 				// The sender is matched back to its row by reference. Because the blacklist button
-				// is shared, the first binding still holding it receives the click.
-				if (adapter.bindings.Find(x => x.BlacklistView == v) is Binding binding && binding.CanBeUsed() && adapter.viewModel.BlacklistTagCommand.CanExecute(binding.TagReference))
+				// is shared, the binding whose layout currently shows it receives the click.
+				if (adapter.bindings.Find(x => x.BlacklistView == v && x.Layout != null && x.Layout == v?.Parent) is Binding binding && binding.CanBeUsed() && adapter.viewModel.BlacklistTagCommand.CanExecute(binding.TagReference))
 				{
 					adapter.viewModel.BlacklistTagCommand.Execute(binding.TagReference);
 				}
@@ -123,7 +123,7 @@ namespace BooruNav.Android.Adapters
 			{
 				SetTagsListAdapter adapter = BoundItem;
 
-				if (adapter.bindings.Find(x => x.DeleteView == v) is Binding binding && binding.CanBeUsed() && adapter.viewModel.RemoveTagCommand.CanExecute(binding.TagReference))
+				if (adapter.bindings.Find(x => x.DeleteView == v && x.Layout != null && x.Layout == v?.Parent) is Binding binding && binding.CanBeUsed() && adapter.viewModel.RemoveTagCommand.CanExecute(binding.TagReference))
 				{
 					// The shared buttons are detached before the command runs. Once the tag is
 					// removed, its row may never get ButtonsAreVisible=false, so the buttons would
@@ -305,16 +305,16 @@ namespace BooruNav.Android.Adapters
 			bindings = null;
 			if (blacklistView != null)
 			{
-				// The shared cache entry is cleared only when this adapter held the button, so a
-				// disposed button is not handed to another adapter.
+				// The shared cache entry is cleared only when this adapter held the button. The
+				// button is only unreferenced, because another adapter may still use it.
 				ElementCacheDict<string, Button>.StoreSharedElement("blacklistView", null);
 			}
-			GCHelper.DisposeAndSetNull(ref blacklistView);
+			blacklistView = null;
 			if (deleteView != null)
 			{
 				ElementCacheDict<string, Button>.StoreSharedElement("deleteView", null);
 			}
-			GCHelper.DisposeAndSetNull(ref deleteView);
+			deleteView = null;
 		}
 
 		public Button GetBlacklistButton()
@@ -338,6 +338,10 @@ namespace BooruNav.Android.Adapters
 
 				ElementCacheDict<string, Button>.StoreSharedElement("blacklistView", blacklistView);
 			}
+			else
+			{
+				blacklistView.SetOnClickListener(new BlacklistClickListener().BindTo(this));
+			}
 			return blacklistView;
 		}
 		public Button GetDeleteButton()
@@ -359,6 +363,10 @@ namespace BooruNav.Android.Adapters
 				deleteView.SetOnClickListener((ElementCache<DeleteClickListener>.GetSharedElement() ?? ElementCache<DeleteClickListener>.StoreSharedElement(new DeleteClickListener()))?.BindTo(this));
 
 				ElementCacheDict<string, Button>.StoreSharedElement("deleteView", deleteView);
+			}
+			else
+			{
+				deleteView.SetOnClickListener(new DeleteClickListener().BindTo(this));
 			}
 			return deleteView;
 		}
