@@ -128,10 +128,9 @@ namespace BooruNav.Android.Adapters
                             // reports rows that have no binding yet.
                             if (Bindings.Count == Items.Count)
                             {
-                                // This field is static, so every instance of this adapter shares
-                                // one synchronized count; a second bound adapter overwrites the
-                                // value the first one reads in Count and GetView.
-                                SynchronizedItemsCount = Bindings.Count;
+                                // Each adapter instance keeps its own synchronized count, read
+                                // in Count and GetView.
+                                adapter.SynchronizedItemsCount = Bindings.Count;
                                 adapter.NotifyDataSetChanged();
                             }
                         }
@@ -201,7 +200,7 @@ namespace BooruNav.Android.Adapters
         {
             // Ignores late notifications for a binding that has since been unbound or moved to
             // another item.
-            if (!binding.IsBound || binding.BoundItem != item)
+            if (!binding.IsBound || binding.BoundItem != item || !binding.CanBeUsed())
                 return;
             switch (e.PropertyName)
             {
@@ -219,7 +218,7 @@ namespace BooruNav.Android.Adapters
             }
         }
 
-        private static int SynchronizedItemsCount = 0;
+        private int SynchronizedItemsCount = 0;
         public override int Count
         {
             get
@@ -325,7 +324,19 @@ namespace BooruNav.Android.Adapters
                 }
                 textView.Text = item.CompositeText;
                 // Attaching the views to the binding lets property-change updates reach this row;
-                // a recycled row keeps these view references until another binding claims it.
+                // a recycled row's views are first taken from any other binding still holding them.
+                lock (this.bindings)
+                {
+                    foreach (Binding other in this.bindings)
+                    {
+                        if (other != binding && other.Layout == layout)
+                        {
+                            other.Layout = null;
+                            other.ColorPlaceholderView = null;
+                            other.TextView = null;
+                        }
+                    }
+                }
                 binding.Adapter = this;
                 binding.Layout = layout;
                 binding.ColorPlaceholderView = colorPlaceholderView;
