@@ -238,6 +238,8 @@ namespace AndroidX.RecyclerView.Widget
 		bool _dirty;
 		int _first;
 
+		public const int NoPosition = -1;
+
 		public RecyclerView(Context context) : base(context) { }
 		public RecyclerView(Context context, IAttributeSet attrs) : base(context, attrs) { }
 		public RecyclerView(Context context, IAttributeSet attrs, int defStyle) : base(context, attrs, defStyle) { }
@@ -316,7 +318,7 @@ namespace AndroidX.RecyclerView.Widget
 				if (vh.ItemView.Parent is ViewGroup p) p.RemoveView(vh.ItemView);
 				AddView(vh.ItemView);
 			}
-			foreach (var h in old) _adapter.ViewRecycled(h);
+			foreach (var h in old) { h.Position = NoPosition; _adapter.ViewRecycled(h); }
 			int rh = RowH;
 			for (int i = 0; i < _holders.Count; i++) _holders[i].ItemView.Top = (Rows(i + 1) - 1) * rh - (ScrollY - Rows(_first) * rh);
 		}
@@ -378,6 +380,7 @@ namespace AndroidX.RecyclerView.Widget
 
 			public View ItemView { get; }
 			public int ItemViewType { get; internal set; }
+			public int AdapterPosition => Position;
 			internal int Position = -1;
 		}
 

@@ -47,7 +47,7 @@ internal class ViewTagsListAdapterV2 : global::AndroidX.RecyclerView.Widget.Recy
         public void OnClick(View? v)
         {
             var host = BoundItem!;
-            var binding = host.bindings.Find(x => x.BlacklistView == v);
+            var binding = host.bindings.Find(x => x.BlacklistView == v && x.Layout == v?.Parent);
 
             if (binding is null)
                 return;
@@ -93,7 +93,7 @@ internal class ViewTagsListAdapterV2 : global::AndroidX.RecyclerView.Widget.Recy
         public void OnClick(View? v)
         {
             var host = BoundItem!;
-            var binding = host.bindings.Find(x => x.DeleteView == v);
+            var binding = host.bindings.Find(x => x.DeleteView == v && x.Layout == v?.Parent);
 
             if (binding is null)
                 return;
@@ -258,7 +258,7 @@ internal class ViewTagsListAdapterV2 : global::AndroidX.RecyclerView.Widget.Recy
     /// </summary>
     void TagReference_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        var binding = bindings.Find(x => x.TagReference == (TagReference)sender!);
+        var binding = bindings.Find(x => x.TagReference == (TagReference)sender! && x.AdapterPosition != RecyclerView.NoPosition);
 
         if (binding is not null)
         {
@@ -309,9 +309,9 @@ internal class ViewTagsListAdapterV2 : global::AndroidX.RecyclerView.Widget.Recy
                 }
                 else
                 {
-                    if (binding.BlacklistView?.Parent is not null)
+                    if (binding.BlacklistView?.Parent is not null && binding.BlacklistView.Parent == binding.Layout)
                         ((LinearLayout)binding.BlacklistView.Parent!).RemoveView(binding.BlacklistView);
-                    if (binding.DeleteView?.Parent is not null)
+                    if (binding.DeleteView?.Parent is not null && binding.DeleteView.Parent == binding.Layout)
                         ((LinearLayout)binding.DeleteView.Parent!).RemoveView(binding.DeleteView);
 
                     // Only references are cleared here; the shared buttons stay cached for the
@@ -459,10 +459,10 @@ internal class ViewTagsListAdapterV2 : global::AndroidX.RecyclerView.Widget.Recy
     }
 
     /// <summary>
-    /// Properties replayed on bind. FontWeight is not in the list, so it is applied only when it
-    /// changes.
+    /// Properties replayed on bind. FontWeight is in the list too, so a recycled row takes the new
+    /// tag's weight.
     /// </summary>
-    static readonly string[] listeningTagReferenceProperties = new[] { nameof(TagReference.CompositeText), nameof(TagReference.ButtonsAreVisible), nameof(TagReference.BlacklistBrush), nameof(TagReference.TextBrush), nameof(TagReference.DeleteBrush), nameof(TagReference.BorderBrush), nameof(TagReference.BorderThickness) };
+    static readonly string[] listeningTagReferenceProperties = new[] { nameof(TagReference.CompositeText), nameof(TagReference.FontWeight), nameof(TagReference.ButtonsAreVisible), nameof(TagReference.BlacklistBrush), nameof(TagReference.TextBrush), nameof(TagReference.DeleteBrush), nameof(TagReference.BorderBrush), nameof(TagReference.BorderThickness) };
 
     public override global::AndroidX.RecyclerView.Widget.RecyclerView.ViewHolder OnCreateViewHolder(global::Android.Views.ViewGroup parent, int viewType)
     {
