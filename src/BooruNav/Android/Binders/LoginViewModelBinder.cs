@@ -111,7 +111,7 @@ namespace BooruNav.Android.Binders
 						{
 						    // The delayed callback may fire after the screen is deactivated;
 						    // checking IsActivated skips touching views then.
-						    if (ViewModel?.IsActivated == true)
+						    if (IsBound && ViewModel?.IsActivated == true)
 							{
 								wvLogin!.Visibility = ViewModel!.LoginNotReadyOrHasErrorMessage ? ViewStates.Gone : ViewStates.Visible;
 								svPreparing!.Visibility = ViewModel!.LoginNotReadyOrHasErrorMessage ? ViewStates.Visible : ViewStates.Gone;
