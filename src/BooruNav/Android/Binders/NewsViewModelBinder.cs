@@ -84,15 +84,15 @@ namespace BooruNav.Android.Binders
 			btnBecomeAPatron = Activity.FindViewById<Button>(Resource.Id.btnBecomeAPatron);
 			btnRetryConnect = Activity.FindViewById<Button>(Resource.Id.btnRetry);
 
-			// Auto-measure is off and the size is fixed, because the list's own size does not
-			// depend on its items. Nested scrolling is off so the enclosing scroll view handles
+			// Auto-measure is on and the size is not fixed, because the list's own size depends
+			// on its items. Nested scrolling is off so the enclosing scroll view handles
 			// scrolling.
 			linearLayoutManager = new LinearLayoutManager(Activity, LinearLayoutManager.Vertical, false)
 			{
-				AutoMeasureEnabled = false
+				AutoMeasureEnabled = true
 			};
 			rvNewsItems.SetLayoutManager(linearLayoutManager);
-			rvNewsItems.HasFixedSize = true;
+			rvNewsItems.HasFixedSize = false;
 			newsItemsAdapter = new NewsItemAdapter()
 			{
 				HasStableIds = false
