@@ -2461,11 +2461,11 @@ namespace BooruNav.Android.Binders{
 
 				//hide the views
 				if(viewBinding != null){
-					// Once a layer has loaded, the placeholder layers and the overlay are hidden;
-					// the loaded image is set by Glide after this.
+					// Once a layer has loaded, the thumbnail placeholder and the overlay are hidden
+					// and the medium and zoom layers are shown; the loaded image is set by Glide after this.
 					viewBinding.zoomThumbnailDataView.Visibility = ViewStates.Gone;
-					viewBinding.zoomMediumImageDataView.Visibility = ViewStates.Gone;
-					viewBinding.zoomZoomImageDataView.Visibility = ViewStates.Gone;
+					viewBinding.zoomMediumImageDataView.Visibility = ViewStates.Visible;
+					viewBinding.zoomZoomImageDataView.Visibility = ViewStates.Visible;
 					viewBinding.zoomOverlay.Visibility = ViewStates.Gone;
 				}
 
