@@ -194,6 +194,17 @@ namespace BooruNav.Android.Binders
                     tvOperatingSystemAndVersion!.Text = ViewModel!.DeviceRegistrationRequest.OperatingSystemAndVersion;
                     break;
                 }
+                case nameof(SettingsSyncDeviceViewModel.DeviceRegistrationRequest.CanSave):
+                {
+                    if (actionSave is not null)
+                    {
+                        var canSave = ViewModel?.DeviceRegistrationRequest.CanSave == true;
+                        actionSave.SetEnabled(canSave);
+                        actionSave.Icon!.Alpha = canSave ? 255 : 127;
+                    }
+
+                    break;
+                }
             }
         }
 
