@@ -110,7 +110,7 @@ namespace BooruNav.Android
             OnNavigatedTo(new NavigationEventArgs(State.GetExtra<PostViewModel>(Intent.GetIntExtra("__vmr", -1))));
 
             // Only the normal path builds the binder. Until it exists, IsBound stays false, so
-            // menu, configuration and back-icon handling all do nothing.
+            // menu and back-icon handling do nothing.
             if (!forDisposal)
             {
                 // Just making sure here.
@@ -234,7 +234,7 @@ namespace BooruNav.Android
 
             // When the toolbar button is turned off, the overflow entry is shown in its place, so
             // the action stays reachable.
-            if (State.SettingsSet.DeviceSettings.ShowDownloadButton == false)
+            if (State.SettingsSet?.DeviceSettings.ShowDownloadButton == false)
             {
                 ViewModelBinder.DownloadItem.SetVisible(false);
                 menu.FindItem(Resource.Id.post_item_menu_download).SetVisible(true);
@@ -242,7 +242,7 @@ namespace BooruNav.Android
 
             // Both the favorite and the unfavorite overflow entries are shown. The binder's
             // UpdateMenuButtons then sets the final state.
-            if (State.SettingsSet.DeviceSettings.ShowFavoriteButton == false)
+            if (State.SettingsSet?.DeviceSettings.ShowFavoriteButton == false)
             {
                 ViewModelBinder.FavoriteItem.SetVisible(false);
                 menu.FindItem(Resource.Id.post_item_menu_favorite).SetVisible(true);
@@ -279,9 +279,7 @@ namespace BooruNav.Android
 
         public override void OnConfigurationChanged(Configuration? newConfig)
         {
-            if (!IsBound) { return; }
-
-            if (State.SettingsSet != null)
+            if (IsBound && State.SettingsSet != null)
             {
                 if (State.SettingsSet.DeviceSettings.AlwaysDisplayTopBarBackArrow || (int)global::Android.OS.Build.VERSION.SdkInt >= 24)
                 {
@@ -396,6 +394,7 @@ namespace BooruNav.Android
                             if (State.ApiService.UserInfo?.IsLoggedIn == false) { Toast.MakeText(ApplicationContext, "Please log-in and enable Sync to save Favorites!", ToastLength.Long)!.Show(); }
                             else if (State.ApiService.UserInfo?.IsLoggedIn == true && State.ApiService.UserInfo.IsSyncEnabled == false) { Toast.MakeText(ApplicationContext, "Please enable Sync to save Favorites!", ToastLength.Long)!.Show(); }
                             else if (!State.ApiService.CanSyncFavorites) { Toast.MakeText(ApplicationContext, "Please allow Sync to save Favorites!", ToastLength.Long)!.Show(); }
+                            else if (ViewModel.SelectedItem == null) { }
                             else if (!ViewModel.SelectedItem.BooruProfile.BooruAPIHandler.CanFavorite) { Toast.MakeText(ApplicationContext, "Favoriting is not supported for this site!", ToastLength.Long)!.Show(); }
                             else
                             {
