@@ -171,9 +171,9 @@ namespace BooruNav.Android
             if (!IsBound) return;
             ViewModel.OnNavigatedFrom();
 
-            // Pause and destroy pass Forward or Back, so only a New navigation drops the view
-            // model from the Emvvm stack and clears the field.
-            if (e.NavigationMode != NavigationMode.New)
+            // Pause passes Forward and keeps the view model; destroy passes Back, which drops it
+            // from the Emvvm stack and clears the field.
+            if (e.NavigationMode != NavigationMode.Back)
             {
                 return;
             }
