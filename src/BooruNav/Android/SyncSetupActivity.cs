@@ -163,8 +163,9 @@ namespace BooruNav.Android
             if (!IsBound) return;
             ViewModel.OnNavigatedFrom();
 
-            // Only New navigation removes the view model from the Emvvm stack.
-            if (e.NavigationMode != NavigationMode.New)
+            // Only Back navigation (destroy) removes the view model from the Emvvm stack; pause
+            // keeps it.
+            if (e.NavigationMode != NavigationMode.Back)
             {
                 return;
             }
