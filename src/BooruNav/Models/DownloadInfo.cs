@@ -396,11 +396,13 @@ internal class DownloadInfo : ObservableObject, IComparable<DownloadInfo> {
 		get => this.isDeleted;
 		private set {
 			if (this.SetProperty(ref this.isDeleted, value)) {
-				// Setting this to either true or false moves the status to MissingFile;
-				// NotifyQueued sets the status first and then resets this flag, so a previously
-				// deleted download ends up as MissingFile rather than Queued.
-				this.Status = DownloadStatus.MissingFile;
-				this.StatusText = "...";
+				// Setting this to true moves the status to MissingFile; clearing it leaves the
+				// status set by the caller, so NotifyQueued leaves a previously deleted download
+				// as Queued.
+				if (value) {
+					this.Status = DownloadStatus.MissingFile;
+					this.StatusText = "...";
+				}
 				this.OnPropertyChanged(nameof(this.CanRetry));
 				this.OnPropertyChanged(nameof(this.DownloadSizeProgressText));
 			}
