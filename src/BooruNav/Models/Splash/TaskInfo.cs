@@ -33,9 +33,9 @@ namespace BooruNav.Models.Splash
         {
             get
             {
-                // Whether a task counts as faulted depends on the error message text, not on
-                // State.
-                return !string.IsNullOrWhiteSpace(ErrorMessage);
+                // Whether a task counts as faulted depends on State, not on the error message
+                // text.
+                return State == TaskState.Failed;
             }
         }
 
