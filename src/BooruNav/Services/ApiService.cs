@@ -84,8 +84,11 @@ namespace BooruNav.Services
                 UserInfoResponse loadedUserInfo = await SettingsManager.TryLoadingJson<UserInfoResponse>("___usi", fileExistsSetting, CompressionAlgorithm.GZIP).ConfigureAwait(false);
                 // The cached copy is marked Standard before being applied. The fresh short-info
                 // request below then replaces it when it succeeds.
-                loadedUserInfo.Kind = UserKind.Standard;
-                await ApplyUserInfo(loadedUserInfo).ConfigureAwait(false);
+                if (loadedUserInfo != null)
+                {
+                    loadedUserInfo.Kind = UserKind.Standard;
+                    await ApplyUserInfo(loadedUserInfo).ConfigureAwait(false);
+                }
             }
 
             await GetUserShortInfo().ConfigureAwait(false);
@@ -1138,13 +1141,16 @@ namespace BooruNav.Services
             
             foreach (var collection in collections[0]) //[AddedCollections]
             {
-                // This added-collections loop takes no lock, unlike the matching loop in
+                // This added-collections loop takes the same lock as the matching loop in
                 // AcknowledgeAs.
-                foreach (var idi in idis)
+                lock (collection)
                 {
-                    if (!collection.TryGetValue(idi.BooruProfile.Fqdn, out var list))
-                        collection.Add(idi.BooruProfile.Fqdn, list = new List<long>());
-                    list.RemoveBValue(idi.PostId);
+                    foreach (var idi in idis)
+                    {
+                        if (!collection.TryGetValue(idi.BooruProfile.Fqdn, out var list))
+                            collection.Add(idi.BooruProfile.Fqdn, list = new List<long>());
+                        list.RemoveBValue(idi.PostId);
+                    }
                 }
             }
             foreach (var collection in collections[1]) //[RemovedCollections]
