@@ -231,7 +231,7 @@ namespace BooruNav.Services
             // The search runs backward from the last character over the extension part only
             // (length minus the dot index), so a '?' before the dot is kept; for "a.jpg?x=1" the
             // dot is at 1, the search covers "jpg?x=1" and trims to "a.jpg".
-            int questionMarkIndex = fileName.LastIndexOf('?', fileName.Length - 1, fileName.Length - extDotIndex);
+            int questionMarkIndex = fileName.LastIndexOf('?', fileName.Length - 1, fileName.Length - Math.Max(extDotIndex, 0));
             if (questionMarkIndex != -1) fileName = fileName.Substring(0, questionMarkIndex);
                 
             return new DownloadInfo()
@@ -333,9 +333,15 @@ namespace BooruNav.Services
         /// <param name="downloadInfo"></param>
         internal static async Task StartDownload(DownloadInfo downloadInfo)
         {
-            // A locked or cancelling item is left alone so the same download never runs twice at
-            // once.
-            if (downloadInfo.IsLocked || downloadInfo.IsCancelling) return;
+            // A locked or cancelling item is not started, so the same download never runs twice at
+            // once; it gives back its slot and is marked cancelled or queued again.
+            if (downloadInfo.IsLocked || downloadInfo.IsCancelling)
+            {
+                lock (activeDownloads) activeDownloads.Remove(downloadInfo);
+                if (downloadInfo.IsCancelling) MarkDownloadAsCancelled(downloadInfo);
+                else lock (pendingDownloads) pendingDownloads.Add(downloadInfo);
+                return;
+            }
             
             downloadInfo.LockAndNotifyDownloadStarting();
             // Without a token the item goes back to the pending queue after a short pause rather
@@ -343,6 +349,7 @@ namespace BooruNav.Services
             if (!downloadInfo.TryGetCancellationToken(out CancellationToken ct))
             {
                 await Task.Delay(100).ConfigureAwait(false);
+                lock (activeDownloads) activeDownloads.Remove(downloadInfo);
                 MarkDownloadAsPending(downloadInfo);
                 downloadInfo.Unlock();
                 return;
