@@ -493,6 +493,7 @@ namespace BooruNav.Services
         public async Task ShowPatreonProgressTemporally()
         {
             ShowingPatreonProgressTemporally = true;
+            OnPropertyChanged(nameof(ShowingPatreonProgressTemporally));
             // The progress stays visible for 10000 ms (ten seconds).
             await Task.Delay(10000);
             ShowingPatreonProgressTemporally = false;
