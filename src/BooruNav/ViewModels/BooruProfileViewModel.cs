@@ -445,9 +445,10 @@ namespace BooruNav.ViewModels
                 // the parent domain, then a direct lookup by host, and finally a test of every
                 // handler. All tests share the view model's token, so changing the host cancels
                 // them.
-                this.checkingTask = System.Threading.Tasks.Task.Factory.StartNew(async () =>
+                this.checkingTask = System.Threading.Tasks.Task.Run(async () =>
                 {
                     BooruAPIHandler? apiHandler = null;
+                    var cancellationToken = ViewModel.cancellationTokenSource.Token;
 
                     try
                     {
@@ -456,7 +457,7 @@ namespace BooruNav.ViewModels
                         try
                         {
                             if (ViewModel.BooruAPIHandler != null)
-                                apiHandler = await BooruAPIHandlersManager.TestBooruAPIHandlersForFQDN(ViewModel.booruProfile.FQDN, ViewModel.booruProfile, ViewModel.cancellationTokenSource.Token, BooruAPIHandlersManager.GetBooruAPIHandlerNameFor(ViewModel.BooruAPIHandler));
+                                apiHandler = await BooruAPIHandlersManager.TestBooruAPIHandlersForFQDN(ViewModel.booruProfile.FQDN, ViewModel.booruProfile, cancellationToken, BooruAPIHandlersManager.GetBooruAPIHandlerNameFor(ViewModel.BooruAPIHandler));
 
                             // The hint key is the host's checksum converted from hex to Base64. A
                             // null hint dictionary counts as no hint. The `hint` variable declared
@@ -466,7 +467,7 @@ namespace BooruNav.ViewModels
                                 var handlerName = BooruAPIHandlersManager.GetBooruAPIHandlerNameFromHint(hint);
 
                                 if (handlerName != null)
-                                    apiHandler = await BooruAPIHandlersManager.TestBooruAPIHandlersForFQDN(ViewModel.booruProfile.FQDN, ViewModel.booruProfile, ViewModel.cancellationTokenSource.Token, handlerName);
+                                    apiHandler = await BooruAPIHandlersManager.TestBooruAPIHandlersForFQDN(ViewModel.booruProfile.FQDN, ViewModel.booruProfile, cancellationToken, handlerName);
                             }
 
                             if (apiHandler == null && (State.NewsManager.ApiHints?.TryGetValue(ChecksumHelper.HexToBase64(ChecksumHelper.GetChecksumFor(ViewModel.ParentFqdn)), out hint) ?? false))
@@ -474,7 +475,7 @@ namespace BooruNav.ViewModels
                                 var handlerName = BooruAPIHandlersManager.GetBooruAPIHandlerNameFromHint(hint);
 
                                 if (handlerName != null)
-                                    apiHandler = await BooruAPIHandlersManager.TestBooruAPIHandlersForFQDN(ViewModel.booruProfile.FQDN, ViewModel.booruProfile, ViewModel.cancellationTokenSource.Token, handlerName);
+                                    apiHandler = await BooruAPIHandlersManager.TestBooruAPIHandlersForFQDN(ViewModel.booruProfile.FQDN, ViewModel.booruProfile, cancellationToken, handlerName);
                             }
                         }
                         catch (Exception ex)
@@ -503,7 +504,7 @@ namespace BooruNav.ViewModels
 
                         if (apiHandler == null)
                         {
-                            apiHandler = await BooruAPIHandlersManager.TestBooruAPIHandlersForFQDN(ViewModel.booruProfile.FQDN, ViewModel.booruProfile, ViewModel.cancellationTokenSource.Token);
+                            apiHandler = await BooruAPIHandlersManager.TestBooruAPIHandlersForFQDN(ViewModel.booruProfile.FQDN, ViewModel.booruProfile, cancellationToken);
                         }
 
                         if (apiHandler != null)
@@ -524,9 +525,26 @@ namespace BooruNav.ViewModels
 
                         if (apiHandler != null)
                         {
-                            await apiHandler.PrepareIfNeeded();
+                            try
+                            {
+                                await apiHandler.PrepareIfNeeded();
 
-                            await apiHandler.UpdateParametersAsync();
+                                await apiHandler.UpdateParametersAsync();
+                            }
+                            catch (Exception ex)
+                            {
+                                Marshaller.MarshalTask(() =>
+                                {
+                                    if (ViewModel != null)
+                                    {
+                                        ViewModel.ErrorMessage = ex.Message.ToString();
+                                        ViewModel.HasErrorMessage = true;
+                                    }
+                                });
+
+                                apiHandler = null;
+                                throw;
+                            }
                         }
 
                         if (apiHandler?.BooruProfile != null)
@@ -549,9 +567,14 @@ namespace BooruNav.ViewModels
 
                     }
 
-                    // The status reflects only whether a handler was found. An exception after
-                    // that point, for example while fetching the favicon, still ends as OK.
-                    if (apiHandler == null)
+                    // Unless cancelled, the status reflects only whether a handler was found. An
+                    // exception after preparation, for example while fetching the favicon, still
+                    // ends as OK.
+                    if (cancellationToken.IsCancellationRequested)
+                    {
+                        // A host change already set the status to Cancelled.
+                    }
+                    else if (apiHandler == null)
                     {
                         ViewModel.Status = CompatibilityTestStatus.Failed;
                     }
