@@ -92,16 +92,20 @@ public class DownloadTests
 		WaitForMatch(device, Row(2, "ivRetryDownload"));
 		device.Do("tap rvDownloads/2/ivRetryDownload");
 		WaitForMatch(device, Row(2, @"tvDownloadProgress TextView ""Done!"""));
+		// A cancelled row shows no error or information icon.
+		Assert.DoesNotMatch(Row(0, "ivDownloadStatus"), device.Screen);
 
 		device.Do("tap rvDownloads/0/ivRetryDownload");
 		Assert.Matches(Row(0, "ivCancelDownload"), device.Screen);
+		// Only downloads that ended with an error are cancelled: the one started again goes on.
 		device.Do("menu action_downloads_cancel_all");
-		WaitForMatch(device, Row(0, @"tvSizeProgress TextView ""Cancelled"""));
+		WaitForMatch(device, Row(0, @"tvDownloadProgress TextView ""Done!"""));
 		Assert.Matches(Row(1, @"tvDownloadProgress TextView ""Done!"""), device.Screen);
-		// Neither a finished nor a cancelled row shows an error or information icon.
+		// A finished row shows no error or information icon.
 		Assert.DoesNotMatch(Row(0, "ivDownloadStatus"), device.Screen);
 		Assert.DoesNotMatch(Row(1, "ivDownloadStatus"), device.Screen);
-		Assert.Equal(2, Directory.GetFiles(Folder(device, "Pictures")).Length);
+		WaitForFiles(Folder(device, "Pictures"), "*.png", 3);
+		Assert.Equal(3, Directory.GetFiles(Folder(device, "Pictures")).Length);
 
 		var opened = device.Do("tap rvDownloads/2");
 		Assert.Contains("screen: PostActivity", opened);

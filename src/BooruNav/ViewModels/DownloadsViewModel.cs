@@ -138,7 +138,7 @@ namespace BooruNav.ViewModels
 
             protected override void Execute()
             {
-                foreach (var download in DownloadManager.DownloadsSummary.Downloads)
+                foreach (var download in DownloadManager.DownloadsSummary.Downloads.Where(di => di.HasError))
                 {
                     download.CancelDownload();
                 }
