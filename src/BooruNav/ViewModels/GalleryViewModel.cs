@@ -258,6 +258,7 @@ namespace BooruNav.ViewModels
 		/// </summary>
 		public override void Deactivate()
 		{
+			_navigationEngine.InterestManager.RemoveInterestTest(updateScrollViewer.HasInterestIn);
 			_navigationEngine.NotifyAsDereferenced();
 			State.ApiService!.PropertyChanged -= ApiService_PropertyChanged;
 
@@ -372,9 +373,9 @@ namespace BooruNav.ViewModels
 		{
 			if (selectionCache == item) return;
 
-			lock (currentSelectionOperations)
+			lock (selectedItems)
 			{
-				lock (selectedItems)
+				lock (currentSelectionOperations)
 				{
 					if (currentSelectionOperations.ContainsKey(item)) return;
 
@@ -431,6 +432,12 @@ namespace BooruNav.ViewModels
 				}
 
 				selectedItems.Clear();
+
+				lock (currentSelectionOperations)
+				{
+					foreach (var item in currentSelectionOperations.Keys) item.FrontShadow = true;
+					currentSelectionOperations.Clear();
+				}
 			}
 		}
 
@@ -571,6 +578,8 @@ namespace BooruNav.ViewModels
 							}
 							GroupedItemsSource.Clear();
 						}
+						if (Items.Count > 0)
+							Items_CollectionChanged(sender, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, Items.ToList()));
 						break;
 				}
 			}
@@ -775,7 +784,7 @@ namespace BooruNav.ViewModels
 
 			~UpdateScrollViewerCommand()
 			{
-				ViewModel._navigationEngine!.InterestManager.RemoveInterestTest(HasInterestIn);
+				ViewModel?._navigationContext?.Engine?.InterestManager.RemoveInterestTest(HasInterestIn);
 			}
 
 			/// <summary>
