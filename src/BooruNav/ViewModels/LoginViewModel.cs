@@ -53,7 +53,7 @@ namespace BooruNav.ViewModels
             }
 
             // observable view model stuff
-            cts.Cancel();
+            cts?.Cancel();
             // Clearing the handler means a LoginSuccessful callback that was marshalled earlier
             // but runs after disposal invokes nothing, because the lambda reads the event field
             // when it runs.
@@ -158,8 +158,8 @@ namespace BooruNav.ViewModels
             get => loginUrl;
             set
             {
-                // loginReady turns true only when the URL actually changes. Nothing shown sets it
-                // back to false.
+                // loginReady turns true only when the URL actually changes. It is set back to false
+                // when an auth request ends without a login.
                 if (SetProperty(ref loginUrl, value))
                 {
                     loginReady = true;
@@ -215,27 +215,45 @@ namespace BooruNav.ViewModels
                 // take over 3 s, the next check starts immediately.
                 DateTime nextCheckTime = DateTime.Now.AddSeconds(3);
 
-                // Completion is attempted only when the server says the request is no longer
-                // waiting. A null result or a request still waiting keeps polling.
-                if ((await State.AuthManager.CheckAuthRequest(authRequest).ConfigureAwait(false))?.FoundWaiting == false)
+                try
                 {
-                    // true signals success and stops. false stops without signalling. null keeps
-                    // polling.
-                    bool? hasLoggedIn = await State.AuthManager.CompleteAuthRequest(authRequest).ConfigureAwait(false);
-
-                    // Got logged, sign in
-                    if (hasLoggedIn == true)
+                    // Completion is attempted only when the server says the request is no longer
+                    // waiting. A null result or a request still waiting keeps polling.
+                    if ((await State.AuthManager.CheckAuthRequest(authRequest).ConfigureAwait(false))?.FoundWaiting == false)
                     {
-                        // Sign in
-                        Marshaller.MarshalTask(() => LoginSuccessful?.Invoke());
-                    }
+                        // true signals success and stops. false stops without signalling. null keeps
+                        // polling.
+                        bool? hasLoggedIn = await State.AuthManager.CompleteAuthRequest(authRequest).ConfigureAwait(false);
 
-                    // Unknown or logged
-                    if (hasLoggedIn.HasValue)
-                    {
-                        // End watching
-                        return;
+                        // Got logged, sign in
+                        if (hasLoggedIn == true)
+                        {
+                            // Sign in
+                            Marshaller.MarshalTask(() => LoginSuccessful?.Invoke());
+                        }
+                        else if (hasLoggedIn == false)
+                        {
+                            // The request has ended, so its link is no longer usable and Retry may fetch a new one.
+                            loginReady = false;
+                            _gettingLoginLink = false;
+                            Marshaller.MarshalTask(() =>
+                            {
+                                OnPropertyChanged(nameof(LoginReady));
+                                ErrorMessage = "The sign-in request is no longer valid!\nPlease try again.";
+                            });
+                        }
+
+                        // Unknown or logged
+                        if (hasLoggedIn.HasValue)
+                        {
+                            // End watching
+                            return;
+                        }
                     }
+                }
+                catch
+                {
+                    // A failed check keeps polling the same request on the next pass.
                 }
 
                 // Calculate delay
