@@ -977,7 +977,7 @@ public class PostViewModel : ObservableViewModel
         public IEnumerable<BasicImageData> HasInterestIn()
         {
             // The zoom image is wanted only while zoom mode is on.
-            if (ViewModel.Items == null || ViewModel.ZoomImageDataItem == null)
+            if (ViewModel.Items == null || ViewModel.ZoomImageDataItem == null || zoomImageIndex < 0)
             {
                 return Enumerable.Empty<BasicImageData>();
             }
@@ -1124,6 +1124,7 @@ public class PostViewModel : ObservableViewModel
             if (selectedIDI == null)
             {
                 ViewModel.ActionBarIsVisible = parameter.SelectedIndex == -1;
+                zoomImageIndex = -1;
 
                 // The old zoom bitmap is disabled only when no interest test still asks for it.
                 if (ViewModel.ZoomImageDataItem != null &&
@@ -1265,6 +1266,7 @@ public class PostViewModel : ObservableViewModel
                     );
 
                 ViewModel.ActionBarIsVisible = parameter.SelectedIndex == -1;
+                zoomImageIndex = parameter.SelectedIndex;
 
                 // As on the exit path, the previous image's bitmap is released before the new one
                 // is enabled.
@@ -1430,6 +1432,26 @@ public class PostViewModel : ObservableViewModel
             }
             catch (Exception)
             {
+#pragma warning disable CS4014
+                Marshaller.MarshalTask(() =>
+                {
+                    if (!ReferenceEquals(ViewModel.SelectedItem, parameter))
+                    {
+                        return;
+                    }
+
+                    ViewModel.IsFavorited = State.ApiService.HadAlreadyBeenFavorited(parameter);
+
+                    if (ViewModel.IsFavorited)
+                    {
+                        ViewModel.SetOperationMessage("Failed to unfavorite!", OperationMessageIconOption.Download, OperationMessageColorOption.Error, false);
+                    }
+                    else
+                    {
+                        ViewModel.SetOperationMessage("Failed to favorite!", OperationMessageIconOption.Download, OperationMessageColorOption.Error, false);
+                    }
+                });
+#pragma warning restore CS4014
             }
 
             // Runs whether or not the call threw, so the command always leaves its async state.
