@@ -488,10 +488,20 @@ namespace BooruNav.ViewModels
                         gettingTagsOnAbstract = State.TagIdentifier.GetAdvancedSuggestionsV2(text, State.SettingsSet, sources);
 
                     // Both lookups are started before either is awaited, so they run concurrently.
-                    if (gettingTagsBySite != null)
-                        await gettingTagsBySite;
-                    if (gettingTagsOnAbstract != null)
-                        await gettingTagsOnAbstract;
+                    try
+                    {
+                        if (gettingTagsBySite != null)
+                            await gettingTagsBySite;
+                        if (gettingTagsOnAbstract != null)
+                            await gettingTagsOnAbstract;
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+
+                    if (IsDisposed || ViewModel?.TagSuggestions == null || queuedSearches == null)
+                        return;
 
                     // Local results drop entries already present among history suggestions, and
                     // site results drop entries already present in the local results, comparing
