@@ -80,9 +80,12 @@ namespace BooruNav.ViewModels
             this.deviceRegistrationRequest.MatchKind = DeviceMatchKind.NewSettings;
 
             // The first existing entry is replaced by the registration request. For example, [A,
-            // B, C] becomes [request, B, C], and an empty list becomes [request]. The list is
-            // therefore never empty, so InitializeAsync skips the server query on this path.
-            existingDeviceInformations = new DeviceInformation[] { this.deviceRegistrationRequest }.Concat(existingDeviceInformations.Skip(1)).ToList();
+            // B, C] becomes [request, B, C], and an empty list becomes [request]. A supplied list
+            // is therefore never empty, so InitializeAsync skips the server query on this path.
+            if (existingDeviceInformations != null)
+            {
+                existingDeviceInformations = new DeviceInformation[] { this.deviceRegistrationRequest }.Concat(existingDeviceInformations.Skip(1)).ToList();
+            }
 
             // The callbacks are bound to a new command on every activation.
             registerDeviceCommand = new RegisterDeviceCommandDefinition(this, afterDeviceRegistration, onCancellation);
@@ -239,7 +242,12 @@ namespace BooruNav.ViewModels
                 // Execution is reported as started before the background work begins. Completion
                 // is reported at the end of ExecuteAsync on both the success and failure paths.
                 NotifyAsyncExecutionStarted();
-                ExecuteAsync(parameter).ConfigureAwait(false);
+                ExecuteAsync(parameter).ContinueWith(t =>
+                {
+                    _ = t.Exception;
+                    Marshaller.MarshalTask(() => ViewModel.ErrorMessage = "Unexpected error ocurred while trying to use the selected device.");
+                    NotifyAsyncExecutionCompleted();
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
 
             /// <summary>
