@@ -94,6 +94,11 @@ namespace BooruNav.ViewModels
 
             Marshaller.MarshalTask(() =>
             {
+                if (IsDisposed)
+                {
+                    return;
+                }
+
                 IsLoading = false;
                 // Items is not cleared first, so fetched devices are appended to whatever the
                 // collection already holds.
@@ -182,7 +187,12 @@ namespace BooruNav.ViewModels
             protected override void Execute(DeviceInformation parameter)
             {
                 NotifyAsyncExecutionStarted();
-                ExecuteAsync(parameter).ConfigureAwait(false);
+                ExecuteAsync(parameter).ContinueWith(t =>
+                {
+                    _ = t.Exception;
+                    Marshaller.MarshalTask(() => ViewModel.ErrorMessage = "Unexpected error ocurred while trying to use the selected device.");
+                    NotifyAsyncExecutionCompleted();
+                }, TaskContinuationOptions.OnlyOnFaulted);
             }
 
             /// <summary>
@@ -200,6 +210,7 @@ namespace BooruNav.ViewModels
                         case DeviceMatchKind.None:
                             // None means the user backed out. Nothing is sent to the server.
                             Marshaller.MarshalTask(() => _onCancellation.Invoke());
+                            NotifyAsyncExecutionCompleted();
                             return;
 
                         // Register this new device with current settings and go...
@@ -207,6 +218,7 @@ namespace BooruNav.ViewModels
                             // New hands off to the registration flow with a snapshot copy of
                             // Items, so later changes to Items do not affect the list passed on.
                             Marshaller.MarshalTask(() => _onDeviceRegistration.Invoke(parameter, ViewModel.Items.ToList()));
+                            NotifyAsyncExecutionCompleted();
                             return;
 
                         // Register this anonymous device and go...
@@ -222,6 +234,7 @@ namespace BooruNav.ViewModels
                                 else
                                 {
                                     ViewModel.ErrorMessage = "Unexpected error ocurred while trying to use as anonymous device.";
+                                    NotifyAsyncExecutionCompleted();
                                     return;
                                 }
                             };
@@ -230,6 +243,7 @@ namespace BooruNav.ViewModels
                         // Unswitched match kind! Maybe a future update will add codes that are not handled currently...
                         default:
                             // Any other kind without an id returns without doing anything.
+                            NotifyAsyncExecutionCompleted();
                             return;
                     }
                 }
