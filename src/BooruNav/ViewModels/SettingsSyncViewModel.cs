@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Android.Runtime;
 using BooruNav.Models;
@@ -60,7 +61,7 @@ namespace BooruNav.ViewModels
             
             // Not awaited. The page shows its loading state until the first marshalled update
             // runs.
-            InitializeAsync().ConfigureAwait(false);
+            InitializeAsync().ContinueWith(t => ReportError(t.Exception.GetBaseException()), TaskContinuationOptions.OnlyOnFaulted);
 
             return base.Activate(onSuccess, onFailure);
         }
@@ -69,6 +70,15 @@ namespace BooruNav.ViewModels
         /// Gets the save sync settings command.
         /// </summary>
         public ICommand SaveSyncSettingsCommand => saveSyncSettingsCommand;
+
+        private void ReportError(Exception ex)
+        {
+            Marshaller.MarshalTask(() =>
+            {
+                ErrorMessage = ex.Message;
+                IsLoading = false;
+            });
+        }
 
         private async Task InitializeAsync()
         {
@@ -181,11 +191,21 @@ namespace BooruNav.ViewModels
 
             private async Task ExecuteAsync(SyncSettings parameter)
             {
-                // Saving is awaited before pushing, and completion is reported only after both
-                // finish.
-                await State.ApiService.SaveSyncSettings(parameter).ConfigureAwait(false);
-                await State.ApiService.PushSyncSettings(parameter).ConfigureAwait(false);
-                NotifyAsyncExecutionCompleted();
+                // Saving is awaited before pushing, and completion is reported after both
+                // finish or one of them fails.
+                try
+                {
+                    await State.ApiService.SaveSyncSettings(parameter).ConfigureAwait(false);
+                    await State.ApiService.PushSyncSettings(parameter).ConfigureAwait(false);
+                }
+                catch (Exception ex)
+                {
+                    ViewModel.ReportError(ex);
+                }
+                finally
+                {
+                    NotifyAsyncExecutionCompleted();
+                }
             }
         }
     }
