@@ -112,11 +112,17 @@ internal class SplashViewModel : ObservableViewModel
             var firstUnfinishedTask = nextTask.Tasks.FirstOrDefault(x => !x.State.HasFlag(TaskState.Completed) && !x.State.HasFlag(TaskState.Skipped) && !x.IsOptional);
             if (firstUnfinishedTask == null)
             {
+                bool removedStage = false;
                 lock (_taskLists)
                 {
-                    _taskLists.RemoveAt(0);
+                    if (_taskLists.Count > 0 && _taskLists[0] == nextTask)
+                    {
+                        _taskLists.RemoveAt(0);
+                        removedStage = true;
+                    }
                 }
-                StartCurrentStage();
+                if (removedStage)
+                    StartCurrentStage();
             }
             else
             {
@@ -232,6 +238,8 @@ internal class SplashViewModel : ObservableViewModel
             {
                 lock (_taskLists)
                 {
+                    // Another thread may have dropped this stage already.
+                    if (_taskLists.Count == 0 || _taskLists[0] != currentStage) return;
                     _taskLists.RemoveAt(0);
                 }
                 StartCurrentStage();
