@@ -47,7 +47,7 @@ namespace DalbeNia.Booru.Models.ApiServices
                 // A null or empty value leaves Tags as an empty array, never null.
                 if (!string.IsNullOrEmpty(value))
                 {
-                    string[] tagStrArr = value.Split('I');
+                    List<string> tagStrArr = SplitEntries(value);
                     foreach (string tagStr in tagStrArr)
                     {
                         // Only the first ':' splits the entry, so the text after it is kept whole
@@ -69,6 +69,40 @@ namespace DalbeNia.Booru.Models.ApiServices
             }
         }
 
+
+        /// <summary>
+        /// Splits the compact form at each 'I' that is followed by a type number and ':', so an 'I'
+        /// inside the text of a tag stays part of that text.
+        /// </summary>
+        private static List<string> SplitEntries(string value)
+        {
+            List<string> parts = new List<string>();
+            int start = 0;
+            for (int i = 0; i < value.Length; i++)
+            {
+                if (value[i] != 'I')
+                {
+                    continue;
+                }
+                int j = i + 1;
+                if (j < value.Length && value[j] == '-')
+                {
+                    j++;
+                }
+                int digitsStart = j;
+                while (j < value.Length && value[j] >= '0' && value[j] <= '9')
+                {
+                    j++;
+                }
+                if (j > digitsStart && j < value.Length && value[j] == ':')
+                {
+                    parts.Add(value[start..i]);
+                    start = i + 1;
+                }
+            }
+            parts.Add(value[start..]);
+            return parts;
+        }
 
         [JsonProperty("fo")]
         internal bool FoundOptimal { get; set; }
