@@ -429,10 +429,12 @@ namespace DalbeNia.Booru.Models
             }
             catch (Exception)
             {
-                // Any exception marks the entry as unloadable, yet the status is still
-                // NetworkProblem, so a retry is queued below.
-                bid.CannotLoad = true;
-                status = DownloadResultStatus.NetworkProblem;
+                // A cancelled fetch stays loadable and is not retried. Any other exception marks
+                // the entry as unloadable, also without a retry.
+                var cancelled = bri.CancellationToken.IsCancellationRequested;
+                if (!cancelled)
+                    bid.CannotLoad = true;
+                status = cancelled ? DownloadResultStatus.Cancelled : DownloadResultStatus.NotFound;
             }
             // Cleared before retry so the next attempt is not turned away by the in-progress
             // check.
@@ -447,6 +449,9 @@ namespace DalbeNia.Booru.Models
                     // hammer the server together.
                     var delayDueToRetrying = RandomGenerator.GetRandom(1000, 2500);
                     await Task.Delay(delayDueToRetrying).ConfigureAwait(false);
+                    // An image disabled meanwhile is not fetched again; enabling it starts a new load.
+                    if (!bid.BitmapEnabled)
+                        break;
                     OperationsManager.AddImmediateOperation(bid, new BitmapRequestInfo
                     {
                         BasicImageData = bid,
