@@ -242,14 +242,14 @@ namespace DalbeNia.Booru.Models
         }
 
         /// <summary>
-        /// MediumImage, LargeImage and ZoomImage are read without null checks, so a BitmapLoaded
-        /// change needs all three to be set. LoadingTextIsVisibleOnZoom becomes true as soon as any
+        /// MediumImage, LargeImage and ZoomImage may be null; a missing image counts as not loaded.
+        /// LoadingTextIsVisibleOnZoom becomes true as soon as any
         /// of the three has a bitmap.
         /// </summary>
         private void UpdateLoadingTextVisibility()
         {
-            LoadingTextIsVisible = !MediumImage.BitmapLoaded;
-            LoadingTextIsVisibleOnZoom = MediumImage.BitmapLoaded || LargeImage.BitmapLoaded || ZoomImage.BitmapLoaded;
+            LoadingTextIsVisible = MediumImage?.BitmapLoaded != true;
+            LoadingTextIsVisibleOnZoom = MediumImage?.BitmapLoaded == true || LargeImage?.BitmapLoaded == true || ZoomImage?.BitmapLoaded == true;
         }
 
         private BasicImageData mediumImage;
