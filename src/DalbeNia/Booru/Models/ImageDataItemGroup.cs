@@ -94,15 +94,16 @@ namespace DalbeNia.Booru.Models
                     {
                         foreach (ImageDataItemGroup idig in _groupedItemsSource)
                         {
-                            // A removal before a group's start shifts the whole group, and one at
-                            // or before its end shrinks it. For example, removing one item at
+                            if (idig != this) continue;
+                            // A removal before a group's start shifts the whole group, and one
+                            // before its end shrinks it. For example, removing one item at
                             // index 4 turns [2,6) into [2,5).
                             if (e.OldStartingIndex < idig.FromPosition)
                             {
                                 idig.FromPosition -= e.OldItems.Count;
                             }
 
-                            if (e.OldStartingIndex <= idig.ToPosition)
+                            if (e.OldStartingIndex < idig.ToPosition)
                             {
                                 idig.ToPosition -= e.OldItems.Count;
                             }
