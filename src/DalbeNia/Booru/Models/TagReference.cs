@@ -48,7 +48,7 @@ namespace DalbeNia.Booru.Models
 
         #region Methods
         /// <summary>
-        /// Each instance takes the next number from a static counter, and GetHashCode returns it.
+        /// Each instance takes the next number from a static counter.
         /// </summary>
         private int uid = ++next_uid;
         private static int next_uid = 0;
@@ -124,7 +124,7 @@ namespace DalbeNia.Booru.Models
 
         public override int GetHashCode()
         {
-            return uid;
+            return this.CompositeText?.GetHashCode() ?? 0;
         }
 
         /// <summary>
@@ -267,6 +267,7 @@ namespace DalbeNia.Booru.Models
             {
                 if (SetProperty(ref type, value))
                 {
+                    determinantTagType = TagType.Unknown;
                     UpdateData();
                 }
             }
