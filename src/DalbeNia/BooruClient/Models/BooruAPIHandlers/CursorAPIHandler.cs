@@ -242,11 +242,11 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
                             }
                             else if (item.LargeImage == null && transforms[i].width >= 800 + heavyDataConsumptionWidthExtra)
                             {
-                                // This branch also writes the zoom slot, at a two-times-screen
-                                // ratio, and can replace a zoom image set earlier.
+                                // This branch writes the large slot, at a two-times-screen
+                                // ratio.
                                 if ((float)transforms[i].width / screenWidth >= 2 || (float)transforms[i].height / screenHeight >= 2)
                                 {
-                                    item.ZoomImage = new ZoomImageData()
+                                    item.LargeImage = new LargeImageData()
                                     {
                                         Uri = new Uri(Utilities.GetCompleteURL("/api/legacy/data/" + transforms[i].key, BooruProfile.DirectUrl)),
                                         Width = transforms[i].width,
