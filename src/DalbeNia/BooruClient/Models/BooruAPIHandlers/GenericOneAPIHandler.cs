@@ -53,9 +53,8 @@ public class GenericOneAPIHandler : SafebooruAPIHandler, IStandardContentFiltera
                 IEnumerable<XElement>? posts = root?.Elements("post");
 
                 // A missing posts root on an FQDN containing "gelb" is taken as the Danbooru
-                // scheme. For any other site, a null root leaves posts null, and the Any() call
-                // below throws NullReferenceException, which the XmlException catch does not
-                // handle.
+                // scheme. For any other site, a null root leaves posts null, and the detected
+                // type is left as it was.
                 if ((root is null || posts is null) && this.BooruProfile.Fqdn.Contains("gelb"))
                 {
                     this.DetectedContentFilterType = ContentFilterType.Danbooru;
@@ -64,6 +63,11 @@ public class GenericOneAPIHandler : SafebooruAPIHandler, IStandardContentFiltera
                 
                 // Only non-emptiness matters here; even one post tagged rating:general shows the
                 // scheme.
+                if (posts is null)
+                {
+                    return;
+                }
+
                 if (posts.Any())
                 {
                     this.DetectedContentFilterType = ContentFilterType.Danbooru;
