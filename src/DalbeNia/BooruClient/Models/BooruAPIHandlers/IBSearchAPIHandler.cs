@@ -149,19 +149,19 @@ public class IBSearchAPIHandler : BooruAPIHandler, IAuthenticableAPIHandler, IPo
     }
 
     /// <summary>
-    /// Negated tags list two letters. For example, Safe|Questionable sends -rating:s,q in exactly
-    /// that form. Mixed or empty selections send no rating tag.
+    /// Two-rating selections negate the remaining letter. For example, Safe|Questionable sends
+    /// -rating:e. Mixed or empty selections send no rating tag.
     /// </summary>
     protected override String? DoGetRatingTag()
     {
         switch (this.StandardContentFilter)
         {
             case StandardContentFilter.Safe: return "rating:s";
-            case StandardContentFilter.Safe | StandardContentFilter.Questionable: return "-rating:s,q";
-            case StandardContentFilter.Safe | StandardContentFilter.Explicit: return "-rating:s,e";
+            case StandardContentFilter.Safe | StandardContentFilter.Questionable: return "-rating:e";
+            case StandardContentFilter.Safe | StandardContentFilter.Explicit: return "-rating:q";
             case StandardContentFilter.All: return null;
             case StandardContentFilter.Questionable: return "rating:q";
-            case StandardContentFilter.Questionable | StandardContentFilter.Explicit: return "-rating:q,e";
+            case StandardContentFilter.Questionable | StandardContentFilter.Explicit: return "-rating:s";
             case StandardContentFilter.Explicit: return "rating:e";
             default:
             case StandardContentFilter.None: return null;
