@@ -303,7 +303,16 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 						foreach(string te in value.Split('I'))
 						{
 							i = te.IndexOf(':');
-							tl.Add(new Tag { type = int.Parse(te.Substring(0, i)), text = te.Substring(i + 1) });							
+							if (i > 0 && int.TryParse(te.Substring(0, i), out int ty))
+							{
+								tl.Add(new Tag { type = ty, text = te.Substring(i + 1) });
+							}
+							else if (tl.Count > 0)
+							{
+								var last = tl[tl.Count - 1];
+								last.text += "I" + te;
+								tl[tl.Count - 1] = last;
+							}
 						}
 					}
 
