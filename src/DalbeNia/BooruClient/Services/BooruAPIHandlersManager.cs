@@ -197,7 +197,7 @@ namespace DalbeNia.BooruClient.Services
             {
                 // With a hint, only the mapping entry whose key equals the hint is tried, as a
                 // fresh instance. Unknown hints therefore test nothing.
-                foreach (BooruAPIHandler booruAPIHandler in hint == null ? ExistingBooruAPIHandlers : APIMappings.Where(x => string.Equals(x.Key, hint)).Select(x => x.Value()))
+                foreach (BooruAPIHandler booruAPIHandler in hint == null ? ExistingBooruAPIHandlers.Select(x => (BooruAPIHandler)Activator.CreateInstance(x.GetType())!) : APIMappings.Where(x => string.Equals(x.Key, hint)).Select(x => x.Value()))
                     if (bestBooruApiHandler == null || bestBooruApiHandler.APIHandlerQualityLevel < booruAPIHandler.APIHandlerQualityLevel)
                     {
                         try
@@ -277,6 +277,8 @@ namespace DalbeNia.BooruClient.Services
             {
                 // The lock is released between the lookup and this Add. Dictionary.Add throws if
                 // the key is present.
+                if (_temporaryProfiles.TryGetValue(reference.Fqdn, out BooruProfile? existingProfile))
+                    return existingProfile;
                 _temporaryProfiles.Add(reference.Fqdn, profile);
             }
             return profile;
