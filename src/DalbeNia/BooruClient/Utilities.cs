@@ -113,6 +113,7 @@ namespace DalbeNia.BooruClient
                 "tag" => Booru.Enums.TagType.General,
                 "artist" => Booru.Enums.TagType.Artist,
                 "copyright" => Booru.Enums.TagType.Copyright,
+                "character" => Booru.Enums.TagType.Character,
                 "metadata" => Booru.Enums.TagType.Metadata,
                 "species" => Booru.Enums.TagType.Species,
                 _ => Booru.Enums.TagType.Unknown
