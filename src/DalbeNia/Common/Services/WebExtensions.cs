@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
+using System.Reflection;
 using System.Text;
 using DalbeNia.BooruClient.Exceptions;
 using DalbeNia.BooruClient.Interfaces.BooruAPIHandlers;
@@ -71,6 +72,8 @@ namespace DalbeNia.Common.Services
             // sent.
             client.DefaultRequestHeaders.UserAgent.Clear();   // The following two lines are crucial to keep for some APIs (like Danbooru requiring gzip encoding and Gelbooru requiring a User-Agent header),
             client.DefaultRequestHeaders.AcceptEncoding.Clear();                                                                   // even though they are redundant on Android
+            AssemblyName userAgentAssemblyName = typeof(WebExtensions).Assembly.GetName();
+            client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(userAgentAssemblyName.Name ?? "DalbeNia", userAgentAssemblyName.Version?.ToString()));
             client.DefaultRequestHeaders.AcceptEncoding.TryParseAdd("gzip;q=1.0");
             client.DefaultRequestHeaders.AcceptEncoding.TryParseAdd("deflate;q=1.0");
             // A q of zero on "*" tells the server that no encoding other than gzip or deflate is
