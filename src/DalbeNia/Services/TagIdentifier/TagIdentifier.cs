@@ -980,12 +980,13 @@ class TagIdentifier : ObservableObject
                             // The first entry was resolved above. Later entries with the same text
                             // are handled in this batch and removed with it.
                             int i = 1;      // The first object is already verified as being Unknown
+                            bool resolvedHere = tagsToIdentify.Count > 0 && ReferenceEquals(tagsToIdentify[tagsToIdentify.Count - 1].tagRef, tagReference);
+                            TagType resolvedType = resolvedHere ? tagsToIdentify[tagsToIdentify.Count - 1].type : tagReference.Type;
                             for (; i < pendingToIdentify.Count && tagReference.Text.Equals(pendingToIdentify[i].Text, StringComparison.Ordinal); i++)
                             {
-                                // This copies tagReference.Type before the results are applied
-                                // further down, so the duplicates get the pre-lookup type, not the
-                                // type that was found.
-                                pendingToIdentify.ElementAt(i).Type = tagReference.Type;
+                                // The duplicates get the type that was resolved for the first
+                                // entry, applied with the other results further down.
+                                tagsToIdentify.Add((pendingToIdentify[i], resolvedType));
                             }
 
                             pendingToIdentify.RemoveRange(0, i);
@@ -1007,7 +1008,7 @@ class TagIdentifier : ObservableObject
 
             // Callbacks run only once the shared queue is fully drained. Each callback is removed
             // even if it throws, so a faulting callback can't block the ones after it.
-            if (pendingToIdentify.Count == 0 && onTagsIdentifiedNotify.Count > 0)
+            if (this.pendingToIdentify.Count == 0 && onTagsIdentifiedNotify.Count > 0)
             {
                 List<Action> actions = onTagsIdentifiedNotify;
                 lock (actions)
@@ -1033,9 +1034,9 @@ class TagIdentifier : ObservableObject
     {
         lock (pendingToIdentify)
         {
-            // Types that are already known are never queued, and Contains keeps the same reference
-            // from being queued twice.
-            if ((tagReference.Type & ~(TagType.UnknownP | TagType.UnknownIP)) == TagType.Unknown && pendingToIdentify.Contains(tagReference) == false)
+            // Types that are already known are never queued, and the same reference is never
+            // queued twice.
+            if ((tagReference.Type & ~(TagType.UnknownP | TagType.UnknownIP)) == TagType.Unknown && !pendingToIdentify.Any(x => ReferenceEquals(x, tagReference)))
             {
                 pendingToIdentify.Add(tagReference);
             }
@@ -1055,7 +1056,7 @@ class TagIdentifier : ObservableObject
         {
             foreach (TagReference tagReference in tagReferences)
             {
-                if ((tagReference.Type & ~(TagType.UnknownP | TagType.UnknownIP)) == TagType.Unknown && tagReference.IsTagSeparator == false && pendingToIdentify.Contains(tagReference) == false)
+                if ((tagReference.Type & ~(TagType.UnknownP | TagType.UnknownIP)) == TagType.Unknown && tagReference.IsTagSeparator == false && !pendingToIdentify.Any(x => ReferenceEquals(x, tagReference)))
                 {
                     pendingToIdentify.Add(tagReference);
                     addedCallbackOnce = true;
