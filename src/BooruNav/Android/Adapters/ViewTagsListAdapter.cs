@@ -115,16 +115,16 @@ internal class ViewTagsListAdapter : BaseAdapter, IBindable
         // the bindings down.
         bindings = null;
 
-        // The cache entry is cleared only when this adapter created or loaded a button. The next
-        // adapter then builds a fresh button with its own context instead of reusing a disposed
-        // one.
+        // The cache entry is cleared only when this adapter created or loaded a button, so the
+        // next adapter builds a fresh button with its own context. The button is only
+        // unreferenced, because another adapter may still use it.
         if (blacklistView is not null)
             ElementCacheDict<string, Button>.StoreSharedElement(nameof(blacklistView), null);
-        GCHelper.DisposeAndSetNull(ref blacklistView);
+        blacklistView = null;
         
         if (deleteView is not null)
             ElementCacheDict<string, Button>.StoreSharedElement(nameof(deleteView), null);
-        GCHelper.DisposeAndSetNull(ref deleteView);
+        deleteView = null;
     }
 
     private void Items_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -317,11 +317,11 @@ internal class ViewTagsListAdapter : BaseAdapter, IBindable
             blacklistView.SetTextColor(Color.White);
             blacklistView.SetTextSize(ComplexUnitType.Sp, 15);
             blacklistView.Text = "-";
-            // One click listener is shared process-wide and re-bound to the current adapter, so a
-            // click always reaches the adapter that created the button last.
-            blacklistView.SetOnClickListener(((BlacklistClickListener?)ElementCache<BlacklistClickListener>.GetSharedElement() ?? ElementCache<BlacklistClickListener>.StoreSharedElement(new()))?.BindTo(this));
             ElementCacheDict<string, Button>.StoreSharedElement(nameof(blacklistView), blacklistView);
         }
+        // One click listener is shared process-wide and re-bound to the current adapter, so a
+        // click always reaches the adapter that asked for the button last.
+        blacklistView.SetOnClickListener(((BlacklistClickListener?)ElementCache<BlacklistClickListener>.GetSharedElement() ?? ElementCache<BlacklistClickListener>.StoreSharedElement(new()))?.BindTo(this));
 
         return blacklistView;
     }
@@ -340,9 +340,9 @@ internal class ViewTagsListAdapter : BaseAdapter, IBindable
             deleteView.SetTextColor(Color.White);
             deleteView.SetTextSize(ComplexUnitType.Sp, 15);
             deleteView.Text = "X";
-            deleteView.SetOnClickListener(((DeleteClickListener?)ElementCache<DeleteClickListener>.GetSharedElement() ?? ElementCache<DeleteClickListener>.StoreSharedElement(new()))?.BindTo(this));
             ElementCacheDict<string, Button>.StoreSharedElement(nameof(deleteView), deleteView);
         }
+        deleteView.SetOnClickListener(((DeleteClickListener?)ElementCache<DeleteClickListener>.GetSharedElement() ?? ElementCache<DeleteClickListener>.StoreSharedElement(new()))?.BindTo(this));
 
         return deleteView;
     }
@@ -375,7 +375,7 @@ internal class ViewTagsListAdapter : BaseAdapter, IBindable
         {
             // Get all needed binding IDs
             var adapter = BoundItem;
-            var binding = adapter.bindings.Find(x => x.BlacklistView == v);
+            var binding = adapter.bindings.Find(x => x.BlacklistView == v && x.Layout == v?.Parent);
             if (binding?.CanBeUsed() == true && adapter.viewModel.BlacklistTagCommand.CanExecute(binding.TagReference))
                 adapter.viewModel.BlacklistTagCommand.Execute(binding.TagReference);
         }
@@ -403,7 +403,7 @@ internal class ViewTagsListAdapter : BaseAdapter, IBindable
         {
             // Get all needed binding IDs
             var adapter = BoundItem;
-            var binding = adapter.bindings.Find(x => x.DeleteView == v);
+            var binding = adapter.bindings.Find(x => x.DeleteView == v && x.Layout == v?.Parent);
             if (binding?.CanBeUsed() == true && adapter.viewModel.RemoveTagCommand.CanExecute(binding.TagReference))
                 adapter.viewModel.RemoveTagCommand.Execute(binding.TagReference);
         }
