@@ -59,6 +59,10 @@ public class DownloadTests
 		device.StartToMain();
 		WaitForMatch(device, "#3 FrameLayout");
 		Assert.Contains("main_action_download_all_highlighted", device.Do("menu main_action_batch_download_mode"));
+		// A highlight cancelled with the mode is not downloaded later.
+		device.Do("tap main_rv/3");
+		device.Do("menu main_action_cancel");
+		device.Do("menu main_action_batch_download_mode");
 		Assert.Contains("screen: MainActivity", device.Do("tap main_rv/1"));
 		device.Do("tap main_rv/2");
 		device.Do("menu main_action_download_all_highlighted");

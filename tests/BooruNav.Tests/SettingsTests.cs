@@ -46,6 +46,23 @@ public class SettingsTests
 	}
 
 	[Fact]
+	public async Task TwoAllowedRatingsLeaveOutOnlyTheThird()
+	{
+		using var phone = new Device();
+		phone.StartToMain();
+		ProfileTests.AddAndSelect(phone, "IBS", "ibsearch.test");
+		ProfileTests.OpenProfiles(phone);
+		phone.Do("check content_filter_sf_show_explicit_switch on");
+		phone.Do("menu miSave");
+		ProfileTests.SettingsFile(phone, "\"cf\":5");
+
+		// The grid's first post is the site's newest post that is not questionable.
+		using var http = new HttpClient();
+		var path = JsonNode.Parse(await http.GetStringAsync("https://ibsearch.test/api/v1/images.json?limit=1&q=-rating:q"))[0]["path"].ToString();
+		SyncTests.Until(() => ProfileTests.FirstPostLink(phone).Contains(path), 60, "the first post is not the newest safe or explicit one");
+	}
+
+	[Fact]
 	public void ClearingTheTagsHistoryEmptiesIt()
 	{
 		using var phone = new Device();

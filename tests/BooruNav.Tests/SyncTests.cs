@@ -87,6 +87,38 @@ public class SyncTests
 	}
 
 	[Fact]
+	public void BackFromTheSyncScreensLeavesTheListUsableAndTheNextStartRestoring()
+	{
+		string folder;
+		using (var device = new Device())
+		{
+			device.StartToMain();
+			LoginTests.LogIn(device);
+			device.Do("menu action_menu_item_sync_settings");
+			device.WaitFor("\"Do not sync\"", 30);
+			device.Do("item rvSyncDeviceItems 0");
+			device.WaitFor("screen: SyncDeviceActivity");
+			device.Do("back");
+			device.WaitFor("screen: SyncSetupActivity");
+			device.Do("item rvSyncDeviceItems 0");
+			device.WaitFor("screen: SyncDeviceActivity", 10);
+			device.Do("back");
+			device.Do("back");
+
+			// The sync screens that were left keep no screen opened later from being saved.
+			device.WaitFor("#3 FrameLayout");
+			device.Do("item main_rv 3");
+			device.WaitFor("stack: MainActivity > PostActivity");
+			device.Do("wait 8");
+			folder = device.Folder;
+		}
+		using var restoring = new Device(folder);
+		restoring.WaitFor("Remember my choice");
+		restoring.Do("tap btnPromptAction1");
+		restoring.WaitFor("screen: PostActivity [up]  (stack: MainActivity > PostActivity)");
+	}
+
+	[Fact]
 	public void SyncChoicesAreStoredAndAnAppSettingReachesASecondDevice()
 	{
 		using var phone = new Device();
