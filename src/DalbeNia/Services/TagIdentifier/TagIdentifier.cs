@@ -1287,7 +1287,7 @@ class TagIdentifier : ObservableObject
                             {
                                 CompositeText = x.Text,
                                 Type = (TagType)x.Type,
-                                TagHighlight = (suggestions.FoundOptimal && i == 0) ? (TagHighlight)3 : TagHighlight.Rising
+                                TagHighlight = (suggestions.FoundOptimal && i == 0) ? TagHighlight.OptimalSuggestion : TagHighlight.Rising
                             }).Take(3);
                     }
                 }
