@@ -189,7 +189,7 @@ namespace BooruNav.Android
             }
             switch (item.ItemId)
             {
-                case 16908332://Android.Resource.Id.Home
+                case global::Android.Resource.Id.Home:
                     OnBackPressed();
                     return true;
                 default:

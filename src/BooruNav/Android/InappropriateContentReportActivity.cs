@@ -143,7 +143,7 @@ namespace BooruNav.Android
         {
             switch (item.ItemId)
             {
-                case 16908332://Android.Resource.Id.Home
+                case global::Android.Resource.Id.Home:
                 case Resource.Id.menu_close:
                     OnBackPressed();
                     return true;

@@ -196,7 +196,7 @@ namespace BooruNav.Android
             {
                 switch (item.ItemId)
                 {
-                    case 16908332://Android.Resource.Id.Home
+                    case global::Android.Resource.Id.Home:
                         ViewModelBinder.dlNavigation?.OpenDrawer((int)GravityFlags.Start);
                         return true;
                     case Resource.Id.main_action_standard_mode:

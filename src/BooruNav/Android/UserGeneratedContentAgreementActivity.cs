@@ -206,9 +206,9 @@ namespace BooruNav.Android
         {
             switch (item.ItemId)
             {
-                // 16908332 is the platform id of the toolbar home/up button; it and close both act
+                // Home is the platform id of the toolbar home/up button; it and close both act
                 // as declining.
-                case 16908332://Android.Resource.Id.Home:
+                case global::Android.Resource.Id.Home:
                 case Resource.Id.menu_close:
                     OnBackPressed();
                     return true;

@@ -225,9 +225,9 @@ namespace BooruNav.Android
 
             switch (item.ItemId)
             {
-                // 16908332 is the platform id of the toolbar home/up button; it and the back item
+                // Home is the platform id of the toolbar home/up button; it and the back item
                 // both behave like the system back key.
-                case 16908332://Android.Resource.Id.Home
+                case global::Android.Resource.Id.Home:
                 case Resource.Id.menu_back:
                     OnBackPressed();
                     return true;
