@@ -222,7 +222,7 @@ internal static class ThemeHelper
                         // widen the touch area around the drawn shape.
                         var tPx = ComplexUnitTypeHelper.SpToPx(activity, 13);
                         var vPx = tPx / 2f;
-                        var tPx17 = ComplexUnitTypeHelper.SpToPx(activity, 24);
+                        var insetPx = ComplexUnitTypeHelper.SpToPx(activity, 24);
                         // API 29 and up has public setters for the selection handles; older
                         // versions reach TextView internals by reflection.
                         if ((int)Build.VERSION.SdkInt >= 29)
@@ -238,7 +238,7 @@ internal static class ThemeHelper
                                     vPx, vPx, 0, 0, //top
                                     vPx, vPx, vPx, vPx, //bottom
                                 });
-                                et.TextSelectHandleLeft = new InsetDrawable(x, tPx17, tPx17, tPx17 / 2, tPx17);
+                                et.TextSelectHandleLeft = new InsetDrawable(x, insetPx, insetPx, insetPx / 2, insetPx);
                             }
 
                             {
@@ -251,7 +251,7 @@ internal static class ThemeHelper
                                     vPx, vPx, //top
                                     vPx, vPx, vPx, vPx, //bottom
                                 });
-                                et.TextSelectHandleRight = new InsetDrawable(x, tPx17 / 2, tPx17, tPx17, tPx17);
+                                et.TextSelectHandleRight = new InsetDrawable(x, insetPx / 2, insetPx, insetPx, insetPx);
                             }
                             {
                                 var x = new GradientDrawable(GradientDrawable.Orientation.BottomTop, new[] { (int)color, (int)color });
@@ -265,7 +265,7 @@ internal static class ThemeHelper
                                     vPx, vPx, //bottom
                                     vPx, vPx, //bottom
                                 });
-                                et.TextSelectHandle = new InsetDrawable(x, tPx17, tPx17, tPx17, tPx17);
+                                et.TextSelectHandle = new InsetDrawable(x, insetPx, insetPx, insetPx, insetPx);
                             }
                         }
                         else
