@@ -3,7 +3,7 @@ using static BooruNav.Tests.SearchTests;
 
 namespace BooruNav.Tests;
 
-/// <summary>Browsing the main grid (J2) and the super-safe filter of the default Safebooru profile.</summary>
+/// <summary>Browsing the main grid and the super-safe filter of the default Safebooru profile.</summary>
 public class BrowseTests
 {
 	[Fact]

@@ -4,7 +4,7 @@ using static BooruNav.Tests.PostTests;
 
 namespace BooruNav.Tests;
 
-/// <summary>Downloading a post (J6), batch downloads (J7) and the downloads screen (J8).</summary>
+/// <summary>Downloading a post, batch downloads and the downloads screen.</summary>
 public class DownloadTests
 {
 	/// <summary>Grid position of the stand-in's post whose file fails first (it answers again within a minute).</summary>

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace BooruNav.Tests;
 
-/// <summary>Favourites on a post (J9) and the favourites gallery (J10). The star shows on by its dimmed icon.</summary>
+/// <summary>Favourites on a post and the favourites gallery. The star shows on by its dimmed icon.</summary>
 public class FavouriteTests
 {
 	const string Favourited = "post_item_favorite \"Favorite\" icon alpha=160";
@@ -38,7 +38,7 @@ public class FavouriteTests
 		OpenPost(phone, 2);
 		Assert.Contains("toast: \"Please enable Sync to save Favorites!\"", FavouriteTap(phone));
 		phone.Do("back");
-		SyncTests.RegisterNewDevice(phone, "Phone J9");
+		SyncTests.RegisterNewDevice(phone, "Phone favourites");
 		phone.Do("check swSyncFavoritePosts off");
 		phone.Do("menu action_goBackAndSave");
 		OpenPost(phone, 2);
@@ -63,7 +63,7 @@ public class FavouriteTests
 		tablet.StartToMain();
 		LoginTests.LogIn(tablet);
 		tablet.Do("back");
-		SyncTests.RegisterNewDevice(tablet, "Tablet J9");
+		SyncTests.RegisterNewDevice(tablet, "Tablet favourites");
 		tablet.Do("menu action_goBackAndSave");
 		OpenPost(tablet, 2);
 		tablet.WaitFor(Favourited, 30);
@@ -81,7 +81,7 @@ public class FavouriteTests
 		device.StartToMain();
 		LoginTests.LogIn(device);
 		device.Do("back");
-		SyncTests.RegisterNewDevice(device, "Phone J10");
+		SyncTests.RegisterNewDevice(device, "Phone gallery");
 		device.Do("menu action_goBackAndSave");
 		device.Do("wait 2");
 		OpenPost(device, 3);

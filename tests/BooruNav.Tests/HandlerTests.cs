@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BooruNav.Tests;
 
-/// <summary>Every booru handler kind against its stand-in site, through the profile check and a tag search (issue 6).</summary>
+/// <summary>Every booru handler kind against its stand-in site, through the profile check and a tag search.</summary>
 public class HandlerTests
 {
 	[Theory]

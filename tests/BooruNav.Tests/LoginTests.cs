@@ -2,7 +2,7 @@ using Xunit;
 
 namespace BooruNav.Tests;
 
-/// <summary>Logging in and out from the drawer (J19).</summary>
+/// <summary>Logging in and out from the drawer.</summary>
 public class LoginTests
 {
 	/// <summary>From the main grid to the drawer of a signed-in user (the stand-in's login page signs in as "tester").</summary>

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace BooruNav.Tests;
 
-/// <summary>Reading the news and the supporter progress (J14).</summary>
+/// <summary>Reading the news and the supporter progress.</summary>
 public class NewsTests
 {
 	[Fact]

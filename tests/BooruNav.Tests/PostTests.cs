@@ -3,7 +3,7 @@ using Xunit;
 
 namespace BooruNav.Tests;
 
-/// <summary>The post viewer (J4), sharing a link (J11) and wallpapers (J12).</summary>
+/// <summary>The post viewer, sharing a link and wallpapers.</summary>
 public class PostTests
 {
 	/// <summary>Grid positions of the stand-in's special safebooru.org posts (newest first): its video and its slowly loading sample.</summary>

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace BooruNav.Tests;
 
-/// <summary>Booru profiles from the settings' profile picker (J16) and the user-generated-content agreement (J17).</summary>
+/// <summary>Booru profiles from the settings' profile picker and the user-generated-content agreement.</summary>
 public class ProfileTests
 {
 	/// <summary>Opens settings from the main grid with the General category (the profile picker) shown.</summary>

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace BooruNav.Tests;
 
-/// <summary>Reporting inappropriate content (J13).</summary>
+/// <summary>Reporting inappropriate content.</summary>
 public class ReportTests
 {
 	/// <summary>The reports the stand-in backend keeps.</summary>

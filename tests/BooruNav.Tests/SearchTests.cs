@@ -5,7 +5,7 @@ using Xunit;
 
 namespace BooruNav.Tests;
 
-/// <summary>Searching by tags on the Set tags screen (J3).</summary>
+/// <summary>Searching by tags on the Set tags screen.</summary>
 public class SearchTests
 {
 	/// <summary>The number of posts the grid shows.</summary>

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BooruNav.Tests;
 
-/// <summary>The settings screen (J15) and its store block (J18).</summary>
+/// <summary>The settings screen and its store block.</summary>
 public class SettingsTests
 {
 	[Fact]

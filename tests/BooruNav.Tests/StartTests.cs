@@ -2,7 +2,7 @@ using Xunit;
 
 namespace BooruNav.Tests;
 
-/// <summary>The program's start: splash steps to the main grid (J1).</summary>
+/// <summary>The program's start: splash steps to the main grid.</summary>
 public class StartTests
 {
 	[Fact]

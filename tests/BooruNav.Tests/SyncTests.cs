@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BooruNav.Tests;
 
-/// <summary>Registering a device for sync (J20) and the sync settings (J21). Every test signs in as the same
+/// <summary>Registering a device for sync and the sync settings. Every test signs in as the same
 /// stand-in user (the app opens the login page itself), so assertions allow for devices and settings left by others.</summary>
 public class SyncTests
 {
@@ -64,11 +64,11 @@ public class SyncTests
 		device.Do("menu action_startRegister");
 		device.Do("ime etName Done");
 		Assert.Contains("screen: SyncDeviceActivity", device.Do("wait 2"));
-		device.Do("type etName Phone J20");
+		device.Do("type etName Phone register");
 		device.Do("menu action_startRegister");
-		Assert.Contains("screen: SyncSettingsActivity", device.WaitFor("tvName TextView \"Phone J20\"", 30));
+		Assert.Contains("screen: SyncSettingsActivity", device.WaitFor("tvName TextView \"Phone register\"", 30));
 		var registered = Backend(device, "user/device");
-		Assert.Equal("Phone J20", (string)registered["n"]);
+		Assert.Equal("Phone register", (string)registered["n"]);
 
 		// Signed out and in again, the list offers this device as the matching one; choosing it logs the device in.
 		device.Do("back");
@@ -79,10 +79,10 @@ public class SyncTests
 		device.Do("menu action_menu_item_sync_settings");
 		list = device.WaitFor("\"Do not sync\"", 30);
 		int row = RowWith(list, "Matching device");
-		Assert.Contains("tvName TextView \"Phone J20\"", Row(list, row));
+		Assert.Contains("tvName TextView \"Phone register\"", Row(list, row));
 		device.Do($"item rvSyncDeviceItems {row}");
 		device.WaitFor("screen: SyncSettingsActivity", 30);
-		device.WaitFor("tvName TextView \"Phone J20\"", 10);
+		device.WaitFor("tvName TextView \"Phone register\"", 10);
 		Assert.Equal((long)registered["i"], (long)Backend(device, "user/device")["i"]);
 	}
 
@@ -124,7 +124,7 @@ public class SyncTests
 		using var phone = new Device();
 		phone.StartToMain();
 		LoginTests.LogIn(phone);
-		var screen = RegisterNewDevice(phone, "Phone J21");
+		var screen = RegisterNewDevice(phone, "Phone sync");
 		Assert.Matches("tvSyncStatus TextView \"\\w", screen);
 		phone.Do("check swSyncDeviceSettings off");
 		phone.Do("check swSyncAppSettings on");
@@ -134,7 +134,7 @@ public class SyncTests
 		Assert.Equal((true, false, true), ((bool)choices["as"], (bool)choices["ds"], (bool)choices["fp"]));
 		phone.Do("menu home");
 		phone.Do("menu action_menu_item_sync_settings");
-		screen = phone.WaitFor("tvName TextView \"Phone J21\"");
+		screen = phone.WaitFor("tvName TextView \"Phone sync\"");
 		Assert.Contains("swSyncDeviceSettings Switch [ ]", screen);
 		Assert.Contains("swSyncAppSettings Switch [x]", screen);
 		phone.Do("back");
@@ -144,9 +144,9 @@ public class SyncTests
 		tablet.StartToMain();
 		LoginTests.LogIn(tablet);
 		tablet.Do("menu action_menu_item_sync_settings");
-		RowWith(tablet.WaitFor("\"Do not sync\"", 30), "tvName TextView \"Phone J21\"", "Similar device");
+		RowWith(tablet.WaitFor("\"Do not sync\"", 30), "tvName TextView \"Phone sync\"", "Similar device");
 		tablet.Do("back");
-		RegisterNewDevice(tablet, "Tablet J21");
+		RegisterNewDevice(tablet, "Tablet sync");
 		tablet.Do("menu action_goBackAndSave");
 		JsonNode AppSettings() => Backend(phone, "settings").AsArray().Where(e => ((int)e["t"] & 1) != 0).MaxBy(e => (long)e["u"]);
 

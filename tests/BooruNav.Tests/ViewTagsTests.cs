@@ -4,7 +4,7 @@ using static BooruNav.Tests.SearchTests;
 
 namespace BooruNav.Tests;
 
-/// <summary>Viewing a post's tags and searching from them (J5).</summary>
+/// <summary>Viewing a post's tags and searching from them.</summary>
 public class ViewTagsTests
 {
 	[Fact]
