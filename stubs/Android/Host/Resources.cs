@@ -279,7 +279,7 @@ namespace Android.StandIn
 				{
 					var layout = GetId("Layout", Ref(A(c, "layout")).Name);
 					int before = parent.ChildCount;
-					var v = InflateLayout(context, layout, parent, true);
+					InflateLayout(context, layout, parent, true);
 					if (parent.ChildCount == before + 1 && parent.GetChildAt(before) is { } inc && Load("layout", "Layout", layout)?.Name.LocalName != "merge")
 					{
 						if (A(c, "id") is { } iid) inc.Id = ParseId(iid);
@@ -345,7 +345,7 @@ namespace Android.StandIn
 
 		static void Apply(Context context, View v, XElement e, ViewGroup parent)
 		{
-			int w = -2, h = -2;
+			int w = ViewGroup.LayoutParams.WrapContent, h = ViewGroup.LayoutParams.WrapContent;
 			foreach (var a in e.Attributes())
 			{
 				var val = a.Value;

@@ -356,7 +356,7 @@ namespace Com.Google.Android.Exoplayer2
 		private static long ReadVint(byte[] d, ref int i, int end, bool isSize)
 		{
 			if (i >= end || d[i] == 0) return -2;
-			int length = System.Numerics.BitOperations.LeadingZeroCount((uint)d[i]) - 23;
+			int length = System.Numerics.BitOperations.LeadingZeroCount(d[i]) - 23;
 			if (i + length > end) return -2;
 			long value = isSize ? d[i] & (0xFF >> length) : d[i];
 			bool allOnes = value == (0xFF >> length);

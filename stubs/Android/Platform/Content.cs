@@ -19,7 +19,7 @@ namespace Android.Content
 		protected Context() { }
 		protected Context(IntPtr handle, Runtime.JniHandleOwnership transfer) : base(handle, transfer) { }
 
-		public virtual Context ApplicationContext => Host.Application ?? (Context)this;
+		public virtual Context ApplicationContext => Host.Application ?? this;
 		public virtual ContentResolver ContentResolver { get; } = new ContentResolver();
 		public virtual Res.Resources Resources => Res.Resources.Instance;
 		public virtual string PackageName => Host.PackageName;

@@ -17,7 +17,7 @@ namespace Java.Lang
 		internal Object(object value) { _value = value; }
 
 		/// <summary>A handle of its own (no JNI here), non-zero while alive.</summary>
-		public IntPtr Handle => IsDisposed ? IntPtr.Zero : (IntPtr)1;
+		public IntPtr Handle => IsDisposed ? IntPtr.Zero : 1;
 
 		/// <summary>The Java class of this object.</summary>
 		public Class Class => Class.FromType(GetType());

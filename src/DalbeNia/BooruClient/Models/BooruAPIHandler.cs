@@ -116,7 +116,7 @@ namespace DalbeNia.BooruClient.Models
         }
 
         /// <summary>The user's tags to search for (not separators, not blank).</summary>
-        private IEnumerable<TagReference> UserTags => (Settings?.Tags ?? (IList<TagReference>)Array.Empty<TagReference>())
+        private IEnumerable<TagReference> UserTags => (Settings?.Tags ?? Array.Empty<TagReference>())
             .Where(t => t != null && !t.IsTagSeparator && !string.IsNullOrWhiteSpace(t.Text)).ToList();
 
         /// <summary>Tags wanted in the results.</summary>
