@@ -16,7 +16,7 @@ namespace BooruNav.Android
 	[Register("com.dalbenia.BooruNav.Android.MainApplication")]
 	public class MainApplication : Application, Application.IActivityLifecycleCallbacks
 	{
-		public MainApplication(IntPtr handle, JniHandleOwnership transer) : base(handle, transer)
+		public MainApplication(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
 		{
 			// The values are read and thrown away. Only the side effect of touching these
 			// properties this early matters.

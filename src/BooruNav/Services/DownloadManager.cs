@@ -408,12 +408,12 @@ namespace BooruNav.Services
                         {
                             // Bytes already in the LRU cache are written directly, skipping the
                             // network.
-                            byte[] buda = LruCache.Lookup(downloadInfo.Uri);
-                            if (buda != null)
+                            byte[] cachedBytes = LruCache.Lookup(downloadInfo.Uri);
+                            if (cachedBytes != null)
                             {
-                                downloadInfo.NotifyInProgress(0, buda.Length, 0);
-                                await FileManager.CreateFileAsyncSafe(AppFolder.Downloads, downloadInfo.DestinationPath, buda).ConfigureAwait(false);
-                                downloadInfo.NotifyInProgress(buda.Length, buda.Length, 100);
+                                downloadInfo.NotifyInProgress(0, cachedBytes.Length, 0);
+                                await FileManager.CreateFileAsyncSafe(AppFolder.Downloads, downloadInfo.DestinationPath, cachedBytes).ConfigureAwait(false);
+                                downloadInfo.NotifyInProgress(cachedBytes.Length, cachedBytes.Length, 100);
                                 wasFinished = true;
                                 wasNotAndShouldNotRetry = false;
                             }

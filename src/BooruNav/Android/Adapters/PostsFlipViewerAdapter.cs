@@ -711,9 +711,9 @@ internal class PostsFlipViewerAdapter : PagerAdapter
             base.Dispose(disposing);
         }
 
-        private void UnhandledKeyEventHandler(object? e, View.UnhandledKeyEventEventArgs? v)
+        private void UnhandledKeyEventHandler(object? sender, View.UnhandledKeyEventEventArgs? e)
         {
-            v!.Handled = DispatchKeyEvent(v!.Event);
+            e!.Handled = DispatchKeyEvent(e!.Event);
         }
 
         /// <summary>

@@ -60,7 +60,7 @@ internal class ProfileSpinnerAdapter : ArrayAdapter
     /// </summary>
     /// <param name="a"></param>
     /// <param name="b"></param>
-    public ProfileSpinnerAdapter(IntPtr a, JniHandleOwnership b) : base(a, b)
+    public ProfileSpinnerAdapter(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
     {
     }
 

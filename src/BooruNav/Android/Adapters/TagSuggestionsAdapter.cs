@@ -158,7 +158,7 @@ namespace BooruNav.Android.Adapters
 
         public bool IsDisposing { get; set; }
 
-        public TagSuggestionsAdapter(IntPtr a, JniHandleOwnership b) : base(a, b)
+        public TagSuggestionsAdapter(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
         }
 

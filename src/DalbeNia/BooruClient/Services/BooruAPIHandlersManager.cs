@@ -107,8 +107,8 @@ namespace DalbeNia.BooruClient.Services
                 if (existingBooruAPIHandlers == null)
                 {
                     List<BooruAPIHandler> list = new List<BooruAPIHandler>();
-                    foreach (Func<BooruAPIHandler> booruAPner in APIMappings.Values)
-                        list.Add(booruAPner());
+                    foreach (Func<BooruAPIHandler> createHandler in APIMappings.Values)
+                        list.Add(createHandler());
                     // OrderByDescending is deferred, so the sort reruns on every enumeration over
                     // the same instances. Highest quality comes first.
                     existingBooruAPIHandlers = list.OrderByDescending(x => x.APIHandlerQualityLevel);

@@ -41,14 +41,14 @@ class TagIdentifier : ObservableObject
         get => State.SettingsSet;
     }
 
-    enum BT
+    enum TagBundleType
     {
         D,
         M,
         S
     }
 
-    private async Task<bool> UpdateTagBundle(BT bundleType = BT.S)
+    private async Task<bool> UpdateTagBundle(TagBundleType bundleType = TagBundleType.S)
     {
         if (Settings.IsAnyProfileSelected == false)
         {
@@ -61,7 +61,7 @@ class TagIdentifier : ObservableObject
             DateTime persistThreshold = default(DateTime);
             switch (bundleType)
             {
-                case BT.S:
+                case TagBundleType.S:
                     if (Settings.IsAnyProfileSelected)
                     {
                         fqdn = Settings.Fqdn;
@@ -69,12 +69,12 @@ class TagIdentifier : ObservableObject
                         persistThreshold = Settings.SpecificTBTimestamp;
                     }
                     break;
-                case BT.M:
+                case TagBundleType.M:
                     fqdn = MacroBooruFQDN;
                     etag = Settings.MacroTBETag;
                     persistThreshold = Settings.MacroTBTimestamp;
                     break;
-                case BT.D:
+                case TagBundleType.D:
                     fqdn = DefaultBooruFQDN;
                     etag = Settings.DefaultTBETag;
                     persistThreshold = Settings.DefaultTBTimestamp;
@@ -105,7 +105,7 @@ class TagIdentifier : ObservableObject
                         {
                             switch (bundleType)
                             {
-                                case BT.S:
+                                case TagBundleType.S:
                                     if (Settings.IsAnyProfileSelected)
                                     {
                                         {
@@ -118,10 +118,10 @@ class TagIdentifier : ObservableObject
                                     // The chain of fallbacks is specific, then macro, then
                                     // default. Stopping when fqdn is already the default keeps the
                                     // chain from looping.
-                                    return DefaultBooruFQDN.Equals(fqdn) ? false : await UpdateTagBundle(BT.M);
-                                case BT.M:
-                                    return await UpdateTagBundle(BT.D);
-                                case BT.D:
+                                    return DefaultBooruFQDN.Equals(fqdn) ? false : await UpdateTagBundle(TagBundleType.M);
+                                case TagBundleType.M:
+                                    return await UpdateTagBundle(TagBundleType.D);
+                                case TagBundleType.D:
                                     return false;
                             }
                         }
@@ -148,7 +148,7 @@ class TagIdentifier : ObservableObject
 
                         switch (bundleType)
                         {
-                            case BT.S:
+                            case TagBundleType.S:
                                 if (Settings.IsAnyProfileSelected)
                                 {
                                     Settings.SpecificTBETag = latestBundleETag;
@@ -158,11 +158,11 @@ class TagIdentifier : ObservableObject
                                     Settings.SpecificTBTimestamp = DateTime.Now.AddDays(7 + RandomGenerator.GetRandom(0, 14));
                                 }
                                 break;
-                            case BT.M:
+                            case TagBundleType.M:
                                 Settings.MacroTBETag = latestBundleETag;
                                 Settings.MacroTBTimestamp = DateTime.Now.AddDays(7 + RandomGenerator.GetRandom(0, 14));
                                 break;
-                            case BT.D:
+                            case TagBundleType.D:
                                 Settings.DefaultTBETag = latestBundleETag;
                                 Settings.DefaultTBTimestamp = DateTime.Now.AddDays(7 + RandomGenerator.GetRandom(0, 14));
                                 break;
@@ -175,17 +175,17 @@ class TagIdentifier : ObservableObject
 
                 switch (bundleType)
                 {
-                    case BT.S:
+                    case TagBundleType.S:
                         if (Settings.IsAnyProfileSelected)
                         {
                             {
                                 Settings.SpecificTBTimestamp = DateTime.Now.AddDays(7 + RandomGenerator.GetRandom(0, 14));
                             }
                         }
-                        return DefaultBooruFQDN.Equals(fqdn) ? false : await UpdateTagBundle(BT.M);
-                    case BT.M:
-                        return await UpdateTagBundle(BT.D);
-                    case BT.D:
+                        return DefaultBooruFQDN.Equals(fqdn) ? false : await UpdateTagBundle(TagBundleType.M);
+                    case TagBundleType.M:
+                        return await UpdateTagBundle(TagBundleType.D);
+                    case TagBundleType.D:
                         return false;
                 }
             }
@@ -194,7 +194,7 @@ class TagIdentifier : ObservableObject
         {
             switch (bundleType)
             {
-                case BT.S:
+                case TagBundleType.S:
                     if (Settings.IsAnyProfileSelected)
                     {
                         // A failed specific update retries after 2 minutes, while macro and
@@ -203,10 +203,10 @@ class TagIdentifier : ObservableObject
                         Settings.SpecificTBTimestamp = DateTime.Now.AddMinutes(0.5 + 1.5);
                     }
                     break;
-                case BT.M:
+                case TagBundleType.M:
                     Settings.MacroTBTimestamp = DateTime.Now.AddMinutes(60);
                     break;
-                case BT.D:
+                case TagBundleType.D:
                     Settings.DefaultTBTimestamp = DateTime.Now.AddMinutes(60);
                     break;
             }

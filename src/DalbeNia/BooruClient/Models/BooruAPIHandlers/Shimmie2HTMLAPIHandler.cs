@@ -109,10 +109,10 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
             // Each search tag has its spaces turned into underscores and is URL-encoded before
             // going into the path, joined by encoded spaces. With no tags the segment is left out.
             string tagsStr = Settings.Tags.Count > 0 ? string.Join("%20", TagsSearched.Select(t => WebUtility.UrlEncode(t.CompositeText.Replace(" ", "_")))) : "";
-            string ctt = BooruProfile.URL;
+            string siteUrl = BooruProfile.URL;
             // The page number is zero-based here but one-based on the site. For example, page 0
             // with tag "cat" requests "{URL}/post/list/cat/1".
-            string navUrl = $"{ctt}{_baseUrl}/{(!string.IsNullOrWhiteSpace(tagsStr) ? tagsStr + "/" : "")}{page + 1}";
+            string navUrl = $"{siteUrl}{_baseUrl}/{(!string.IsNullOrWhiteSpace(tagsStr) ? tagsStr + "/" : "")}{page + 1}";
             Uri navUri = new Uri(navUrl);
 
             if (HttpClient == null)
@@ -308,8 +308,8 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
                         Match linkMatch = Regex.Match(imageInfoSelector.Find(document.RootNodes).FirstOrDefault().Text, @"Source[\s]+(.*)[\s]");
                         if (linkMatch.Groups?.Count == 2)
                         {
-                            var spo = linkMatch.Groups[1].Value.Trim();
-                            post.sources = !string.IsNullOrWhiteSpace(spo) && Uri.IsWellFormedUriString(spo, UriKind.Absolute) ? new List<string>() { spo } : null;
+                            var source = linkMatch.Groups[1].Value.Trim();
+                            post.sources = !string.IsNullOrWhiteSpace(source) && Uri.IsWellFormedUriString(source, UriKind.Absolute) ? new List<string>() { source } : null;
                         }
 
 

@@ -126,9 +126,9 @@ namespace DalbeNia.BooruClient.Models.BooruAPIHandlers
 
 			jsonSerializer ??= new JsonSerializer();
 			// Gallery requests use the user's JWT; search requests use the standard API request.
-			using (var dwsj = await Web.GetUrlContentStreamV2(HttpClient, IsGalleryMode?AppInfo.GetAuthenticatedHttpRequestTo(requestUri, JwtTokenKind.User):GetAPIRequestTo(requestUri)))
+			using (var drs = await Web.GetUrlContentStreamV2(HttpClient, IsGalleryMode?AppInfo.GetAuthenticatedHttpRequestTo(requestUri, JwtTokenKind.User):GetAPIRequestTo(requestUri)))
 			{
-				using (var sr = new StreamReader(dwsj.Stream))
+				using (var sr = new StreamReader(drs.Stream))
 				{
 					using (JsonTextReader jr = new JsonTextReader(sr))
 					{
