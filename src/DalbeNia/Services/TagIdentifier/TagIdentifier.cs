@@ -638,7 +638,7 @@ class TagIdentifier : ObservableObject
                                             }
 
                                             char value = (char)0;
-                                            while (--length >= 0 && (value = (char)reader.ReadChar()) != '\t')
+                                            while (--length >= 0 && (value = reader.ReadChar()) != '\t')
                                             {
                                                 tagType.Append(value);
                                             }
@@ -1286,7 +1286,7 @@ class TagIdentifier : ObservableObject
                             .Select((x, i) => new TagReference
                             {
                                 CompositeText = x.Text,
-                                Type = (TagType)x.Type,
+                                Type = x.Type,
                                 TagHighlight = (suggestions.FoundOptimal && i == 0) ? TagHighlight.OptimalSuggestion : TagHighlight.Rising
                             }).Take(3);
                     }
