@@ -318,7 +318,7 @@ namespace BooruNav.Android.Adapters
             holder.tvHint = view.FindViewById<TextView>(Resource.Id.tvHint);
             holder.tvLastTimeSync = view.FindViewById<TextView>(Resource.Id.tvLastSynchronization);
 
-            ThemeHelper.ApplyThemeTo(activity, new int[] { 2131362246 });
+            ThemeHelper.ApplyThemeTo(activity, new int[] { Resource.Id.imageView246 });
             view.SetBackgroundColor(ThemeManager.CurrentTheme.TransparentColor);
 
             return holder;

@@ -79,9 +79,9 @@ namespace BooruNav.Android.Binders
         {
             // Views that could not be found are dropped, which is why the text boxes and button
             // are passed separately.
-            ThemeHelper.ApplyThemeTo(Activity, new int[] { 2131362249,
+            ThemeHelper.ApplyThemeTo(Activity, new int[] { Resource.Id.imageView249,
                                                            Resource.Id.ivSiteFavico,
-                                                           2131362218 },
+                                                           Resource.Id.imageView218 },
                                      null,
                                      null,
                                      null,

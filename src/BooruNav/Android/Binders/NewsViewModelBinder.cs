@@ -63,7 +63,7 @@ namespace BooruNav.Android.Binders
 			// The raw numbers are resource ids handed to the theme helper, along with the
 			// supporter button. They are compiled integers, so they can stop matching if resources
 			// are regenerated.
-			ThemeHelper.ApplyThemeTo(Activity, new[] { 2131362214, 2131362205 },
+			ThemeHelper.ApplyThemeTo(Activity, new[] { Resource.Id.imageView214, Resource.Id.imageView205 },
 					null, null, null, null, null, null, null, new[] { btnBecomeAPatron }, false);
 		}
 

@@ -52,7 +52,7 @@ namespace BooruNav.Android.Binders
         {
             // The two numeric entries are resource ids passed as literals with the named ids.
             ThemeHelper.ApplyThemeTo(Activity, new int[]{
-                2131362248, 2131362227, Resource.Id.ivSetTagsSetStartFromPageChangeToSlider, Resource.Id.ivSetTagsSetStartFromPageChangeToText,
+                Resource.Id.imageView248, Resource.Id.imageView227, Resource.Id.ivSetTagsSetStartFromPageChangeToSlider, Resource.Id.ivSetTagsSetStartFromPageChangeToText,
             }, seekBars: new SeekBar[]{
                 sbStartFromPage
             }, editTexts: new EditText[]{

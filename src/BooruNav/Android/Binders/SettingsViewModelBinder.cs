@@ -37,40 +37,40 @@ namespace BooruNav.Android.Binders
         /// </summary>
         private static Dictionary<int, CategoryHeader> SubcategoriesByCategoriesLayoutsIds = new Dictionary<int, CategoryHeader>()
         {
-            [2131362400] = new CategoryHeader
+            [Resource.Id.llCategorySupport] = new CategoryHeader
             {
-                ChevronViewId = 2131362252,
-                SubcategoryLayoutIds = new int[] { 2131362420, 2131362421 },
+                ChevronViewId = Resource.Id.ivChevronSupport,
+                SubcategoryLayoutIds = new int[] { Resource.Id.llSupport1, Resource.Id.llSupport2 },
                 IsCollapsed = true
             },
-            [2131362401] = new CategoryHeader
+            [Resource.Id.llCategoryAbout] = new CategoryHeader
             {
-                ChevronViewId = 2131362263,
-                SubcategoryLayoutIds = new int [] { 2131362424, 2131362425, 2131362408, 2131362409 },
+                ChevronViewId = Resource.Id.ivChevronAbout,
+                SubcategoryLayoutIds = new int [] { Resource.Id.llAbout1, Resource.Id.llAbout2, Resource.Id.llAbout3, Resource.Id.llAbout4 },
                 IsCollapsed = true
             },
-            [2131362396] = new CategoryHeader
+            [Resource.Id.llCategoryGeneral] = new CategoryHeader
             {
-                ChevronViewId = 2131362223,
-                SubcategoryLayoutIds = new int[] { 2131362406, 2131362407, 2131362428, 2131362429, 2131362426, 2131362427 },
+                ChevronViewId = Resource.Id.ivChevronGeneral,
+                SubcategoryLayoutIds = new int[] { Resource.Id.llGeneral1, Resource.Id.llGeneral2, Resource.Id.llGeneral3, Resource.Id.llGeneral4, Resource.Id.llGeneral5, Resource.Id.llGeneral6 },
                 IsCollapsed = true
             },
-            [2131362397] = new CategoryHeader
+            [Resource.Id.llCategoryAppearance] = new CategoryHeader
             {
-                ChevronViewId = 2131362233,
-                SubcategoryLayoutIds = new int[] { 2131362412, 2131362413, 2131362418, 2131362419 },
+                ChevronViewId = Resource.Id.ivChevronAppearance,
+                SubcategoryLayoutIds = new int[] { Resource.Id.llAppearance1, Resource.Id.llAppearance2, Resource.Id.llAppearance3, Resource.Id.llAppearance4 },
                 IsCollapsed = true
             },
-            [2131362398] = new CategoryHeader
+            [Resource.Id.llCategoryViewer] = new CategoryHeader
             {
-                ChevronViewId = 2131362238,
-                SubcategoryLayoutIds = new int [] { 2131362410, 2131362411 },
+                ChevronViewId = Resource.Id.ivChevronViewer,
+                SubcategoryLayoutIds = new int [] { Resource.Id.llViewer1, Resource.Id.llViewer2 },
                 IsCollapsed = true
             },
-            [2131362399] = new CategoryHeader
+            [Resource.Id.llCategoryTagsDownloads] = new CategoryHeader
             {
-                ChevronViewId = 2131362243,
-                SubcategoryLayoutIds = new int [] { 2131362414, 2131362415, 2131362422, 2131362423, 2131362416, 2131362417 },
+                ChevronViewId = Resource.Id.ivChevronTagsDownloads,
+                SubcategoryLayoutIds = new int [] { Resource.Id.llTagsDownloads1, Resource.Id.llTagsDownloads2, Resource.Id.llTagsDownloads3, Resource.Id.llTagsDownloads4, Resource.Id.llTagsDownloads5, Resource.Id.llTagsDownloads6 },
                 IsCollapsed = true
             }
         };
@@ -209,10 +209,10 @@ namespace BooruNav.Android.Binders
             // button arrays are assigned, because Concat on a null array throws.
             ThemeHelper.ApplyThemeTo(Activity,
                                      new[] {
-                                         2131362245, 2131362247, 2131362230, 2131362229, 2131362251, 2131362256, 2131362262,
-                                         2131362261, 2131362234, 2131362222, 2131362228, 2131362265, 2131362264, 2131362232,
-                                         2131362240, 2131362255, 2131362237, 2131362239, 2131362242, 2131362244, 2131362260,
-                                         2131362254, 2131362258, 2131362257, 2131362231, 2131362225, 2131362253, 2131362221
+                                         Resource.Id.imageView245, Resource.Id.imageView247, Resource.Id.imageView230, Resource.Id.imageView229, Resource.Id.imageView251, Resource.Id.imageView256, Resource.Id.imageView262,
+                                         Resource.Id.imageView261, Resource.Id.imageView234, Resource.Id.imageView222, Resource.Id.imageView228, Resource.Id.imageView265, Resource.Id.imageView264, Resource.Id.imageView232,
+                                         Resource.Id.imageView240, Resource.Id.imageView255, Resource.Id.imageView237, Resource.Id.imageView239, Resource.Id.imageView242, Resource.Id.imageView244, Resource.Id.imageView260,
+                                         Resource.Id.imageView254, Resource.Id.imageView258, Resource.Id.imageView257, Resource.Id.imageView231, Resource.Id.imageView225, Resource.Id.imageView253, Resource.Id.imageView221
                                      },
                                      new[] {
                                         cbAllowThemeOverrideDuringEvents, cbShowDownloadButton, cbShowFavoriteButton, cbAllowTagsHistory, cbFilterBlacklistsLocally,

@@ -83,7 +83,7 @@ namespace BooruNav.Android.Binders
             // themed-views array.
             ThemeHelper.ApplyThemeTo(
                 Activity!,
-                new[] { 2131362241 },
+                new[] { AndroidResource.Id.imageView241 },
                 null,
                 null,
                 null,

@@ -55,7 +55,7 @@ namespace BooruNav.Android.Binders
         private void OverrideTheme()
         {
             ThemeHelper.ApplyThemeTo(Activity,
-                new int[] { 2131362226, 2131362259 },
+                new int[] { Resource.Id.imageView226, Resource.Id.imageView259 },
                 null, null, null, null,
                 new Switch[] { swSyncAppSettings, swSyncDeviceSettings, swSyncFavoritePosts },
                 null, null, null,

@@ -33,7 +33,7 @@ namespace BooruNav.Android.Binders
         private void OverrideTheme()
         {
             ThemeHelper.ApplyThemeTo(Activity,
-                new int[] { 2131362214, 2131362205 },
+                new int[] { Resource.Id.imageView214, Resource.Id.imageView205 },
                 null, null, null, null,
                 null, null, null,
                 new Button[]

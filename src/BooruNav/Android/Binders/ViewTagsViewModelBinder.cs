@@ -34,7 +34,7 @@ namespace BooruNav.Android.Binders
         private void OverrideTheme()
         {
             ThemeHelper.ApplyThemeTo(Activity,
-                new int[] { 2131362235 },
+                new int[] { Resource.Id.imageView235 },
                 null, null, null, null,
                 null, null, null,
                 new Button[]
