@@ -11,59 +11,6 @@ namespace BooruNav.Android
 			global::Android.Runtime.ResourceIdManager.UpdateIdValues();
 		}
 		
-		public partial class Attribute {
-			
-			static Attribute() {
-				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
-			}
-			
-			private Attribute() {
-			}
-		}
-		
-		public partial class Boolean {
-			
-			// aapt resource value: 0x7f050000
-			public const int abc_action_bar_embed_tabs = 2131034112;
-			
-			// aapt resource value: 0x7f050001
-			public const int abc_config_actionMenuItemAllCaps = 2131034113;
-			
-			// aapt resource value: 0x7f050002
-			public const int mtrl_btn_textappearance_all_caps = 2131034114;
-			
-			static Boolean() {
-				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
-			}
-			
-			private Boolean() {
-			}
-		}
-		
-		public partial class Color
-		{
-			// aapt resource value: 0x7f060000
-			public const int messages_background = 2131099648;
-			
-			// aapt resource value: 0x7f060001
-			public const int messages_highlight = 2131099649;
-			
-			// aapt resource value: 0x7f060002
-			public const int splash_background = 2131099650;
-			
-			// aapt resource value: 0x7f060003
-			public const int toolbar_background = 2131099651;
-			
-			static Color()
-			{
-				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
-			}
-
-			private Color()
-			{
-			}
-		}
-		
 		public partial class Drawable {
 			
 			// aapt resource value: 0x7f080000
@@ -1566,19 +1513,6 @@ namespace BooruNav.Android
 			}
 			
 			private String() {
-			}
-		}
-		
-		public partial class Style {
-			
-			// aapt resource value: 0x7f110000
-			public const int Splash = 2131820544;
-			
-			static Style() {
-				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
-			}
-			
-			private Style() {
 			}
 		}
 	}
