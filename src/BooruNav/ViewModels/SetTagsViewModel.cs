@@ -488,18 +488,12 @@ namespace BooruNav.ViewModels
                         gettingTagsOnAbstract = State.TagIdentifier.GetAdvancedSuggestionsV2(text, State.SettingsSet, sources);
 
                     // Both lookups are started before either is awaited, so they run concurrently.
-                    try
-                    {
-                        if (gettingTagsBySite != null)
-                            await gettingTagsBySite;
-                        if (gettingTagsOnAbstract != null)
-                            await gettingTagsOnAbstract;
-                    }
-                    catch (Exception)
-                    {
-                        return;
-                    }
+                    if (gettingTagsBySite != null)
+                        await gettingTagsBySite;
+                    if (gettingTagsOnAbstract != null)
+                        await gettingTagsOnAbstract;
 
+                    // The screen may have been closed while the lookups ran.
                     if (IsDisposed || ViewModel?.TagSuggestions == null || queuedSearches == null)
                         return;
 

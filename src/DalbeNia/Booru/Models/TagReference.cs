@@ -47,12 +47,6 @@ namespace DalbeNia.Booru.Models
         #endregion
 
         #region Methods
-        /// <summary>
-        /// Each instance takes the next number from a static counter.
-        /// </summary>
-        private int uid = ++next_uid;
-        private static int next_uid = 0;
-
         private TagType determinantExpectedTagTypes;
         private TagType determinantTagType;
         internal TagType DeterminantTagType

@@ -47,18 +47,26 @@ namespace DalbeNia.Booru.Models.ApiServices
                 // A null or empty value leaves Tags as an empty array, never null.
                 if (!string.IsNullOrEmpty(value))
                 {
-                    List<string> tagStrArr = SplitEntries(value);
+                    string[] tagStrArr = value.Split('I');
                     foreach (string tagStr in tagStrArr)
                     {
                         // Only the first ':' splits the entry, so the text after it is kept whole
-                        // and may itself contain ':'.
+                        // and may itself contain ':'. A piece without a type is the rest of the
+                        // previous tag's text, cut at an 'I' of its own.
                         divider = tagStr.IndexOf(':');
-                        tags.Add(new TagInfoDefinition()
+                        if (divider > 0 && int.TryParse(tagStr[..divider], out int type))
                         {
-                            Type = (TagType)int.Parse(tagStr[..divider]),
-                            Text = tagStr[(divider + 1)..]
+                            tags.Add(new TagInfoDefinition()
+                            {
+                                Type = (TagType)type,
+                                Text = tagStr[(divider + 1)..]
+                            }
+                            );
                         }
-                        );
+                        else if (tags.Count > 0)
+                        {
+                            tags[^1].Text += "I" + tagStr;
+                        }
                     }
                 }
 
@@ -69,40 +77,6 @@ namespace DalbeNia.Booru.Models.ApiServices
             }
         }
 
-
-        /// <summary>
-        /// Splits the compact form at each 'I' that is followed by a type number and ':', so an 'I'
-        /// inside the text of a tag stays part of that text.
-        /// </summary>
-        private static List<string> SplitEntries(string value)
-        {
-            List<string> parts = new List<string>();
-            int start = 0;
-            for (int i = 0; i < value.Length; i++)
-            {
-                if (value[i] != 'I')
-                {
-                    continue;
-                }
-                int j = i + 1;
-                if (j < value.Length && value[j] == '-')
-                {
-                    j++;
-                }
-                int digitsStart = j;
-                while (j < value.Length && value[j] >= '0' && value[j] <= '9')
-                {
-                    j++;
-                }
-                if (j > digitsStart && j < value.Length && value[j] == ':')
-                {
-                    parts.Add(value[start..i]);
-                    start = i + 1;
-                }
-            }
-            parts.Add(value[start..]);
-            return parts;
-        }
 
         [JsonProperty("fo")]
         internal bool FoundOptimal { get; set; }
