@@ -63,6 +63,28 @@ public class SettingsTests
 	}
 
 	[Fact]
+	public void ASaveThatCouldNotBeWrittenIsWrittenByTheNextSave()
+	{
+		using var phone = new Device();
+		phone.StartToMain();
+		// The settings file cannot be written while a folder stands in its place.
+		var file = Path.Combine(phone.Folder, "files", "Data", "Settings.json");
+		ProfileTests.SettingsFile(phone, "\"sp\":true");
+		File.Delete(file);
+		Directory.CreateDirectory(file);
+		phone.Do("menu main_action_settings");
+		phone.Do("tap llCategoryAppearance");
+		phone.Do("check show_paginator_checkbox off");
+		phone.Do("menu miSave");
+		Thread.Sleep(1000);
+		Directory.Delete(file);
+		// Confirming the search unchanged saves the same settings again.
+		phone.Do("menu main_action_set_tags");
+		phone.Do("menu miConfirm");
+		ProfileTests.SettingsFile(phone, "\"sp\":false");
+	}
+
+	[Fact]
 	public void ClearingTheTagsHistoryEmptiesIt()
 	{
 		using var phone = new Device();

@@ -69,8 +69,8 @@ namespace BooruNav.Helpers
                 // triggers the write, and identical text skips it.
                 if (SettingsJson == null || string.Compare(SettingsJson, serializedJson) != 0)
                 {
-                    SettingsJson = serializedJson;
                     await FileManager.CreateFileAsyncSafe(AppFolder.Data, "Settings.json", System.Text.Encoding.UTF8.GetBytes(serializedJson));
+                    SettingsJson = serializedJson;
                 }
             }
             catch (Exception)
