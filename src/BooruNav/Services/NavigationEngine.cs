@@ -394,11 +394,9 @@ class NavigationEngine : DalbeNia.Emvvm.Services.StatefulNavigationEngine
                     }
                     else if (apiResponseTask.IsCompleted || apiResponseTask.IsFaulted || apiResponseTask.IsCanceled)
                     {
+                        // A failed or cancelled request leaves the page as it is: only the
+                        // success path increments CurrentPage, so the same page is tried again.
                         apiResponseTask = null;
-                        // A failed or cancelled request moves the page back by one. Only the
-                        // success path increments CurrentPage, so the net effect is unchanged
-                        // unless a page was already counted.
-                        CurrentPage--; //Go back a page and try again.
                     }
 
                     #endregion
@@ -649,15 +647,23 @@ class NavigationEngine : DalbeNia.Emvvm.Services.StatefulNavigationEngine
         // feed would not line up with the new items.
         if (ResetRequested || IsResetting || cancellationToken.IsCancellationRequested) { return; }
 
+        // Each entry records how many items its flag string covers. The order of entries has to
+        // follow the order of the items, so the entry is placed when the check starts and filled
+        // when it ends; an unfinished check leaves no flags for its items.
+        int slot;
+        lock (FavoriteFlags)
+        {
+            slot = FavoriteFlags.Count;
+            FavoriteFlags.Add((idis.Length, null));
+        }
+
         var flags = await State.ApiService.CheckIfAreFavorites(idis).ConfigureAwait(false);
 
         if (ResetRequested || IsResetting || cancellationToken.IsCancellationRequested) { return; }
 
         lock (FavoriteFlags)
         {
-            // Each entry records how many items its flag string covers. The order of entries has
-            // to follow the order of the items.
-            FavoriteFlags.Add((idis.Length, flags));
+            FavoriteFlags[slot] = (idis.Length, flags);
         }
 
         InvalidateMaterialized();
@@ -704,7 +710,7 @@ class NavigationEngine : DalbeNia.Emvvm.Services.StatefulNavigationEngine
                 }
                 try
                 {
-                    await SaveContentMetadataBatch(BatchKey, Items.Count, logicalContent).ConfigureAwait(false);
+                    await SaveContentMetadataBatch(BatchKey, LastBatchItemCheckpoint + logicalContent.Count, logicalContent).ConfigureAwait(false);
 
                     var saveResult = await SettingsManager.TrySavingStatefulAsJson(
                         this,
